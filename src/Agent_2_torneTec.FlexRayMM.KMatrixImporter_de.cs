@@ -291,7 +291,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                         }
                                         else
                                         {
-                                            m_SendMessage(MessageIDList.EnumErrorImportKMatrix_FATAL_NotUniqueFrameDefinitionForPDU, MessagePriority.EnumErrorImportKMatrix_FATAL_NotUniqueFrameDefinitionForPDU, null, kMatrixFrameIfc.Data.FrameTriggeringId.GetValue(frame1));     //WARNING
+                                            m_SendMessage(MessageIDList.EnumErrorImportKMatrix_FATAL_NotUniqueFrameDefinitionForPDU, MessagePriority.EnumErrorImportKMatrix_FATAL_NotUniqueFrameDefinitionForPDU, null, kMatrixFrameIfc.Data.FrameTriggeringId.GetValue(frame2));     //WARNING
                                             throw new InvalidDataException();
                                         }
 

@@ -4,7 +4,6 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
-    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
     using TorneTec.Hbc.Data;
