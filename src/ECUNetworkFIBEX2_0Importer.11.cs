@@ -3,24 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
-using torneTec.Bus.Common.Interfaces;
-using torneTec.Common.BusData.Importer;
-using torneTec.Common.BusData.Importer.Interfaces;
-using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-using torneTec.Bus.Common.BusDataAccessSupporter;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 
 using TorneTec.Hbc.Data;
 
-using torneTec.FlexRayMM.BAL;
-using torneTec.FlexRayMM.Data_Access_Layer;
-using torneTec.FlexRayMM.Data_Model;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
-using torneTec.FlexRayMM.ProjectManager.Interfaces;
-using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
-using torneTec.Common.ECUDescriptions.Model.Interfaces;
-using torneTec.DataAccessObjectModel.Data_Model;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -1,37 +1,9 @@
 using System;
-using System.IO;
 using System.Xml;
 using System.Collections.Generic;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-using torneTec.DataAccessInterface.Transaction;
-using torneTec.Common.BusData.Importer.Interfaces;
-using torneTec.Common.BusData.Model.Interfaces;
-using torneTec.Common.BusData.Importer;
-using torneTec.FlexRayMM.Common.BusExtensions;
-using torneTec.FlexpLib.Common;
-using torneTec.FlexpLib.Common.Checking;
-using torneTec.FlexpLib.Common.Schema;
-using torneTec.FlexpLib.Common.Utils;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
-using torneTec.FlexRayMM.ProjectManager.Interfaces;
-using System.Collections.Generic;
-using ErayImportExport;
-using System.Linq;
-using System.IO;
-using torneTec.Common.Exceptions;
-using torneTec.FlexRayMM.Interfaces.Link.ECU;
-using torneTec.ModelInterface.Compatibility;
-using torneTec.ModelInterface.Compatibility.BusDatabase;
-using torneTec.ModelInterface.Compatibility.HardwareDescription;
-using torneTec.DataAccessInterface.DataAccessSupporter;
-using torneTec.DataAccessInterface.DataAccessSupporter.PersistenceProvider;
-using torneTec.Bus.InstanceBase.Interfaces;
-using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
-using torneTec.FlexpLib.Diagnostic;
-using torneTec.FlexRayMM.MessageManager.ItemMessageDescriptionSet;
-using torneTec.FlexpLib.Common.Exceptions;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

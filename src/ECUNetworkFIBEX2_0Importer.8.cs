@@ -1,11 +1,9 @@
 using System;
-using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using System.Collections.Generic;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using System.Xml;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
-using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 using System.IO;
 using TorneTec.Hbc.Data;
 using System.Linq;

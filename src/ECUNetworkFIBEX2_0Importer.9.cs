@@ -1,18 +1,8 @@
-using TorneTec.Hbc.Data;
 using System;
 using System.Linq;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
-using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
-using System.Xml.Serialization;
 using System.Globalization;
-using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.FlexRayMM.FlexRayDataModel.Interfaces.EntityLanguageElements;
-using torneTec.FlexRayMM.KMatrixImporter.Interfaces.EntityLanguageComponents.EntityLanguageElements;
-using torneTec.DataAccessInterface;
-using TorneTec.Internal.Common.UPMI.Interfaces;
-using torneTec.FlexRayMM.DataManagement;
-using torneTec.FlexRayMM.KMatrixImporter.Interfaces.Data;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

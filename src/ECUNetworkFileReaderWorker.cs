@@ -4,7 +4,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
+    using System.Xml;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+    using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
     using TorneTec.Hbc.Data;
 
@@ -305,6 +307,53 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             }
 
             return da;
+        }
+
+        // read Diagnostic Addresses  
+        protected void ExploreDiagnosticAddresses(XmlNode XmlDiagnosticAddresses, IObjectBase ECU)
+        {
+            IKMatrixECU ECUTable = kMatrixEntities.ECU;
+            IKMatrixECUDiagnosticAddress ECUDiagnosticAddressTable = kMatrixEntities.ECUDiagnosticAddress;
+            IObjectBase DiagnosticAddressObject;
+            // The counter makes the generated diagnostic address IDs unique within one ECU. For
+            // example, ECU ID "E1" gives "DiagnosticAddressE10", then "DiagnosticAddressE11".
+            int Count = 0;
+
+            foreach (XmlNode XmlChild in XmlDiagnosticAddresses)
+            {
+                switch (XmlChild.LocalName)
+                {
+                    case "RESPONSE-ADDRESS":
+                        // There is a single response address per ECU, so if several appear, the
+                        // last one read is kept. Text that is not an Int32 makes Convert throw.
+                        ECUTable.Data.ResponseAddress.SetValue(ECU, Convert.ToInt32(XmlChild.InnerText.Trim(), formatProvider));
+                        break;
+                    case "DIAGNOSTIC-ADDRESS":
+                        // The counter is incremented in the same expression, so the next address
+                        // gets the next number even if a later step throws.
+                        DiagnosticAddressObject = ECUDiagnosticAddressTable.Generate("DiagnosticAddress" + IdAcc.GetValue(ECU) + Count++);
+                        ECUTable.Relations.IsParentOfKMatrixECUDiagnosticAddress.Add(DiagnosticAddressObject, ECU);
+                        ECUDiagnosticAddressTable.Data.DiagnosticAddress.SetValue(DiagnosticAddressObject, Convert.ToInt32(XmlChild.InnerText.Trim(), formatProvider));
+                        // An ADDRESSING value other than the four listed leaves the type of the
+                        // address unset. The address object and its number are still kept.
+                        switch (XmlChild.Attributes["ADDRESSING"].Value.Trim())
+                        {
+                            case "PHYSICAL":
+                                ECUDiagnosticAddressTable.Data.DiagnosticAddressType.SetValue(DiagnosticAddressObject, EDiagnosticAddressType.Physical);
+                                break;
+                            case "FUNCTIONAL":
+                                ECUDiagnosticAddressTable.Data.DiagnosticAddressType.SetValue(DiagnosticAddressObject, EDiagnosticAddressType.Functional);
+                                break;
+                            case "TESTER":
+                                ECUDiagnosticAddressTable.Data.DiagnosticAddressType.SetValue(DiagnosticAddressObject, EDiagnosticAddressType.Tester);
+                                break;
+                            case "OTHER":
+                                ECUDiagnosticAddressTable.Data.DiagnosticAddressType.SetValue(DiagnosticAddressObject, EDiagnosticAddressType.Other);
+                                break;
+                        }
+                        break;
+                }
+            }
         }
 
         #endregion
