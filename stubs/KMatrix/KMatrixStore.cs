@@ -26,7 +26,8 @@ namespace torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel
             { "EndToEndProtection", "AbstractNamedElement" }, { "EndToEndDescription", "AbstractNamedElement" },
         };
 
-        // Children of these kinds belong to their frame, multiplexer or sub-frame: CloneRelations copies them.
+        // Children of these kinds belong to their frame, multiplexer or sub-frame: CloneRelations
+        // copies them and Delete takes them along.
         private static readonly HashSet<string> OwnedKinds = new HashSet<string> { "FrameMultiplexer", "SubFrame", "SignalInstance" };
 
         private readonly List<Entity> m_Entities = new List<Entity>();
@@ -161,6 +162,10 @@ namespace torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel
             foreach (Entity child in e.Children.ToList())
             {
                 Unlink(e, child);
+                if (OwnedKinds.Contains(child.Kind))
+                {
+                    Delete(child);
+                }
             }
         }
 
@@ -184,7 +189,7 @@ namespace torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel
             {
                 case "get_Data": return data;
                 case "get_Relations": return relations;
-                case "get_TopNodes": return m_Entities.Where(e => IsKind(e.Kind, kind));
+                case "get_TopNodes": return m_Entities.Where(e => IsKind(e.Kind, kind)).ToArray();
                 case "Generate":
                     string id = a.Length > 0 ? (string)a[0] : Guid.NewGuid().ToString();
                     if (m_ById.ContainsKey(id))
@@ -268,7 +273,7 @@ namespace torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel
             public IEnumerable<IObjectBase> Children(IObjectBase self)
             {
                 Entity e = (Entity)self;
-                return (m_ParentOf ? e.Children : e.Parents).Where(x => IsKind(x.Kind, m_Kind));
+                return (m_ParentOf ? e.Children : e.Parents).Where(x => IsKind(x.Kind, m_Kind)).ToArray();
             }
 
             public IObjectBase Add(IObjectBase other, IObjectBase self, object reserved = null)
