@@ -8,7 +8,6 @@ using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
-using torneTec.FlexRayMM.ProjectManager.Interfaces.KMatrix;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -411,7 +411,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         CodedTypeStruct codedTypeStruct = sourceCoding.CodedType;
         if (codedTypeStruct.BaseDataType_isSet)
         {
-          _MCodingData.CodedDataType.SetValue(targetCoding, this.ConvertCBDItodSPACEDataType(sourceCoding.CodedType.BaseDataType, sourceCodedBitLength, sourceCoding));
+          _MCodingData.CodedDataType.SetValue(targetCoding, ConvertCBDItodSPACEDataType(sourceCoding.CodedType.BaseDataType, sourceCodedBitLength, sourceCoding));
           basedDatatypeSet = true;
         }
       }
@@ -421,7 +421,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
       if (!(basedDatatypeSet))
       {
         this.m_DerivedCodingDataTypesCount++;
-        _MCodingData.CodedDataType.SetValue(targetCoding, this.DeriveDataType(sourceCodedBitLength));
+        _MCodingData.CodedDataType.SetValue(targetCoding, DeriveDataType(sourceCodedBitLength));
       }
 
       // Must run after the coded data type is set. CheckCodingBitLength reads it back and may
@@ -433,7 +433,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         PhysicalTypeStruct physicalTypeStruct = sourceCoding.PhysicalType;
         if (physicalTypeStruct.BaseDataType_isSet)
         {
-          _MCodingData.PhysicalDataType.SetValue(targetCoding, this.ConvertCBDItodSPACEDataType(sourceCoding.PhysicalType.BaseDataType, sourceCodedBitLength, sourceCoding));
+          _MCodingData.PhysicalDataType.SetValue(targetCoding, ConvertCBDItodSPACEDataType(sourceCoding.PhysicalType.BaseDataType, sourceCodedBitLength, sourceCoding));
         }
       }
 
@@ -515,7 +515,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     /// </summary>
     private ECodedToPhysConversionType GetCodedToPhysConversionType(ICompuMethod sourceCompuMethod)
     {
-      ECodedToPhysConversionType codedToPhys = this.ConvertCompuMethod(sourceCompuMethod.InterpretedCategory);
+      ECodedToPhysConversionType codedToPhys = ConvertCompuMethod(sourceCompuMethod.InterpretedCategory);
 
       if (this.fibex_context)
       {
@@ -523,11 +523,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         {
           if (compuMethod.Category_isSet)
           {
-            codedToPhys = this.ConvertFIBEXCompuMethod(compuMethod.Category);
+            codedToPhys = ConvertFIBEXCompuMethod(compuMethod.Category);
           }
           else
           {
-            codedToPhys = this.ConvertCompuMethod(ECompuMethodCategory.eUndefinedCompuMethod);
+            codedToPhys = ConvertCompuMethod(ECompuMethodCategory.eUndefinedCompuMethod);
           }
 
           if (codedToPhys == ECodedToPhysConversionType.eLinearConversion ||

@@ -3,13 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using TorneTec.Hbc.Data;
-using torneTec.Bus.Common.BusData.Model.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.Common.BusData.Checker.Interfaces;
-using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
-using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
-using torneTec.Common.BusData.Importer.Interfaces;
 
 
 namespace torneTec.FlexRayMM.KMatrixImporter

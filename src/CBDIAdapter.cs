@@ -15,7 +15,6 @@ using torneTec.Common.BusData.Model.Interfaces.AdaptiveAutosar;
 using torneTec.Common.BusData.Model.Interfaces.BusData;
 using torneTec.Common.BusData.Model.Interfaces.FlexRay;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
-using torneTec.FlexRayMM.KMatrixImporter.Contracts.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using EMessageSeverity = torneTec.Common.BusData.Model.Interfaces.EMessageSeverity;
 using IModel = torneTec.Common.BusData.Model.Interfaces.IModel;
