@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
@@ -74,7 +71,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// </summary>
         /// <param name="inputFileName">Input name of the file.</param>
         /// <returns></returns>
-        public override torneTec.FlexRayMM.FlexRayDataModel.Interfaces.ECUNetworkFileInfo CollectECUNetworkFileInfo(string inputFileName)
+        public override ECUNetworkFileInfo CollectECUNetworkFileInfo(string inputFileName)
         {
             // File info is never collected for this format; callers always get null and must
             // handle that.
