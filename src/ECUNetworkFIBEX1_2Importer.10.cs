@@ -3,12 +3,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System;
     using System.Linq;
     using System.Collections.Generic;
-    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using TorneTec.Hbc.Data;
     using System.Text;
-    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
-    using torneTec.Common.Foundation.BasicDataStructureInterfaces;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
 
     /// <summary>

@@ -3,22 +3,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System;
     using System.Linq;
     using System.IO;
-    using torneTec.FlexRayMM.DataInterface;
     using System.Xml.Schema;
-    using torneTec.FlexRayMM.EcuNetworkFileEntity;
-    using torneTec.FlexRayMM.FrClusterEntity;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
-    using torneTec.FlexRayMM.TemplateProjectPropertyTable;
-    using System.Diagnostics.CodeAnalysis;
     using torneTec.FlexRayMM.KMatrixImporter.Messages;
-    using torneTec.Common.BusData.Importer.Interfaces;
-    using torneTec.FlexRayMM.Resources.FileResource;
-    using torneTec.DatAcc;
-    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using TorneTec.Hbc.Data;
-    using torneTec.FlexRayMM.KMatrixImporter.Resources.FileResource;
-    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 
     /// <summary>
     /// This class can be used as FIBEX data importer.

@@ -6,8 +6,6 @@ using System.IO;
 using System.Xml;
 
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.ExtensionPoint;
-using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using TorneTec.Hbc.Data;
@@ -17,7 +15,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     /// <summary>
     /// ECU Network File FIBEX Importer Class
     /// </summary>
-    internal class ECUNetworkFIBEX1_2Importer : ECUNetworkFileReaderWorker
+    internal partial class ECUNetworkFIBEX1_2Importer : ECUNetworkFileReaderWorker
     {
         /// <summary>
         /// XmlElement object representing the FIBEX tag - The Document Object Model(DOM) tree's parent.
