@@ -66,7 +66,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     throw new InvalidDataException();
                 }
 
-                if (!ClusterEnumeration.Contains(ECUTable.Relations.IsChildOfKMatrixCluster.Children(ECU).First()))
+                if (!ClusterEnumeration.Contains(ECUTable.Relations.IsChildOfKMatrixCluster.Children(ECU).FirstOrDefault()))
                 {
 
                     ClusterTable.Relations.IsParentOfKMatrixECU.Add(ECU, ClusterEnumeration.First());
