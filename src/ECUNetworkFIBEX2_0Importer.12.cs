@@ -72,7 +72,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             }
 
             // The ECU joins the channel's cluster with its first connector to it.
-            if (!ECUTable.Relations.IsChildOfKMatrixCluster.Children(ECU).Contains(ClusterEnumeration.First()))
+            if (!ClusterEnumeration.Contains(ECUTable.Relations.IsChildOfKMatrixCluster.Children(ECU).FirstOrDefault()))
             {
                 ClusterTable.Relations.IsParentOfKMatrixECU.Add(ECU, ClusterEnumeration.First());
             }
