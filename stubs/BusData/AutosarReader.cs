@@ -266,7 +266,7 @@ namespace torneTec.Common.BusData.Importer.Implementation
                         compuMethod.InterpretedCategory = Enum.TryParse(category.Replace("_AND_", "_"), out ECompuMethodCategory interpreted)
                             ? interpreted : ECompuMethodCategory.eUndefinedCompuMethod;
                     }
-                    foreach (XElement coefficients in e.Descendants(m_Ns + "COMPU-RATIONAL-COEFFS").Where(c => c.Ancestors(m_Ns + "COMPU-INTERNAL-TO-PHYS").Any()))
+                    foreach (XElement coefficients in e.Element(m_Ns + "COMPU-INTERNAL-TO-PHYS")?.Descendants(m_Ns + "COMPU-RATIONAL-COEFFS") ?? Enumerable.Empty<XElement>())
                     {
                         compuMethod.CompuScales.Add(new CompuScale
                         {
@@ -282,13 +282,13 @@ namespace torneTec.Common.BusData.Importer.Implementation
         // A port's signal instances: the mappings of the I-signals whose FlexRay I-SIGNAL-TRIGGERING names the port.
         private void LinkSignalPorts(XElement root)
         {
+            ILookup<ISignal, SignalInstance> instances = m_Objects.Values.OfType<SignalInstance>().Where(i => i.Signal != null).ToLookup(i => i.Signal);
             foreach (XElement triggering in root.Descendants(m_Ns + "FLEXRAY-PHYSICAL-CHANNEL").SelectMany(c => c.Descendants(m_Ns + "I-SIGNAL-TRIGGERING")))
             {
                 ISignal signal = Ref<ISignal>(triggering.Element(m_Ns + "I-SIGNAL-REF"));
-                List<SignalInstance> instances = m_Objects.Values.OfType<SignalInstance>().Where(i => signal != null && i.Signal == signal).ToList();
                 foreach (ECUPort port in Refs<ECUPort>(triggering.Element(m_Ns + "I-SIGNAL-PORT-REFS"), "I-SIGNAL-PORT-REF"))
                 {
-                    instances.ForEach(port.SignalInstances.Add);
+                    foreach (SignalInstance instance in instances[signal]) port.SignalInstances.Add(instance);
                 }
             }
         }
