@@ -1,6 +1,6 @@
 // Stand-in for the bus-data importer library's importer part (torneTec.Common.BusData.Importer.*):
 // factory, importer with its ImportMessage event, configuration, messages and the file-info helper.
-// No reader is written yet: ImportBusInformation refuses every file as "no valid file" (message 305).
+// ImportBusInformation reads FIBEX 3.x files with FibexReader (FibexReader.cs); a file without a reader is refused as "no valid file" (message 305).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -166,8 +166,11 @@ namespace torneTec.Common.BusData.Importer.Implementation
             }
         }
 
-        // FIBEX 3.0.0 / 3.1.x: not written yet.
-        private void ReadFibex(string fileName) => throw NoValidFile(fileName, null);
+        // FIBEX 3.0.0 / 3.1.x: FibexReader (FibexReader.cs) reports what it cannot read; the file is then refused.
+        private void ReadFibex(string fileName)
+        {
+            if (!new FibexReader(m_Model, Report).Read(fileName)) throw NoValidFile(fileName, null);
+        }
 
         // AUTOSAR 4.x system description (FlexRay parts): not written yet.
         private void ReadAutosar(string fileName) => throw NoValidFile(fileName, null);

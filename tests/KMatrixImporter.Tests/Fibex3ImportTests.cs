@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter;
+using torneTec.FlexRayMM.MessageManager.Interfaces;
+using TorneTec.Hbc.Data;
+using Xunit;
+
+namespace KMatrixImporter.Tests
+{
+    /// <summary>FIBEX 3.1 files imported through CBDIAdapter and the bus-data stand-in's FIBEX reader.</summary>
+    public class Fibex3ImportTests
+    {
+        private readonly MessageRecorder recorder = new MessageRecorder();
+        private readonly KMatrixStore store = new KMatrixStore();
+
+        private IKMatrixEntities E => store.Entities;
+
+        private void Import(string file, IMessageManagerMessageSaver saver = null)
+        {
+            CBDIAdapter adapter = saver == null ? new CBDIAdapter(new SendMessage(recorder.Send)) : new CBDIAdapter(saver);
+            adapter.ReadECUNetwork(TestData.File(file), false, store);
+        }
+
+        private string[] Ids(IEnumerable<IObjectBase> objects) => objects.Select(o => E.Element.Data.Id.GetValue(o)).OrderBy(id => id, StringComparer.Ordinal).ToArray();
+
+        [Fact]
+        public void ImportECUNetwork_Fibex31_ModelHoldsWhatTheFileSays()
+        {
+            Import("fibex31_network.xml");
+
+            // CBDIAdapter's own hint that the multiplexed frame has no triggering type of its own.
+            Assert.Equal(new[] { MessageIDList.MessageID_1341 }, recorder.Ids);
+            IObjectBase root = E.Root.TopNodes.Single();
+            Assert.Equal(("FIBEX", "3.1.0", "R7"), (E.Root.Data.ECUNetworkFileFormat.GetValue(root), E.Root.Data.ECUNetworkFileVersion.GetValue(root), E.Root.Data.RevisionLabel.GetValue(root)));
+
+            // Cluster parameters (SPEED in Mbit/s) and the two channels.
+            IKMatrixClusterData c = E.Cluster.Data;
+            IObjectBase cluster = E.Cluster.TopNodes.Single();
+            Assert.Equal(new object[] { "CL", "Backbone", 10.0, 64, "ELECTRICAL", 60u, 50u, 300u, 6u, 8u, 1.0, 0.1, 5000.0, 5000u, 200u, 62u, 87u, 4981u },
+                new object[] { c.Id.GetValue(cluster), c.ShortName.GetValue(cluster), c.Speed.GetValue(cluster), c.NumberOfCycles.GetValue(cluster), c.PhysicalLayer.GetValue(cluster),
+                    c.GNumberOfStaticSlots.GetValue(cluster), c.GdStaticSlot.GetValue(cluster), c.GNumberOfMinislots.GetValue(cluster), c.GdMinislot.GetValue(cluster),
+                    c.GPayloadLengthStatic.GetValue(cluster), c.GdMacrotick.GetValue(cluster), c.GdBit.GetValue(cluster), c.GdCycle.GetValue(cluster),
+                    c.GMacroPerCycle.GetValue(cluster), c.GdNIT.GetValue(cluster), c.GdWakeupSymbolTxLow.GetValue(cluster), c.GdCASRxLowMax.GetValue(cluster),
+                    c.GOffsetCorrectionStart.GetValue(cluster) });
+            Assert.Equal(new[] { "CH_A", "CH_B" }, Ids(E.Cluster.Relations.IsParentOfKMatrixChannel.Children(cluster)));
+            Assert.Equal(('A', 'B'), (E.Channel.Data.FlexRayChannelName.GetValue(E.Channel.GetEntity("CH_A")).Value, E.Channel.Data.FlexRayChannelName.GetValue(E.Channel.GetEntity("CH_B")).Value));
+
+            // ECUs and controllers: key slot usage, microtick or micro-per-macro, wake-up channel of the connector.
+            Assert.Equal(new[] { "ECU_BR", "ECU_GW" }, Ids(E.Cluster.Relations.IsParentOfKMatrixECU.Children(cluster)));
+            Assert.Equal(new[] { "CC_GW" }, Ids(E.ECU.Relations.IsParentOfKMatrixCommunicationController.Children(E.ECU.GetEntity("ECU_GW"))));
+            Assert.Equal(new[] { "CC_BR", "CC_GW" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(E.Channel.GetEntity("CH_A"))));
+            Assert.Equal(new[] { "CC_GW" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(E.Channel.GetEntity("CH_B"))));
+            IKMatrixCommunicationControllerData cc = E.CommunicationController.Data;
+            IObjectBase gw = E.CommunicationController.GetEntity("CC_GW"), br = E.CommunicationController.GetEntity("CC_BR");
+            Assert.Equal(new object[] { "GatewayCC", 5u, true, true, 0.025, 32u, 401202u, 14u, 12u, "A" },
+                new object[] { cc.ShortName.GetValue(gw), cc.PKeySlotId.GetValue(gw), cc.PKeySlotUsedForStartup.GetValue(gw), cc.PKeySlotUsedForSync.GetValue(gw),
+                    cc.PdMicrotick.GetValue(gw), cc.PPayloadLengthDynMax.GetValue(gw), cc.PdListenTimeout.GetValue(gw), cc.PMicroInitialOffsetA.GetValue(gw),
+                    cc.PMicroInitialOffsetB.GetValue(gw), cc.PWakeupChannel.GetValue(gw) });
+            Assert.Equal(new object[] { "BrakeCC", 10u, false, true, 40u, 10u },
+                new object[] { cc.ShortName.GetValue(br), cc.PKeySlotId.GetValue(br), cc.PKeySlotUsedForStartup.GetValue(br), cc.PKeySlotUsedForSync.GetValue(br),
+                    cc.PMicroPerMacroNom.GetValue(br), cc.PDelayCompensationB.GetValue(br) });
+
+            // LPDUs: the engine frame on both channels is one LPDU; slot 100 is in the dynamic segment.
+            Assert.Equal(new[] { "FR_DIAG_100_0_2", "FR_ENGINE_5_0_1", "FR_MUX_10_1_4" }, Ids(E.LPDU.TopNodes));
+            Assert.Equal(new object[] { "EngineFrame", 5, 0, 1, 16u, false }, Lpdu("FR_ENGINE_5_0_1"));
+            Assert.Equal(new object[] { "MuxFrame", 10, 1, 4, 16u, false }, Lpdu("FR_MUX_10_1_4"));
+            Assert.Equal(new object[] { "DiagFrame", 100, 0, 2, 8u, true }, Lpdu("FR_DIAG_100_0_2"));
+            Assert.Equal(new[] { "OP_GW_A", "OP_GW_B" }, Ids(E.LPDU.Relations.IsChildOfKMatrixOutPort.Children(E.LPDU.GetEntity("FR_ENGINE_5_0_1"))));
+
+            // PDUs with length, key slot flags and PDU timings (cyclic on A, event-controlled debounce).
+            IKMatrixFrameData f = E.Frame.Data;
+            IObjectBase engine = E.Frame.GetEntity("PDU_ENGINE_5_0_1"), diag = E.Frame.GetEntity("PDU_DIAG_100_0_2");
+            Assert.Equal(new object[] { "EngineData", 8, true, true, 0.005, "PT_ENGINE_A", "PT_ENGINE_B" },
+                new object[] { f.ShortName.GetValue(engine), f.PayloadLength.GetValue(engine), f.IsStartUpFrame.GetValue(engine), f.IsSyncFrame.GetValue(engine),
+                    f.RepeatingTimeRange.GetValue(engine), f.FrameTriggeringId.GetValue(engine), f.FrameTriggeringIdCh2.GetValue(engine) });
+            Assert.Equal(new object[] { "DiagData", 4, 0.02 }, new object[] { f.ShortName.GetValue(diag), f.PayloadLength.GetValue(diag), f.DebounceTimeRange.GetValue(diag) });
+            Assert.Equal(new[] { "PDU_ENGINE_5_0_1" }, Ids(E.LPDU.Relations.IsParentOfKMatrixFrame.Children(E.LPDU.GetEntity("FR_ENGINE_5_0_1"))));
+
+            // The multiplexed PDU: switch, dynamic and static segment, switched PDUs with their codes and the static PDU.
+            IObjectBase mux = E.Frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(E.Frame.GetEntity("PDU_MUX_10_1_4")).Single();
+            IKMatrixFrameMultiplexerData m = E.FrameMultiplexer.Data;
+            Assert.Equal(new object[] { "SW_MUX", 0u, 8, "8", "32", "40", "16" },
+                new object[] { m.FibexId.GetValue(mux), m.BitPosition.GetValue(mux), m.Length.GetValue(mux), string.Join(",", m.DynamicSegmentBitPositions.GetValue(mux)),
+                    string.Join(",", m.DynamicSegmentLengths.GetValue(mux)), string.Join(",", m.StaticSegmentBitPositions.GetValue(mux)), string.Join(",", m.StaticSegmentLengths.GetValue(mux)) });
+            IKMatrixSubFrameData s = E.SubFrame.Data;
+            Assert.Equal(new[] { "PDU_M1:SubPDU:1:32:SI_TEMP", "PDU_M2:SubPDU:2:32:SI_PRESS", "PDU_MS:STATIC::16:SI_STATUS" },
+                E.FrameMultiplexer.Relations.IsParentOfKMatrixSubFrame.Children(mux).Select(sub => string.Join(":", s.FibexId.GetValue(sub), s.SubPDUType.GetValue(sub),
+                    s.SwitchCode.GetValue(sub), s.Length.GetValue(sub), string.Join(",", Ids(E.SubFrame.Relations.IsParentOfKMatrixSignalInstance.Children(sub)).Select(FibexId))))
+                    .OrderBy(x => x, StringComparer.Ordinal).ToArray());
+
+            // Signal instances with bit position, byte order and update bit, their signals and codings.
+            Assert.Equal(new[] { "SI_RPM_5_0_1", "SI_SPEED_5_0_1" }, Ids(E.Frame.Relations.IsParentOfKMatrixSignalInstance.Children(engine)));
+            Assert.Equal(new object[] { 0u, EEndianessType.LittleEndian, (short)63, "VehicleSpeed", "COD_SPEED" }, SignalInstance("SI_SPEED_5_0_1"));
+            Assert.Equal(new object[] { 16u, EEndianessType.LittleEndian, (short)-1, "EngineSpeed", "COD_U16" }, SignalInstance("SI_RPM_5_0_1"));
+            Assert.Equal(new object[] { 8u, EEndianessType.LittleEndian, (short)-1, "ErrorCount", "COD_U8" }, SignalInstance("SI_ERR_100_0_2"));
+            IKMatrixCodingData k = E.Coding.Data;
+            IObjectBase speed = E.Coding.GetEntity("COD_SPEED");
+            Assert.Equal(new object[] { 16u, EDataTypes.UInt16, ECodedToPhysConversionType.Linear, "0", "0.01", "km/h", "320" },
+                new object[] { k.CodedBitLength.GetValue(speed), k.CodedDataType.GetValue(speed), k.CodedToPhysConversionType.GetValue(speed),
+                    k.N0.GetValue(speed), k.N1.GetValue(speed), k.UnitDisplayName.GetValue(speed), k.PhysicalMaxValue.GetValue(speed) });
+            IObjectBase raw8 = E.Coding.GetEntity("COD_U8");
+            Assert.Equal(new object[] { 8u, EDataTypes.UByte, ECodedToPhysConversionType.Identical },
+                new object[] { k.CodedBitLength.GetValue(raw8), k.CodedDataType.GetValue(raw8), k.CodedToPhysConversionType.GetValue(raw8) });
+
+            // Ports get what the file includes: a complete PDU, a complete frame, or only the listed signal instance.
+            Assert.Equal(new[] { "SI_RPM_5_0_1", "SI_SPEED_5_0_1" }, Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.InPort.GetEntity("IP_BR_ENGINE"))));
+            Assert.Equal(new[] { "SI_DIAG_100_0_2", "SI_ERR_100_0_2", "SI_PRESS_10_1_4", "SI_STATUS_10_1_4", "SI_TEMP_10_1_4" },
+                Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.OutPort.GetEntity("OP_BR_MUX"))));
+            Assert.Equal(new[] { "SI_DIAG_100_0_2", "SI_PRESS_10_1_4", "SI_STATUS_10_1_4", "SI_TEMP_10_1_4" },
+                Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.InPort.GetEntity("IP_GW_MUX"))));
+        }
+
+        [Fact]
+        public void ImportECUNetwork_FrameReferenceToNowhere_IsReportedAndRefused()
+        {
+            MessageSaver saver = new MessageSaver(recorder);
+
+            Assert.Throws<InvalidDataException>(() => Import("fibex31_dangling_frame_ref.xml", saver));
+
+            // The reader's message names the triggering and the reference; the importer then refuses the file.
+            Assert.Equal((312, MessagePriority.High, "FRAME-TRIGGERING FT_LOST FRAME-REF FR_MISSING"), saver.Numbered.Single());
+            Assert.Equal(new[] { MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile }, recorder.Ids);
+        }
+
+        private object[] Lpdu(string id)
+        {
+            IObjectBase lpdu = E.LPDU.GetEntity(id);
+            IKMatrixLPDUData l = E.LPDU.Data;
+            return new object[] { l.ShortName.GetValue(lpdu), l.SlotId.GetValue(lpdu), l.BaseCycle.GetValue(lpdu), l.CycleRepetition.GetValue(lpdu),
+                l.PayloadLength.GetValue(lpdu), l.IsDynamicFlexRayFrame.GetValue(lpdu) };
+        }
+
+        private object[] SignalInstance(string id)
+        {
+            IObjectBase instance = E.SignalInstance.GetEntity(id);
+            IObjectBase signal = E.SignalInstance.Relations.IsChildOfKMatrixSignal.Children(instance).Single();
+            IKMatrixSignalInstanceData i = E.SignalInstance.Data;
+            return new object[] { i.BitPosition.GetValue(instance), i.Endianess.GetValue(instance), i.UpdateBitPosition.GetValue(instance),
+                E.Signal.Data.ShortName.GetValue(signal), Ids(E.Signal.Relations.IsParentOfKMatrixCoding.Children(signal)).Single() };
+        }
+
+        private string FibexId(string id) => E.SignalInstance.Data.FibexId.GetValue(E.SignalInstance.GetEntity(id));
+
+        /// <summary>A host message manager: the importer's own messages go to the recorder, the bus-data importer's numbered ones are kept.</summary>
+        private sealed class MessageSaver : IMessageManagerMessageSaver
+        {
+            private readonly MessageRecorder m_Recorder;
+            public readonly List<(int Id, MessagePriority Priority, string Parameters)> Numbered = new List<(int, MessagePriority, string)>();
+
+            public MessageSaver(MessageRecorder recorder) => m_Recorder = recorder;
+
+            public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) =>
+                m_Recorder.Send(messageId, priority, source, parameters);
+
+            public void SendMessage(int messageId, MessagePriority priority, int mainModuleNumber, int subModuleNumber, CultureInfo culture, params object[] messageParameters) =>
+                Numbered.Add((messageId, priority, string.Join(" ", messageParameters)));
+        }
+    }
+}
