@@ -528,7 +528,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                     }
                                     else
                                     {
-                                        this.m_SendMessage.Invoke(MessageIDList.W_FLEXRAYKMFIBEXPLUS_PDU_UPDATE_BIT_POSITION_NOT_DEFINED, MessagePriority.Low, this, new object[] { kmatrixFrame.Data.FrameTriggeringId.GetValue(frameNode) });
+                                        this.m_SendMessage.Invoke(MessageIDList.W_FLEXRAYKMFIBEXPLUS_PDU_UPDATE_BIT_POSITION_NOT_DEFINED, MessagePriority.Low, this, new object[] { kmatrixFrame.Data.FrameTriggeringId.GetValue(frameNode2) });
 
                                         // is handled as an error
                                         throw new InvalidDataException();
