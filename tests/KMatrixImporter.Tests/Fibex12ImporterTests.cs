@@ -14,7 +14,7 @@ namespace KMatrixImporter.Tests
     {
         private const string Sample = "fibex12_network.xml";
 
-        /// <summary>Reads the file the way ECUNetworkFileReader.ImportECUNetwork runs a worker.</summary>
+        /// <summary>Reads the file with the worker, the way ECUNetworkFileReader.ImportECUNetwork runs it.</summary>
         private static KMatrixStore Import(string file, MessageRecorder recorder)
         {
             KMatrixStore store = new KMatrixStore();
@@ -29,9 +29,11 @@ namespace KMatrixImporter.Tests
         public void ReadECUNetwork_ImportsClusterEcusFramesAndSignalInstances()
         {
             MessageRecorder recorder = new MessageRecorder();
-            IKMatrixEntities e = Import(TestData.File(Sample), recorder).Entities;
+            KMatrixStore store = new KMatrixStore();
+            TestData.Import(TestData.File(Sample), store, recorder);
+            IKMatrixEntities e = store.Entities;
 
-            Assert.Empty(recorder.Messages);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
             Assert.Equal("1.2.0", e.Root.Data.ECUNetworkFileVersion.GetValue(e.Root.TopNodes.Single()));
 
             // The cluster refers to channel A only; channel B and the gateway's connector to it are left out.

@@ -11,7 +11,7 @@ using Xunit;
 namespace KMatrixImporter.Tests
 {
     /// <summary>
-    /// FIBEX 2.0 and FIBEX+ 1.4 files through the worker, called as ECUNetworkFileReader calls it.
+    /// FIBEX 2.0 and FIBEX+ 1.4 files imported through ECUNetworkFileReader.
     /// The sample files are described at their top.
     /// </summary>
     public class Fibex20ImporterTests
@@ -21,8 +21,7 @@ namespace KMatrixImporter.Tests
 
         private IKMatrixEntities E => store.Entities;
 
-        private void Import(string name, bool acceptPDUFormatsOnly) =>
-            new ECUNetworkFIBEX2_0Importer(new SendMessage(recorder.Send)).ReadECUNetwork(TestData.File(name), acceptPDUFormatsOnly, store);
+        private void Import(string name, bool acceptPDUFormatsOnly) => TestData.Import(TestData.File(name), store, recorder, acceptPDUFormatsOnly);
 
         private string[] Ids(IEnumerable<IObjectBase> objects) =>
             objects.Select(o => E.Element.Data.Id.GetValue(o)).OrderBy(id => id, System.StringComparer.Ordinal).ToArray();
@@ -68,7 +67,7 @@ namespace KMatrixImporter.Tests
         {
             Import("fibex20_network.xml", false);
 
-            Assert.Empty(recorder.Messages);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
             IObjectBase root = E.Root.TopNodes.Single();
             Assert.Equal("FIBEX 2.0.1 False", E.Root.Data.ECUNetworkFileFormat.GetValue(root) + " " + E.Root.Data.ECUNetworkFileVersion.GetValue(root) + " " + E.Root.Data.ECUNetworkFileIsPDUBased.GetValue(root));
 
@@ -129,7 +128,7 @@ namespace KMatrixImporter.Tests
         {
             Import("fibex20_plus14.xml", true);
 
-            Assert.Empty(recorder.Messages);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
             IObjectBase root = E.Root.TopNodes.Single();
             Assert.Equal("FIBEX+ 1.4 True", E.Root.Data.ECUNetworkFileFormat.GetValue(root) + " " + E.Root.Data.ECUNetworkFileVersion.GetValue(root) + " " + E.Root.Data.ECUNetworkFileIsPDUBased.GetValue(root));
 
@@ -159,16 +158,17 @@ namespace KMatrixImporter.Tests
             Assert.Equal("E2 CH_A CC2 | PDU1_3_0_2,PDU1_3_1_4 | SI_A_3_S_A_0_2,SI_A_3_S_A_1_4", Port("IP1"));
         }
 
-        /// <summary>A refused file sends its one message and throws InvalidDataException before anything is read in.</summary>
+        /// <summary>A refused file sends its one message, then the reader's cancel message, and leaves the model empty.</summary>
         [Theory]
         [InlineData("fibex20_network.xml", true, MessageIDList.FIBEX2_0_INTERNALFORMATTYPEISNOTPDUBASEDIN_ERROR, null)]
         [InlineData("fibex20_nested_mux.xml", false, MessageIDList.FIBEX2_0_NESTEDMULTIPLEXERISNOTSUPORTED, "FR_MUX")]
         public void Refused_WithItsMessage(string file, bool acceptPDUFormatsOnly, MessageIDList message, string parameter)
         {
-            Assert.Throws<InvalidDataException>(() => Import(file, acceptPDUFormatsOnly));
+            Assert.Throws<System.ApplicationException>(() => Import(file, acceptPDUFormatsOnly));
 
-            Assert.Equal(message, recorder.Messages.Single().Id);
-            Assert.Equal(parameter, recorder.Messages.Single().Parameters.SingleOrDefault());
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, message, MessageIDList.Msg_931_IeoImportFileCancelled }, recorder.Ids);
+            Assert.Equal(parameter, recorder.Messages[1].Parameters.SingleOrDefault());
+            Assert.Empty(E.Root.TopNodes);
             Assert.Empty(E.Cluster.TopNodes);
             Assert.Empty(E.Frame.TopNodes);
         }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.FlexRayMM.KMatrixImporter;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
 namespace KMatrixImporter.Tests
@@ -23,5 +25,13 @@ namespace KMatrixImporter.Tests
     {
         /// <summary>Full path of a sample file under Data/.</summary>
         public static string File(string name) => Path.Combine(System.AppContext.BaseDirectory, "Data", name);
+
+        /// <summary>Imports a file as the host does: a model and a message sink handed to ECUNetworkFileReader.</summary>
+        public static void Import(string file, KMatrixStore store, MessageRecorder recorder, bool acceptPDUFormatsOnly = false)
+        {
+            ECUNetworkFileReader reader = new ECUNetworkFileReader(new SendMessage(recorder.Send));
+            reader.SetDataStructureReference(store);
+            reader.ImportECUNetwork(file, acceptPDUFormatsOnly);
+        }
     }
 }
