@@ -138,11 +138,13 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 ECUTable.Relations.IsParentOfKMatrixOutPort.Add(OutPort, ECU);
                 ChannelTable.Relations.IsParentOfKMatrixOutPort.Add(OutPort, Channel);
 
-                // find TX/RX constraint violation: an earlier out port of this ECU must not
-                // already belong to this controller.
+                // find TX/RX constraint violation: an earlier out port of this ECU on this channel
+                // must not already belong to this controller. A controller on both channels has
+                // one connector, and so one out port, per channel.
                 foreach (IObjectBase EarlierOutPort in ECUTable.Relations.IsParentOfKMatrixOutPort.Children(ECU))
                 {
-                    if (OutPortTable.Relations.IsChildOfKMatrixCommunicationController.Children(EarlierOutPort).Contains(Controller))
+                    if (OutPortTable.Relations.IsChildOfKMatrixCommunicationController.Children(EarlierOutPort).Contains(Controller)
+                        && OutPortTable.Relations.IsChildOfKMatrixChannel.Children(EarlierOutPort).Contains(Channel))
                     {
                         m_SendMessage(MessageIDList.ECUNetworkFIBEX_ConstraintViolationTxRx, MessagePriority.Error, this, ShortNameAcc.GetValue(ECU));
                         throw new InvalidDataException();
@@ -170,7 +172,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                 foreach (IObjectBase EarlierInPort in ECUTable.Relations.IsParentOfKMatrixInPort.Children(ECU))
                 {
-                    if (InPortTable.Relations.IsChildOfKMatrixCommunicationController.Children(EarlierInPort).Contains(Controller))
+                    if (InPortTable.Relations.IsChildOfKMatrixCommunicationController.Children(EarlierInPort).Contains(Controller)
+                        && InPortTable.Relations.IsChildOfKMatrixChannel.Children(EarlierInPort).Contains(Channel))
                     {
                         m_SendMessage(MessageIDList.ECUNetworkFIBEX_ConstraintViolationTxRx, MessagePriority.Error, this, ShortNameAcc.GetValue(ECU));
                         throw new InvalidDataException();

@@ -105,14 +105,16 @@ namespace KMatrixImporter.Tests
 
             Assert.Equal(new[] { "E1", "E2" }, Ids(E.Cluster.Relations.IsParentOfKMatrixECU.Children(Get("CL1"))));
             Assert.Equal(new[] { "CC1", "CC2" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(Get("CH_A"))));
-            Assert.Equal(new[] { "CC2" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(Get("CH_B"))));
+            Assert.Equal(new[] { "CC1", "CC2" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(Get("CH_B"))));
             // Only CN1 carries WAKE-UP-CHANNEL; CC2 gets all its channels from CalculateMissingParameter.
             Assert.Equal("A", E.CommunicationController.Data.PWakeupChannel.GetValue(Get("CC1")));
 
             // One port per connector and direction, named after its first port; the CAN connector adds nothing.
-            Assert.Equal(new[] { "IP1", "OP1", "OP3" }, Ids(E.AbstractPort.TopNodes));
+            Assert.Equal(new[] { "IP1", "IP3", "OP1", "OP4" }, Ids(E.AbstractPort.TopNodes));
             Assert.Equal("E1 CH_A CC1 | FR1_1_0_1,FR2_12_1_4 | SI_G_12_1_4_S_WL_G1,SI_G_12_1_4_S_WR_G1,SI_V_1_0_1_S_V", Port("OP1"));
-            Assert.Equal("E2 CH_B CC2 | FR1_1_0_1 | SI_V_1_0_1_S_V", Port("OP3"));
+            // The gateway's controller sends on both channels, one out port each.
+            Assert.Equal("E1 CH_B CC1 | FR1_1_0_1 | SI_V_1_0_1_S_V", Port("OP4"));
+            Assert.Equal("E2 CH_B CC2 | FR1_1_0_1 | SI_V_1_0_1_S_V", Port("IP3"));
             // IP2's function input port receives only WheelRight of the group.
             Assert.Equal("E2 CH_A CC2 | FR1_1_0_1,FR2_12_1_4 | SI_G_12_1_4_S_WR_G1,SI_V_1_0_1_S_V", Port("IP1"));
 
