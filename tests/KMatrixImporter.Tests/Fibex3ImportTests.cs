@@ -1,18 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.KMatrixImporter;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using TorneTec.Hbc.Data;
 using Xunit;
 
 namespace KMatrixImporter.Tests
 {
-    /// <summary>FIBEX 3.1 files imported through CBDIAdapter and the bus-data stand-in's FIBEX reader.</summary>
+    /// <summary>FIBEX 3.1 files imported as the host does, through ECUNetworkFileReader, CBDIAdapter and the bus-data stand-in's FIBEX reader.</summary>
     public class Fibex3ImportTests
     {
         private readonly MessageRecorder recorder = new MessageRecorder();
@@ -20,10 +20,11 @@ namespace KMatrixImporter.Tests
 
         private IKMatrixEntities E => store.Entities;
 
-        private void Import(string file, IMessageManagerMessageSaver saver = null)
+        private ECUNetworkFileReader Reader(IMessageManagerMessageSaver saver = null)
         {
-            CBDIAdapter adapter = saver == null ? new CBDIAdapter(new SendMessage(recorder.Send)) : new CBDIAdapter(saver);
-            adapter.ReadECUNetwork(TestData.File(file), false, store);
+            ECUNetworkFileReader reader = saver == null ? new ECUNetworkFileReader(new SendMessage(recorder.Send)) : new ECUNetworkFileReader(saver);
+            reader.SetDataStructureReference(store);
+            return reader;
         }
 
         private string[] Ids(IEnumerable<IObjectBase> objects) => objects.Select(o => E.Element.Data.Id.GetValue(o)).OrderBy(id => id, StringComparer.Ordinal).ToArray();
@@ -31,10 +32,15 @@ namespace KMatrixImporter.Tests
         [Fact]
         public void ImportECUNetwork_Fibex31_ModelHoldsWhatTheFileSays()
         {
-            Import("fibex31_network.xml");
+            string file = TestData.File("fibex31_network.xml");
+            ECUNetworkFileReader reader = Reader();
+            IECUNetworkFileInfo info = reader.GetFileInfo(file);
+            Assert.Equal(("FIBEX", "3.1.0", EKMatrixFileSupportInfo.Complete), (info.FileFormat, info.FileVersion, info.FileSupportInfo));
 
-            // CBDIAdapter's own hint that the multiplexed frame has no triggering type of its own.
-            Assert.Equal(new[] { MessageIDList.MessageID_1341 }, recorder.Ids);
+            reader.ImportECUNetwork(file, false);
+
+            // Between start and end only CBDIAdapter's hint that the multiplexed frame has no triggering type of its own.
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.MessageID_1341, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
             IObjectBase root = E.Root.TopNodes.Single();
             Assert.Equal(("FIBEX", "3.1.0", "R7"), (E.Root.Data.ECUNetworkFileFormat.GetValue(root), E.Root.Data.ECUNetworkFileVersion.GetValue(root), E.Root.Data.RevisionLabel.GetValue(root)));
 
@@ -119,12 +125,17 @@ namespace KMatrixImporter.Tests
         public void ImportECUNetwork_FrameReferenceToNowhere_IsReportedAndRefused()
         {
             MessageSaver saver = new MessageSaver(recorder);
+            ECUNetworkFileReader reader = Reader(saver);
+            reader.ImportECUNetwork(TestData.File("fibex31_network.xml"), false);
+            recorder.Messages.Clear();
 
-            Assert.Throws<InvalidDataException>(() => Import("fibex31_dangling_frame_ref.xml", saver));
+            Assert.Throws<ApplicationException>(() => reader.ImportECUNetwork(TestData.File("fibex31_dangling_frame_ref.xml"), false));
 
-            // The reader's message names the triggering and the reference; the importer then refuses the file.
+            // The reader's message names the triggering and the reference; the file is then refused and the model cleared.
             Assert.Equal((312, MessagePriority.High, "FRAME-TRIGGERING FT_LOST FRAME-REF FR_MISSING"), saver.Numbered.Single());
-            Assert.Equal(new[] { MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile }, recorder.Ids);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
+                recorder.Ids);
+            Assert.Empty(E.Root.TopNodes.Concat(E.Cluster.TopNodes).Concat(E.LPDU.TopNodes));
         }
 
         private object[] Lpdu(string id)
