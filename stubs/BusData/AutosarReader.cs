@@ -3,10 +3,14 @@
 // CBDIAdapter reads them. Every identifiable element of a read kind becomes one model object whose ID
 // is its absolute path (/Package/.../Element, built from the SHORT-NAMEs); a reference (...-REF) names
 // that path. Durations (seconds in AUTOSAR) are carried in microseconds, as the model expects.
+// A file that is not well formed, a path used twice, a reference to no element of the file and a
+// value that is no number are each reported as a Fatal ImportMessage with the FIBEX reader's numbers
+// (310 file name, parser text; 311 element name, path; 312 name and path of the element that holds
+// the reference, reference element name, path; 313 file name, description); Read then returns false
+// and the importer refuses the file (message 305).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -18,10 +22,6 @@ namespace torneTec.Common.BusData.Importer.Implementation
 {
     internal sealed class AutosarReader
     {
-        // Reported (Fatal) for a reference whose path names no element of the file;
-        // parameters: the path, the reference element, the path of the element that holds it.
-        public const int UnresolvedReferenceMessageId = 306;
-
         private const double Micro = 1e6; // s to µs
 
         // FLEXRAY-CLUSTER-CONDITIONAL element, cluster property, factor.
@@ -94,6 +94,7 @@ namespace torneTec.Common.BusData.Importer.Implementation
         private readonly Dictionary<XElement, BusEntity> m_Objects = new Dictionary<XElement, BusEntity>();
         private readonly HashSet<XElement> m_Unresolved = new HashSet<XElement>();
         private XNamespace m_Ns;
+        private bool m_Failed;
 
         public AutosarReader(BusDataModel model, Action<MessageEventArguments> report)
         {
@@ -101,10 +102,8 @@ namespace torneTec.Common.BusData.Importer.Implementation
             m_Report = report;
         }
 
-        // Fills the model. A file that is not well formed, has a missing or malformed number where
-        // one is needed, or names two elements by one path is refused with ImportFailedException (305);
-        // unresolved references are reported and leave their link empty.
-        public void Read(string fileName)
+        // Fills the model; false when a failure was reported (the importer then refuses the file).
+        public bool Read(string fileName)
         {
             try
             {
@@ -113,11 +112,11 @@ namespace torneTec.Common.BusData.Importer.Implementation
                 foreach (XElement element in root.Descendants().Where(e => ShortName(e) != null))
                 {
                     string path = PathOf(element);
-                    if (m_Elements.ContainsKey(path))
+                    if (!m_Elements.TryAdd(path, element))
                     {
-                        throw new InvalidDataException("Two elements have the path " + path);
+                        Fail(FibexReader.InvalidIdMessageId, element.Name.LocalName, path);
+                        continue;
                     }
-                    m_Elements.Add(path, element);
                     BusEntity entity = NewEntity(element);
                     if (entity != null)
                     {
@@ -133,12 +132,15 @@ namespace torneTec.Common.BusData.Importer.Implementation
                 }
                 LinkSignalPorts(root);
             }
-            catch (Exception ex) when (ex is XmlException || ex is FormatException || ex is OverflowException || ex is InvalidDataException)
+            catch (XmlException ex)
             {
-                throw new ImportFailedException(
-                    new MessageEventArguments(BusDataImporter.NoValidFileMessageId, EMessageSeverity.Fatal, fileName),
-                    "No valid AUTOSAR file: " + fileName + " (" + ex.Message + ")", ex);
+                Fail(FibexReader.NotWellFormedMessageId, fileName, ex.Message);
             }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                Fail(FibexReader.InvalidValueMessageId, fileName, ex.Message);
+            }
+            return !m_Failed;
         }
 
         // The model object for an element of a read kind; PDU triggerings and ports only on the FlexRay side.
@@ -327,7 +329,7 @@ namespace torneTec.Common.BusData.Importer.Implementation
         }
 
         // The element a reference names; null when there is no reference. A path that names no
-        // element of the file is reported once, as Fatal: the importer then refuses the file.
+        // element of the file is reported once.
         private XElement Target(XElement reference)
         {
             if (reference == null) return null;
@@ -335,10 +337,16 @@ namespace torneTec.Common.BusData.Importer.Implementation
             if (m_Elements.TryGetValue(path, out XElement target)) return target;
             if (m_Unresolved.Add(reference))
             {
-                string holder = PathOf(reference.Ancestors().First(a => ShortName(a) != null));
-                m_Report(new MessageEventArguments(UnresolvedReferenceMessageId, EMessageSeverity.Fatal, path, reference.Name.LocalName, holder));
+                XElement holder = reference.Ancestors().First(a => ShortName(a) != null);
+                Fail(FibexReader.UnresolvedReferenceMessageId, holder.Name.LocalName, PathOf(holder), reference.Name.LocalName, path);
             }
             return null;
+        }
+
+        private void Fail(int messageId, params object[] parameters)
+        {
+            m_Failed = true;
+            m_Report(new MessageEventArguments(messageId, EMessageSeverity.Fatal, parameters));
         }
 
         // The object a reference names; null also when it names an element of a kind that is not read.

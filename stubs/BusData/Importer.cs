@@ -1,6 +1,7 @@
 // Stand-in for the bus-data importer library's importer part (torneTec.Common.BusData.Importer.*):
 // factory, importer with its ImportMessage event, configuration, messages and the file-info helper.
-// The readers live in files of their own; a format without a reader is refused as "no valid file" (message 305).
+// ImportBusInformation reads FIBEX 3.x files with FibexReader (FibexReader.cs) and AUTOSAR 4.x files with AutosarReader
+// (AutosarReader.cs); a file without a reader is refused as "no valid file" (message 305).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -166,11 +167,17 @@ namespace torneTec.Common.BusData.Importer.Implementation
             }
         }
 
-        // FIBEX 3.0.0 / 3.1.x: not written yet.
-        private void ReadFibex(string fileName) => throw NoValidFile(fileName, null);
+        // FIBEX 3.0.0 / 3.1.x: FibexReader (FibexReader.cs) reports what it cannot read; the file is then refused.
+        private void ReadFibex(string fileName)
+        {
+            if (!new FibexReader(m_Model, Report).Read(fileName)) throw NoValidFile(fileName, null);
+        }
 
-        // AUTOSAR 4.x system description (FlexRay parts): AutosarReader.cs.
-        private void ReadAutosar(string fileName) => new AutosarReader(m_Model, Report).Read(fileName);
+        // AUTOSAR 4.x system description (FlexRay parts): AutosarReader (AutosarReader.cs) reports what it cannot read; the file is then refused.
+        private void ReadAutosar(string fileName)
+        {
+            if (!new AutosarReader(m_Model, Report).Read(fileName)) throw NoValidFile(fileName, null);
+        }
 
         // Raises ImportMessage; for the readers.
         internal void Report(MessageEventArguments message) => ImportMessage?.Invoke(this, message);
