@@ -4,8 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
-using torneTec.Common.BusData.Importer.Helper;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.KMatrixImporter;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using TorneTec.Hbc.Data;
@@ -13,6 +13,7 @@ using Xunit;
 
 namespace KMatrixImporter.Tests
 {
+    /// <summary>AUTOSAR 4.x files imported as the host does, through ECUNetworkFileReader, CBDIAdapter and the bus-data stand-in's AUTOSAR reader.</summary>
     public class AutosarImportTests
     {
         private static readonly string File = TestData.File("autosar_flexray.arxml");
@@ -28,7 +29,12 @@ namespace KMatrixImporter.Tests
 
         private IObjectBase Single(IEnumerable<IObjectBase> objects, string name) => objects.Single(o => Name(o) == name);
 
-        private void Import(string file) => new CBDIAdapter(new SendMessage(recorder.Send)).ReadECUNetwork(file, false, store);
+        private ECUNetworkFileReader Reader(IMessageManagerMessageSaver saver = null)
+        {
+            ECUNetworkFileReader reader = saver == null ? new ECUNetworkFileReader(new SendMessage(recorder.Send)) : new ECUNetworkFileReader(saver);
+            reader.SetDataStructureReference(store);
+            return reader;
+        }
 
         // A copy of the sample with one text replaced, beside it in the output folder.
         private static string Variant(string name, string from, string to)
@@ -41,9 +47,17 @@ namespace KMatrixImporter.Tests
         }
 
         [Fact]
-        public void Import_FillsTheModelAsTheFileSays()
+        public void ImportECUNetwork_ModelHoldsWhatTheFileSays()
         {
-            Import(File);
+            ECUNetworkFileReader reader = Reader();
+            IECUNetworkFileInfo info = reader.GetFileInfo(File);
+            Assert.Equal(("AUTOSAR", "4.3.0", EKMatrixFileSupportInfo.Complete), (info.FileFormat, info.FileVersion, info.FileSupportInfo));
+
+            reader.ImportECUNetwork(File, false);
+
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
+            IObjectBase root = E.Root.TopNodes.Single();
+            Assert.Equal(("AUTOSAR", "4.3.0"), (E.Root.Data.ECUNetworkFileFormat.GetValue(root), E.Root.Data.ECUNetworkFileVersion.GetValue(root)));
 
             IObjectBase cluster = E.Cluster.TopNodes.Single();
             var c = E.Cluster.Data;
@@ -105,47 +119,50 @@ namespace KMatrixImporter.Tests
         }
 
         [Fact]
-        public void GetFileInfo_ReportsAutosarWithItsSchemaVersion()
-        {
-            var info = BusDataImporterHelper.GetFileInfo(File);
-
-            Assert.Equal(new object[] { "AUTOSAR", "4.3.0", "Complete" },
-                new object[] { info.FileFormat.ToString(), info.FileVersion, info.FileSupportInfo.ToString() });
-        }
-
-        [Fact]
-        public void Import_ReportsAReferenceThatPointsNowhereAndRefusesTheFile()
+        public void ImportECUNetwork_ReferenceToNowhere_IsReportedAndRefused()
         {
             string file = Variant("autosar_dangling.arxml", ">/Frames/Command</FRAME-REF>", ">/Frames/Missing</FRAME-REF>");
-            var saver = new MessageSaver();
+            var saver = new MessageSaver(recorder);
 
-            Assert.Throws<InvalidDataException>(() => new CBDIAdapter(saver).ReadECUNetwork(file, false, store));
+            Assert.Throws<ApplicationException>(() => Reader(saver).ImportECUNetwork(file, false));
 
-            // The bus-data importer's message, forwarded with its parameters: the path and where it is named.
-            Assert.Contains(saver.BusDataMessages, m => m.Id == 306 && m.Priority == MessagePriority.High
-                && m.Parameters.SequenceEqual(new object[] { "/Frames/Missing", "FRAME-REF", "/Cluster/Powertrain/ChannelA/Command_A" }));
-            Assert.Empty(E.LPDU.TopNodes);
+            // The reader's messages name each triggering and the path; the file is then refused and the model cleared.
+            Assert.Equal(new[]
+            {
+                (312, MessagePriority.High, "FLEXRAY-FRAME-TRIGGERING /Cluster/Powertrain/ChannelA/Command_A FRAME-REF /Frames/Missing"),
+                (312, MessagePriority.High, "FLEXRAY-FRAME-TRIGGERING /Cluster/Powertrain/ChannelB/Command_B FRAME-REF /Frames/Missing"),
+            }, saver.Numbered);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
+                recorder.Ids);
+            Assert.Empty(E.Root.TopNodes.Concat(E.Cluster.TopNodes).Concat(E.LPDU.TopNodes));
         }
 
         [Fact]
-        public void Import_RefusesAFileThatIsNotWellFormed()
+        public void ImportECUNetwork_FileNotWellFormed_IsReportedAndRefused()
         {
             string file = Variant("autosar_malformed.arxml", "</AR-PACKAGES>", "</AR-PACKAGE>");
+            var saver = new MessageSaver(recorder);
 
-            Assert.Throws<InvalidDataException>(() => Import(file));
+            Assert.Throws<ApplicationException>(() => Reader(saver).ImportECUNetwork(file, false));
 
-            Assert.Equal(new[] { MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile }, recorder.Ids);
+            Assert.Equal(310, saver.Numbered.Single().Id);
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
+                recorder.Ids);
         }
 
-        // The host's message manager as a saver: it also gets the bus-data importer's own messages.
+        /// <summary>A host message manager: the importer's own messages go to the recorder, the bus-data importer's numbered ones are kept.</summary>
         private sealed class MessageSaver : IMessageManagerMessageSaver
         {
-            public readonly List<(int Id, MessagePriority Priority, object[] Parameters)> BusDataMessages = new List<(int, MessagePriority, object[])>();
+            private readonly MessageRecorder m_Recorder;
+            public readonly List<(int Id, MessagePriority Priority, string Parameters)> Numbered = new List<(int, MessagePriority, string)>();
 
-            public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) { }
+            public MessageSaver(MessageRecorder recorder) => m_Recorder = recorder;
+
+            public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) =>
+                m_Recorder.Send(messageId, priority, source, parameters);
 
             public void SendMessage(int messageId, MessagePriority priority, int mainModuleNumber, int subModuleNumber, CultureInfo culture, params object[] messageParameters) =>
-                BusDataMessages.Add((messageId, priority, messageParameters));
+                Numbered.Add((messageId, priority, string.Join(" ", messageParameters)));
         }
     }
 }
