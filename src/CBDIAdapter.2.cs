@@ -647,7 +647,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     {
                         string channelName = kMatrixEntities.Channel.Data.FlexRayChannelName.GetValue(channelObject).ToString();
                         sbWakeup.Length = 0;
-                        sbWakeup.Append(commWakeup);
+                        sbWakeup.Append(commControlData.PWakeupChannel.GetValue(l));
                         if (!sbWakeup.ToString().Contains(channelName))
                         {
                             sbWakeup.Append(channelName);

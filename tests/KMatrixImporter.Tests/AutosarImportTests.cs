@@ -76,7 +76,8 @@ namespace KMatrixImporter.Tests
                 return string.Join(" ", Name(controller), Names(cc.Relations.IsChildOfKMatrixChannel.Children(controller)), cc.Data.PKeySlotId.GetValue(controller),
                     cc.Data.PdMicrotick.GetValue(controller)?.ToString(CultureInfo.InvariantCulture), cc.Data.PdListenTimeout.GetValue(controller), cc.Data.PWakeupChannel.GetValue(controller));
             }
-            Assert.Equal("GatewayCC ChannelA,ChannelB  0.025 401202 A", Controller("Gateway"));
+            // No connector names a wake-up channel: a controller wakes up on all its channels.
+            Assert.Equal("GatewayCC ChannelA,ChannelB  0.025 401202 AB", Controller("Gateway"));
             Assert.Equal("SensorCC ChannelA 5 0.025 401202 A", Controller("Sensor"));
 
             // LPDUs (the FlexRay frames): slot, base cycle, repetition, length in bytes, their PDU and who sends/receives them where.
