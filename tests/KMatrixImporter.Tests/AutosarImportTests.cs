@@ -150,20 +150,5 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
                 recorder.Ids);
         }
-
-        /// <summary>A host message manager: the importer's own messages go to the recorder, the bus-data importer's numbered ones are kept.</summary>
-        private sealed class MessageSaver : IMessageManagerMessageSaver
-        {
-            private readonly MessageRecorder m_Recorder;
-            public readonly List<(int Id, MessagePriority Priority, string Parameters)> Numbered = new List<(int, MessagePriority, string)>();
-
-            public MessageSaver(MessageRecorder recorder) => m_Recorder = recorder;
-
-            public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) =>
-                m_Recorder.Send(messageId, priority, source, parameters);
-
-            public void SendMessage(int messageId, MessagePriority priority, int mainModuleNumber, int subModuleNumber, CultureInfo culture, params object[] messageParameters) =>
-                Numbered.Add((messageId, priority, string.Join(" ", messageParameters)));
-        }
     }
 }

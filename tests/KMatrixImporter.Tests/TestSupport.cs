@@ -5,6 +5,9 @@ using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.KMatrixImporter;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
+// CBDIAdapter builds ids in a static StringBuilder, so two imports must not run at the same time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace KMatrixImporter.Tests
 {
     /// <summary>A message sink that keeps what the importer sends, as the host's message manager would.</summary>
@@ -19,6 +22,21 @@ namespace KMatrixImporter.Tests
         }
 
         public IEnumerable<MessageIDList> Ids => Messages.Select(m => m.Id);
+    }
+
+    /// <summary>A host message manager: the importer's own messages go to the recorder, the bus-data importer's numbered ones are kept.</summary>
+    internal sealed class MessageSaver : IMessageManagerMessageSaver
+    {
+        private readonly MessageRecorder m_Recorder;
+        public readonly List<(int Id, MessagePriority Priority, string Parameters)> Numbered = new List<(int, MessagePriority, string)>();
+
+        public MessageSaver(MessageRecorder recorder) => m_Recorder = recorder;
+
+        public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) =>
+            m_Recorder.Send(messageId, priority, source, parameters);
+
+        public void SendMessage(int messageId, MessagePriority priority, int mainModuleNumber, int subModuleNumber, System.Globalization.CultureInfo culture, params object[] messageParameters) =>
+            Numbered.Add((messageId, priority, string.Join(" ", messageParameters)));
     }
 
     internal static class TestData
