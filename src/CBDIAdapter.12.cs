@@ -1,10 +1,15 @@
 namespace torneTec.FlexRayMM.KMatrixImporter
 {
+    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+    using torneTec.Common.BusData.Checker.Interfaces;
+    using torneTec.Common.BusData.Importer.Interfaces;
     using torneTec.Common.BusData.Model.Interfaces;
     using TorneTec.Hbc.Data;
     using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+    using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
+    using torneTec.FlexRayMM.ProjectManager.Interfaces;
     using System;
     using System.Collections.Generic;
     using System.Globalization;

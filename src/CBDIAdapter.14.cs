@@ -2,16 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.Common.BusData.Checker.Interfaces;
 using torneTec.Common.BusData.Importer;
 using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces.Options;
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.Common.BusData.Model.Interfaces.CommunicationInterface;
 using torneTec.Common.BusData.Model.Interfaces.CommunicationInterface.MultiplexedIPDUItems;
 using torneTec.Common.BusData.Model.Interfaces.FlexRay.FrameTimingItems;
 using torneTec.Common.BusData.Model.Interfaces.PhysicalLayer;
+using torneTec.DataAccessInterface;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
+using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using TorneTec.Hbc.Data;
 
 namespace torneTec.FlexRayMM.KMatrixImporter

@@ -4,7 +4,11 @@ using System.Globalization;
 using System.Text;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Common.BusData.Checker.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
 
 
 namespace torneTec.FlexRayMM.KMatrixImporter
@@ -128,6 +132,37 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         }
     }
 
+
+    //==================================================================================
+    //** Purpose: All PDU instances will be top-down sorted per FIBEX-ID(Key), Slot-ID(Key), Sender-ID(Key) and Channel(Key).
+    internal class IPduInstancesPerFibexId : Dictionary<string, IPduInstancesPerSlotId>
+    {
+    }
+
+
+    /// <summary>
+    /// Second level, keyed by slot ID.
+    /// </summary>
+    internal class IPduInstancesPerSlotId : Dictionary<int, IPduInstancesPerSenderId>
+    {
+    }
+
+
+    /// <summary>
+    /// Third level, keyed by sender ID.
+    /// </summary>
+    internal class IPduInstancesPerSenderId : Dictionary<string, IPduInstancesPerChannel>
+    {
+    }
+
+
+    /// <summary>
+    /// Innermost level, keyed by a channel character; each list holds the instances that share all
+    /// four keys.
+    /// </summary>
+    internal class IPduInstancesPerChannel : Dictionary<char, IList<IObjectBase>>
+    {
+    }
 
 
 }

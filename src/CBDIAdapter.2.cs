@@ -5,9 +5,18 @@ using System.Linq;
 using System.Text;
 
 using TorneTec.Hbc.Data;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Common.BusData.Importer;
+using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Common.BusData.Checker.Interfaces;
+using torneTec.Common.BusData.Model.Interfaces;
+using torneTec.DataAccessInterface;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -3,11 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Xml.Schema;
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.Common.BusData.Importer.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter;
 using TorneTec.Hbc.Data;
  
 namespace torneTec.FlexRayMM.KMatrixImporter

@@ -4,6 +4,7 @@ using torneTec.FlexRayMM.MessageManager.Interfaces;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -1,10 +1,14 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using TorneTec.Hbc.Data;
 
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter;
+using torneTec.Common.BusData.Importer;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using System.Collections;
 using System.Linq;
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

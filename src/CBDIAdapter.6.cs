@@ -1,7 +1,16 @@
+using System;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Common.BusData.Checker.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
 using torneTec.Common.BusData.Model.Interfaces;
+using torneTec.DataAccessInterface;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using TorneTec.Hbc.Data;
+using torneTec.Common.BusData.Importer;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

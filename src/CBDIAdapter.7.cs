@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Common.BusData.Importer;
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
 // ReSharper disable once CheckNamespace

@@ -1,10 +1,15 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 
 using torneTec.Common.BusData.Model.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Common.BusData.Checker.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using TorneTec.Hbc.Data;
+using System.Security.Cryptography;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

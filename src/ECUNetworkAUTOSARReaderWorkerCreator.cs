@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter

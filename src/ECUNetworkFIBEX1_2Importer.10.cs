@@ -3,9 +3,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System;
     using System.Linq;
     using System.Collections.Generic;
+    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using TorneTec.Hbc.Data;
     using System.Text;
+    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
 
     /// <summary>

@@ -5,9 +5,12 @@ using System.Xml;
 
 using TorneTec.Hbc.Data;
 
+using torneTec.Common.BusData.Model.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Common.BusData.Checker.Interfaces;
 namespace torneTec.FlexRayMM.KMatrixImporter
 {
     internal partial class ECUNetworkFIBEX1_2Importer : ECUNetworkFileReaderWorker

@@ -1,11 +1,16 @@
 using System;
 using System.Xml;
+using System.Xml.Schema;
 using System.Linq;
 using System.IO;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.DataAccessInterface;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using TorneTec.Hbc.Data;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -4,9 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using System.Xml.XPath;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
+using TorneTec.Hbc.Data;
 using IObjectBase = TorneTec.Hbc.Data.IObjectBase;
 
 namespace torneTec.FlexRayMM.KMatrixImporter

@@ -4,8 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using TorneTec.Hbc.Data;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using System.Linq;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using System.IO.Compression;
+using System.Resources;
+using System.Diagnostics;
 
 
 namespace torneTec.FlexRayMM.KMatrixImporter

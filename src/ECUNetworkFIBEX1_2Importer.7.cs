@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
@@ -248,7 +249,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         {
             torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel.IKMatrixCodingData codeInterface = this.kMatrixEntities.Coding.Data;
 
-            double n0, n1, invalidValue;
+            double n0, n1 = 0, invalidValue = 0;
             object codedInvalidValue = null;
             EDataTypes codedDataType = codeInterface.CodedDataType.GetValue(coding).Value;
             ECodedToPhysConversionType conversionType = codeInterface.CodedToPhysConversionType.GetValue(coding).Value;
@@ -262,49 +263,43 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 // codedInvalidValue null.
                 bool noerror = double.TryParse(codeInterface.N0.GetValue(coding), System.Globalization.NumberStyles.Float, formatProvider, out n0);
 
+                if (noerror) noerror = double.TryParse(codeInterface.N1.GetValue(coding), System.Globalization.NumberStyles.Float, formatProvider, out n1);
+
+                // The physical invalid value is turned into text before parsing, so it goes
+                // through formatProvider like n0 and n1.
+                if (noerror) noerror = double.TryParse(codeInterface.PhysInvalidValue.GetValue(coding).ToString(), System.Globalization.NumberStyles.Float, formatProvider, out invalidValue);
+
                 if (noerror)
                 {
-                    noerror = double.TryParse(codeInterface.N1.GetValue(coding), System.Globalization.NumberStyles.Float, formatProvider, out n1);
-
-                    // The physical invalid value is turned into text before parsing, so it goes
-                    // through formatProvider like n0 and n1.
-                    if (noerror)
+                    if ((codedDataType == EDataTypes.float32) || (codedDataType == EDataTypes.float64))
                     {
-                        noerror = double.TryParse(codeInterface.PhysInvalidValue.GetValue(coding).ToString(), System.Globalization.NumberStyles.Float, formatProvider, out invalidValue);
-
-                        if (noerror)
+                        try
                         {
-                            if ((codedDataType == EDataTypes.float32) || (codedDataType == EDataTypes.float64))
-                            {
-                                try
-                                {
-                                    // Double division does not throw. n1 = 0 gives Infinity or NaN instead
-                                    // of null. Example: n0 = 10, n1 = 0.5, physical 60 gives 100.
-                                    double invalidValueAsDouble = (invalidValue - n0) / n1;
-                                    codedInvalidValue = invalidValueAsDouble;
-                                }
-                                catch
-                                {
-                                    codedInvalidValue = null;
-                                }
-                            }
-                            else
-                            {
-                                try
-                                {
-                                    // Integer coded types round to the nearest whole number, with ties to
-                                    // even as Math.Round does by default. Example: (60 - 10) / 0.3 =
-                                    // 166.67 becomes 167. The result is boxed as decimal, not as the coded
-                                    // integer type. Convert.ToDecimal throws for Infinity, NaN or values
-                                    // outside the decimal range, and the catch then gives null.
-                                    decimal invalidValueAsInteger = Convert.ToDecimal(Math.Round((invalidValue - n0) / n1), formatProvider);
-                                    codedInvalidValue = invalidValueAsInteger;
-                                }
-                                catch
-                                {
-                                    codedInvalidValue = null;
-                                }
-                            }
+                            // Double division does not throw. n1 = 0 gives Infinity or NaN instead
+                            // of null. Example: n0 = 10, n1 = 0.5, physical 60 gives 100.
+                            double invalidValueAsDouble = (invalidValue - n0) / n1;
+                            codedInvalidValue = invalidValueAsDouble;
+                        }
+                        catch
+                        {
+                            codedInvalidValue = null;
+                        }
+                    }
+                    else
+                    {
+                        try
+                        {
+                            // Integer coded types round to the nearest whole number, with ties to
+                            // even as Math.Round does by default. Example: (60 - 10) / 0.3 =
+                            // 166.67 becomes 167. The result is boxed as decimal, not as the coded
+                            // integer type. Convert.ToDecimal throws for Infinity, NaN or values
+                            // outside the decimal range, and the catch then gives null.
+                            decimal invalidValueAsInteger = Convert.ToDecimal(Math.Round((invalidValue - n0) / n1), formatProvider);
+                            codedInvalidValue = invalidValueAsInteger;
+                        }
+                        catch
+                        {
+                            codedInvalidValue = null;
                         }
                     }
                 }

@@ -4,9 +4,12 @@ using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using TorneTec.Hbc.Data;
 using System.Globalization;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

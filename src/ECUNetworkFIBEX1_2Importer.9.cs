@@ -5,9 +5,13 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System.IO;
     using System.Xml.Schema;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
+    using System.Diagnostics.CodeAnalysis;
     using torneTec.FlexRayMM.KMatrixImporter.Messages;
+    using torneTec.Common.BusData.Importer.Interfaces;
+    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using TorneTec.Hbc.Data;
+    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 
     /// <summary>
     /// This class can be used as FIBEX data importer.

@@ -6,6 +6,7 @@ using System.IO;
 using System.Xml;
 
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using TorneTec.Hbc.Data;

@@ -1,9 +1,12 @@
+using System;
 using System.IO;
 using System.Xml;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.Common.BusData.Checker.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

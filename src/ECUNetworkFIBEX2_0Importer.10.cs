@@ -7,6 +7,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System.IO;
     using System.Linq;
 
+    using System.Collections;
 
     using TorneTec.Hbc.Data;
 
@@ -15,6 +16,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using torneTec.FlexRayMM.MessageManager.Interfaces;
 
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+    using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
     #endregion
 
     internal partial class ECUNetworkFIBEX2_0Importer : ECUNetworkFileReaderWorker

@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
+using torneTec.Common.BusData.Importer;
+using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Bus.Common.BusDataAccessSupporter;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 
 using TorneTec.Hbc.Data;
 
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -7,6 +7,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using TorneTec.Hbc.Data;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+    using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
     using torneTec.FlexRayMM.MessageManager.Interfaces;
     using System.IO;
 

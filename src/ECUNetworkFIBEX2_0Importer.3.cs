@@ -5,6 +5,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using torneTec.FlexRayMM.MessageManager.Interfaces;
     using TorneTec.Hbc.Data;
     using System;
+    using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
     using System.IO;
     using System.Xml;

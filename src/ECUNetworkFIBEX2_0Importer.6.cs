@@ -6,9 +6,15 @@ using System.Xml;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Common.BusData.Checker.Interfaces;
+using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
 using torneTec.DataAccessInterface;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

@@ -1,9 +1,19 @@
 using System;
+using System.IO;
 using System.Xml;
 using System.Collections.Generic;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
+using torneTec.Common.BusData.Importer.Interfaces;
+using torneTec.Common.BusData.Model.Interfaces;
+using torneTec.Common.BusData.Importer;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

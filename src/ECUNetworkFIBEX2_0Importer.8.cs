@@ -1,4 +1,5 @@
 using System;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using System.Collections.Generic;
 using torneTec.FlexRayMM.MessageManager.Interfaces;

@@ -1,8 +1,13 @@
+using TorneTec.Hbc.Data;
 using System;
 using System.Linq;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
+using System.Xml.Serialization;
 using System.Globalization;
+using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.DataAccessInterface;
 
 namespace torneTec.FlexRayMM.KMatrixImporter
 {

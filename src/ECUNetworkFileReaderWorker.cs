@@ -4,6 +4,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
+    using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces;
     using System.Xml;
     using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
     using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;

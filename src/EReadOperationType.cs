@@ -1,3 +1,5 @@
+using System.Xml.XPath;
+
 namespace torneTec.FlexRayMM.KMatrixImporter
 {
     /// <summary>

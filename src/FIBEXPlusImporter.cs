@@ -1,5 +1,9 @@
+using torneTec.FlexRayMM.KMatrixImporter.Interfaces;
 using torneTec.FlexRayMM.MessageManager.Interfaces;
+using torneTec.FlexRayMM.ProjectManager.Interfaces;
 using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 
 namespace torneTec.FlexRayMM.KMatrixImporter

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TorneTec.Hbc.Data;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
+using torneTec.Bus.Common.BusDataAccessSupporterBase.Interfaces.Common;
 namespace torneTec.FlexRayMM.KMatrixImporter
 {
    static class LPDUsCreator
