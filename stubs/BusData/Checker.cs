@@ -1,6 +1,5 @@
 // Stand-in for the bus-data importer library's checker (torneTec.Common.BusData.Checker.*).
-// The library's own checks are not known: the stand-in keeps the settings it is given and finds no failure.
-using System.Collections.Generic;
+// The library's own checks are not known: the stand-in runs no check, so its settings change nothing and it finds no failure.
 using torneTec.Common.BusData.Checker.Interfaces;
 using torneTec.Common.BusData.Importer.Interfaces;
 using torneTec.Common.BusData.Model.Interfaces;
@@ -42,25 +41,11 @@ namespace torneTec.Common.BusData.Checker.Implementation
 {
     public class BusDataChecker : IChecker
     {
-        private readonly Dictionary<ECheck, ECheckFailureBehavior?> m_Settings = new Dictionary<ECheck, ECheckFailureBehavior?>();
-        private ECheckFailureBehavior? m_AllChecks; // null: checks not enabled by EnableAllChecks
+        public void EnableAllChecks(ECheckFailureBehavior failureBehavior) { }
 
-        // EnableAllChecks resets single settings; a later EnableCheck/DisableCheck overrides it.
-        public void EnableAllChecks(ECheckFailureBehavior failureBehavior)
-        {
-            m_AllChecks = failureBehavior;
-            m_Settings.Clear();
-        }
+        public void EnableCheck(ECheck check, ECheckFailureBehavior failureBehavior) { }
 
-        public void EnableCheck(ECheck check, ECheckFailureBehavior failureBehavior) => m_Settings[check] = failureBehavior;
-
-        public void DisableCheck(ECheck check) => m_Settings[check] = null;
-
-        // The behaviour a check runs with; null when it is disabled.
-        public ECheckFailureBehavior? GetCheckBehavior(ECheck check)
-        {
-            return m_Settings.TryGetValue(check, out ECheckFailureBehavior? behavior) ? behavior : m_AllChecks;
-        }
+        public void DisableCheck(ECheck check) { }
 
         public void ExecuteChecks() { }
     }

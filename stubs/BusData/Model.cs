@@ -1,9 +1,8 @@
 // Stand-in for the bus-data importer library's in-memory source model (the objects behind
 // torneTec.Common.BusData.Model.Interfaces). A reader creates one object per source element,
-// registers the identifiable ones with BusDataModel.Add/GetOrCreate, and sets both sides of every
+// registers the identifiable ones with BusDataModel.Add, and sets both sides of every
 // link itself (e.g. channel.Cluster = cluster and cluster.Channels.Add(channel)).
 // Setting a value marks its X_isSet flag (for references and strings: when not null).
-using System;
 using System.Collections.Generic;
 using torneTec.Common.BusData.Model.Interfaces;
 using torneTec.Common.BusData.Model.Interfaces.CommunicationInterface;
@@ -32,18 +31,6 @@ namespace torneTec.Common.BusData.Model
         public T Find<T>(string id) where T : class, IBusEntity
         {
             return id != null && m_Entities.TryGetValue(id, out IBusEntity entity) ? entity as T : null;
-        }
-
-        // The object for an ID, created and registered on first use, so a reference met before
-        // its element and the element itself end up as the same object.
-        public T GetOrCreate<T>(string id) where T : BusEntity, new()
-        {
-            if (m_Entities.TryGetValue(id, out IBusEntity entity))
-            {
-                return entity as T ?? throw new InvalidOperationException(
-                    "ID '" + id + "' is a " + entity.GetType().Name + ", not a " + typeof(T).Name);
-            }
-            return Add(new T { ID = id });
         }
 
         public ICollection<IProject> GetProjects() => Projects;
@@ -306,24 +293,6 @@ namespace torneTec.Common.BusData.Model
         public IList<IEventControlledTiming> EventControlledTimings { get; } = new List<IEventControlledTiming>();
     }
 
-    public class IPDUGroup : NamedElement, IIPDUGroup
-    {
-        public bool CommunicationMode_isSet { get; set; }
-        public string CommunicationMode { get; set { field = value; CommunicationMode_isSet = value != null; } }
-    }
-
-    public class TransmissionModeDeclaration : ITransmissionModeDeclaration
-    {
-        public ITransmissionModeTiming TransmissionModeTrueTiming { get; set; }
-        public ITransmissionModeTiming TransmissionModeFalseTiming { get; set; }
-    }
-
-    public class TransmissionModeTiming : ITransmissionModeTiming
-    {
-        public ICyclicControlledTiming CyclicTiming { get; set; }
-        public IEventControlledTiming EventControlledTiming { get; set; }
-    }
-
     public class CyclicControlledTiming : BusEntity, ICyclicControlledTiming
     {
         public bool RepeatingTime_isSet { get; set; }
@@ -359,44 +328,7 @@ namespace torneTec.Common.BusData.Model
         public SignalTypeStruct SignalType { get; set { field = value; SignalType_isSet = true; } }
     }
 
-    public class SignalGroup : NamedElement, IISignalGroup
-    {
-        public IList<IISignal> ISignals { get; } = new List<IISignal>();
-        public IList<IEndToEndProtectionISignalIPDU> EndToEndProtectionISignalIPDUs { get; } = new List<IEndToEndProtectionISignalIPDU>();
-    }
-
     public class SystemSignal : NamedElement, ISystemSignal { }
-
-    public class EndToEndProtectionISignalIPDU : NamedElement, IEndToEndProtectionISignalIPDU
-    {
-        public bool DataOffset_isSet { get; set; }
-        public uint DataOffset { get; set { field = value; DataOffset_isSet = true; } }
-        public IStandardIPDU ISignalIPdu { get; set; }
-        public IEndToEndProtection EndToEndProtection { get; set; }
-    }
-
-    public class EndToEndProtection : NamedElement, IEndToEndProtection
-    {
-        public IEndToEndDescription EndToEndProfile { get; set; }
-    }
-
-    public class EndToEndDescription : NamedElement, IEndToEndDescription
-    {
-        public bool Category_isSet { get; set; }
-        public string Category { get; set { field = value; Category_isSet = value != null; } }
-        public bool DataIDs_isSet => DataIDs.Count > 0;
-        public IList<long> DataIDs { get; } = new List<long>();
-        public bool DataIDMode_isSet { get; set; }
-        public string DataIDMode { get; set { field = value; DataIDMode_isSet = value != null; } }
-        public bool DataLength_isSet { get; set; }
-        public uint DataLength { get; set { field = value; DataLength_isSet = true; } }
-        public bool MaxDeltaCounterInit_isSet { get; set; }
-        public uint MaxDeltaCounterInit { get; set { field = value; MaxDeltaCounterInit_isSet = true; } }
-        public bool CRCOffset_isSet { get; set; }
-        public uint CRCOffset { get; set { field = value; CRCOffset_isSet = true; } }
-        public bool CounterOffset_isSet { get; set; }
-        public uint CounterOffset { get; set { field = value; CounterOffset_isSet = true; } }
-    }
 
     public class Coding : NamedElement, ICoding
     {

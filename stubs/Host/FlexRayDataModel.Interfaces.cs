@@ -1,5 +1,5 @@
 // Stand-in for the host program's FlexRay data model enumerations
-// (namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces; gaps/host-model.md section 5).
+// (namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces).
 // Only the members the importer uses are declared. Where the importer spells one meaning in
 // several ways, the first-declared member is the canonical one and the other spellings are
 // aliases with the same value. Spellings that appear as separate case labels of one switch keep

@@ -1,5 +1,5 @@
 // Stand-in for the host program's message manager interface
-// (namespace torneTec.FlexRayMM.MessageManager.Interfaces; gaps/host-model.md section 6):
+// (namespace torneTec.FlexRayMM.MessageManager.Interfaces):
 // the SendMessage delegate, the message saver interface, and the MessagePriority and
 // MessageIDList enumerations. Only what the importer uses is declared.
 

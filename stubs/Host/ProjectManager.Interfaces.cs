@@ -1,5 +1,5 @@
 // Stand-in for the host program's project manager interface
-// (namespace torneTec.FlexRayMM.ProjectManager.Interfaces; gaps/host-model.md section 7).
+// (namespace torneTec.FlexRayMM.ProjectManager.Interfaces).
 // The importer only implements IProjectComponent and calls none of its members.
 
 namespace torneTec.FlexRayMM.ProjectManager.Interfaces
