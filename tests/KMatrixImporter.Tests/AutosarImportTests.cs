@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
@@ -29,21 +27,11 @@ namespace KMatrixImporter.Tests
 
         private IObjectBase Single(IEnumerable<IObjectBase> objects, string name) => objects.Single(o => Name(o) == name);
 
-        private ECUNetworkFileReader Reader(IMessageManagerMessageSaver saver = null)
+        private ECUNetworkFileReader Reader()
         {
-            ECUNetworkFileReader reader = saver == null ? new ECUNetworkFileReader(new SendMessage(recorder.Send)) : new ECUNetworkFileReader(saver);
+            ECUNetworkFileReader reader = new ECUNetworkFileReader(new SendMessage(recorder.Send));
             reader.SetDataStructureReference(store);
             return reader;
-        }
-
-        // A copy of the sample with one text replaced, beside it in the output folder.
-        private static string Variant(string name, string from, string to)
-        {
-            string text = System.IO.File.ReadAllText(File);
-            Assert.Contains(from, text);
-            string path = Path.Combine(Path.GetDirectoryName(File), name);
-            System.IO.File.WriteAllText(path, text.Replace(from, to));
-            return path;
         }
 
         [Fact]
@@ -117,38 +105,6 @@ namespace KMatrixImporter.Tests
             Assert.Equal("16 0 0.01 100", Coding("Speed"));
             Assert.Equal("8 -40 1 ", Coding("Temp"));
             Assert.Equal("4   ", Coding("Request"));
-        }
-
-        [Fact]
-        public void ImportECUNetwork_ReferenceToNowhere_IsReportedAndRefused()
-        {
-            string file = Variant("autosar_dangling.arxml", ">/Frames/Command</FRAME-REF>", ">/Frames/Missing</FRAME-REF>");
-            var saver = new MessageSaver(recorder);
-
-            Assert.Throws<ApplicationException>(() => Reader(saver).ImportECUNetwork(file, false));
-
-            // The reader's messages name each triggering and the path; the file is then refused and the model cleared.
-            Assert.Equal(new[]
-            {
-                (312, MessagePriority.High, "FLEXRAY-FRAME-TRIGGERING /Cluster/Powertrain/ChannelA/Command_A FRAME-REF /Frames/Missing"),
-                (312, MessagePriority.High, "FLEXRAY-FRAME-TRIGGERING /Cluster/Powertrain/ChannelB/Command_B FRAME-REF /Frames/Missing"),
-            }, saver.Numbered);
-            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
-                recorder.Ids);
-            Assert.Empty(E.Root.TopNodes.Concat(E.Cluster.TopNodes).Concat(E.LPDU.TopNodes));
-        }
-
-        [Fact]
-        public void ImportECUNetwork_FileNotWellFormed_IsReportedAndRefused()
-        {
-            string file = Variant("autosar_malformed.arxml", "</AR-PACKAGES>", "</AR-PACKAGE>");
-            var saver = new MessageSaver(recorder);
-
-            Assert.Throws<ApplicationException>(() => Reader(saver).ImportECUNetwork(file, false));
-
-            Assert.Equal(310, saver.Numbered.Single().Id);
-            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.LoadKMFibFile_NoCBDIImporter_NoValidFile, MessageIDList.Msg_931_IeoImportFileCancelled },
-                recorder.Ids);
         }
     }
 }

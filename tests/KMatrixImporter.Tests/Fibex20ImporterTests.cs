@@ -63,7 +63,7 @@ namespace KMatrixImporter.Tests
         }
 
         [Fact]
-        public void Fibex201_FramesLPDUsSignalInstancesAndTimingsComeOutAsTheFileSays()
+        public void Fibex201_NetworkFramesLPDUsSignalInstancesAndPortsComeOutAsTheFileSays()
         {
             Import("fibex20_network.xml", false);
 
@@ -96,13 +96,8 @@ namespace KMatrixImporter.Tests
             Assert.Equal("0 " + EEndianessType.INTEL + " S_V in FR1_1_0_1 update ", SignalInstance("SI_V_1_0_1_S_V"));
             Assert.Equal("16 " + EEndianessType.INTEL + " S_WL in FR2_12_1_4 update ", SignalInstance("SI_G_12_1_4_S_WL_G1"));
             Assert.Equal("24 " + EEndianessType.INTEL + " S_WR in FR2_12_1_4 update ", SignalInstance("SI_G_12_1_4_S_WR_G1"));
-        }
 
-        [Fact]
-        public void Fibex201_ConnectorsLinkECUsControllersChannelsAndPorts()
-        {
-            Import("fibex20_network.xml", false);
-
+            // Connectors link ECUs, controllers, channels and ports.
             Assert.Equal(new[] { "E1", "E2" }, Ids(E.Cluster.Relations.IsParentOfKMatrixECU.Children(Get("CL1"))));
             Assert.Equal(new[] { "CC1", "CC2" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(Get("CH_A"))));
             Assert.Equal(new[] { "CC1", "CC2" }, Ids(E.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(Get("CH_B"))));

@@ -138,6 +138,24 @@ namespace KMatrixImporter.Tests
             Assert.Empty(E.Root.TopNodes.Concat(E.Cluster.TopNodes).Concat(E.LPDU.TopNodes));
         }
 
+        [Fact]
+        public void ImportECUNetwork_InvalidValueThatDoesNotFitItsCoding_IsWarnedAndLosesItsCorrectness()
+        {
+            Reader().ImportECUNetwork(TestData.File("fibex31_invalid_values.xml"), false);
+
+            // CBDIAdapter's FIBEX post check: 300 does not fit the 8 bit coding; the warning names the coding and its signal.
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.INVALIDVALUECORRECTNESS, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
+            Assert.Equal(new object[] { MessagePriority.Warning, "COD_ERR", "ErrorCount" }, recorder.Messages[1].Parameters.Prepend(recorder.Messages[1].Priority));
+            // 255 fits and becomes the calculated coded invalid value; 300 gets none and loses the correctness flag.
+            IKMatrixCodingData k = E.Coding.Data;
+            IObjectBase ok = E.Coding.GetEntity("COD_TEMP"), bad = E.Coding.GetEntity("COD_ERR");
+            Assert.Equal(new object[] { "255", true, "255", "300", false, null },
+                new object[] { k.PhysInvalidValue.GetValue(ok), k.InvalidValueCorrectness.GetValue(ok), k.CalculatedCodedInvalidValue.GetValue(ok),
+                    k.PhysInvalidValue.GetValue(bad), k.InvalidValueCorrectness.GetValue(bad), k.CalculatedCodedInvalidValue.GetValue(bad) });
+            // Both signals stay in the model.
+            Assert.Equal(new[] { "SI_ERR_5_0_1", "SI_TEMP_5_0_1" }, Ids(E.SignalInstance.TopNodes));
+        }
+
         private object[] Lpdu(string id)
         {
             IObjectBase lpdu = E.LPDU.GetEntity(id);

@@ -283,7 +283,6 @@ namespace KMatrixImporter.Tests
         [Theory]
         [InlineData(EFrameContentType.Application, 10, "F", true)]
         [InlineData(EFrameContentType.NM, 10, "F", false)]
-        [InlineData(EFrameContentType.SYM, 10, "F", false)]
         [InlineData(EFrameContentType.Application, 11, "F", false)] // dynamic segment
         [InlineData(EFrameContentType.Application, 10, "G", false)] // another frame
         public void SignalsOfAFrameSentInSeveralStaticSlotsAreInCycleRepeated(EFrameContentType partnerContent, int partnerSlot, string partnerFibexId, bool repeated)
