@@ -1,6 +1,7 @@
 // The host's part, and no more: it creates the K-Matrix model and a console message sink, hands
 // both to ECUNetworkFileReader, imports the file given on the command line and prints the result.
 using System;
+using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.KMatrixImporter;
@@ -19,14 +20,20 @@ internal static class Program
         }
 
         KMatrixStore model = new KMatrixStore();
-        ECUNetworkFileReader reader = new ECUNetworkFileReader(new SendMessage(
-            (id, priority, source, parameters) => Console.WriteLine("  message {0} ({1}) {2}", id, priority,
-                string.Join(", ", (parameters ?? new object[0]).Select(p => Convert.ToString(p))))));
+        ECUNetworkFileReader reader = new ECUNetworkFileReader(new ConsoleMessageSaver());
         reader.SetDataStructureReference(model);
 
-        IECUNetworkFileInfo info = reader.GetFileInfo(args[0]);
-        Console.WriteLine("File: {0}, {1} {2}, {3:u}, support {4}, schema validation {5}", info.FileName, info.FileFormat,
-            info.FileVersion, info.FileModificationTime, info.FileSupportInfo, info.SchemaValidationSupported);
+        try
+        {
+            IECUNetworkFileInfo info = reader.GetFileInfo(args[0]);
+            Console.WriteLine("File: {0}, {1} {2}, {3:u}, support {4}, schema validation {5}", info.FileName, info.FileFormat,
+                info.FileVersion, info.FileModificationTime.ToUniversalTime(), info.FileSupportInfo, info.SchemaValidationSupported);
+        }
+        catch (IOException exc)
+        {
+            // The import below sends its own messages about such a file.
+            Console.WriteLine("File: {0}", exc.Message);
+        }
 
         Console.WriteLine("Messages:");
         try
@@ -74,4 +81,17 @@ internal static class Program
         Console.WriteLine("Signals: {0}", string.Join(", ", e.Signal.TopNodes.Select(name)));
         return 0;
     }
+}
+
+/// <summary>The host's message manager: prints the importer's messages and the bus-data importer's numbered ones.</summary>
+internal sealed class ConsoleMessageSaver : IMessageManagerMessageSaver
+{
+    public void SendMessage(MessageIDList messageId, MessagePriority priority, object source, params object[] parameters) =>
+        Print(messageId, priority, parameters);
+
+    public void SendMessage(int messageId, MessagePriority priority, int mainModuleNumber, int subModuleNumber,
+        System.Globalization.CultureInfo culture, params object[] messageParameters) => Print(messageId, priority, messageParameters);
+
+    private static void Print(object id, MessagePriority priority, object[] parameters) =>
+        Console.WriteLine("  message {0} ({1}) {2}", id, priority, string.Join(", ", (parameters ?? new object[0]).Select(p => Convert.ToString(p))));
 }

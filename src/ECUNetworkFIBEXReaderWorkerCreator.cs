@@ -102,7 +102,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
               throw new System.IO.InvalidDataException();
             }
           }
-          catch
+          catch (XmlException)
           {
             m_SendMessage(MessageIDList.M034_KMatrixNotFibexVersion, default(MessagePriority), this, null);
             throw new System.IO.InvalidDataException();

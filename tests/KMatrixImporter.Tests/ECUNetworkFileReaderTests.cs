@@ -109,5 +109,17 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, message, MessageIDList.Msg_931_IeoImportFileCancelled }, recorder.Ids);
             Assert.Empty(store.Entities.Element.TopNodes);
         }
+
+        /// <summary>A FIBEX root the creator does not find (it looks for "fx:FIBEX") is reported once.</summary>
+        [Fact]
+        public void ImportECUNetwork_ReportsAFibexRootNotFoundOnce()
+        {
+            string file = Write("file.xml", "<FIBEX VERSION=\"2.0.1\"/>");
+
+            Assert.Throws<ApplicationException>(() => reader.ImportECUNetwork(file, false));
+
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.M034_KMatrixNotFibexVersion,
+                MessageIDList.Msg_931_IeoImportFileCancelled }, recorder.Ids);
+        }
     }
 }
