@@ -195,6 +195,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             uint slotId2 = Convert.ToUInt32(kMatrixFrameIfc.Data.SlotId.GetValue(frame2), formatProvider);
                             int baseCycle2 = Convert.ToInt32(kMatrixFrameIfc.Data.BaseCycle.GetValue(frame2), formatProvider);
                             int cycleRepetition2 = Convert.ToInt32(kMatrixFrameIfc.Data.CycleRepetition.GetValue(frame2), formatProvider);
+                            baseCycle1 = Convert.ToInt32(kMatrixFrameIfc.Data.BaseCycle.GetValue(frame1), formatProvider);
+                            cycleRepetition1 = Convert.ToInt32(kMatrixFrameIfc.Data.CycleRepetition.GetValue(frame1), formatProvider);
 
                             string message2 = kMatrixElementIfc.Data.ShortName.GetValue(frame2);
 
@@ -650,10 +652,13 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                                 }
                                             }
                                             // A partner with the same id that lies in the dynamic
-                                            // segment, or is NM or SYM, clears every repetition
-                                            // collected so far for this ECU, not only the current
-                                            // pair.
-                                            repeatedFrameTriggerings.Clear();
+                                            // segment, or is NM or SYM, removes the repetitions
+                                            // collected so far for this id only.
+                                            string repeatedId = fibexId.GetValue(frameTriggering1);
+                                            foreach (IObjectBase sameIdTriggering in repeatedFrameTriggerings.Where(t => fibexId.GetValue(t).Equals(repeatedId)).ToList())
+                                            {
+                                                repeatedFrameTriggerings.Remove(sameIdTriggering);
+                                            }
                                             break;
                                         }
                                     }
