@@ -23,6 +23,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     /// </summary>
     private void ExploreCompletePDUTriggering(IFlexRayFrameTriggering sourceFrameTriggering, IIPDUTriggering sourcePDUTriggering, IObjectBase port)
     {
+      this.ExploreCompletePDUTriggering(sourceFrameTriggering, sourcePDUTriggering, port, false);
+    }
+
+    private void ExploreCompletePDUTriggering(IFlexRayFrameTriggering sourceFrameTriggering, IIPDUTriggering sourcePDUTriggering, IObjectBase port, bool includeSignalPDU)
+    {
       IKMatrixAbstractPort _MAbstractPort = this.kMatrixEntities.AbstractPort;
 
       IStandardIPDU standardPDU;
@@ -48,8 +53,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         throw new InvalidDataException();
       }
 
-      // PDUs with signals are handled per signal, so nothing is done for them here.
-      if(standardPDU.SignalInstances.Count == 0)
+      // PDUs with signals are handled per signal, so nothing is done for them here unless
+      // includeSignalPDU is set.
+      if(standardPDU.SignalInstances.Count == 0 || includeSignalPDU)
       {
         IList<IObjectBase> pDUsForAggregation;
         IList<IObjectBase> lPDUs;
@@ -172,8 +178,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
               }
 
               // Both lists are created empty just above, so these clears have no effect here. They
-              // are filled across all aggregated PDUs of this IPDU instance, and group detection
-              // below sees the accumulated state.
+              // are cleared again for each explored PDU triggering, so group detection below only
+              // sees the state of that triggering.
               signalGroupsInPDU.Clear();
               signalsInPDU.Clear();
 
@@ -182,6 +188,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 foreach (IIPDUTriggering sourcePDUTriggering in standardPDU.IPDUTriggerings)
                 {
                   List<IObjectBase> portPDU = new List<IObjectBase>();
+                  signalGroupsInPDU.Clear();
+                  signalsInPDU.Clear();
 
                   // Only PDU triggerings handed in for this port are explored. Any other
                   // triggering of the same PDU is ignored.
@@ -321,7 +329,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         }
                         else
                         {
-                          this.ExploreCompletePDUTriggering(sourceFrameTriggering, sourcePDUTriggering, port);
+                          this.ExploreCompletePDUTriggering(sourceFrameTriggering, sourcePDUTriggering, port, true);
                         }
                       }
                     }
