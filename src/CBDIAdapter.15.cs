@@ -51,12 +51,12 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         if (physInvalidValueIsValid)
                         {
 
-                            if ((dataType == EDataTypes.SIGNED || dataType == EDataTypes.UNSIGNED))
+                            if (dataType == EDataTypes.Single || dataType == EDataTypes.Double)
                             {
                                 try
                                 {
                                     // Linear coding: phys = n0 + n1 * coded, so coded = (phys -
-                                    // n0) / n1; e.g. phys 255, n0 -40, n1 0.5 gives 590. Integer
+                                    // n0) / n1; e.g. phys 255, n0 -40, n1 0.5 gives 590. Float
                                     // types keep the unrounded double here.
                                     double codedInvalidValue = (physInvalidValue - n0) / n1;
                                     result = codedInvalidValue;
@@ -70,7 +70,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             {
                                 try
                                 {
-                                    // Other data types round to the nearest integer (Math.Round
+                                    // Integer data types round to the nearest integer (Math.Round
                                     // uses banker's rounding, so 2.5 gives 2) and return a
                                     // decimal; a quotient that is infinite or NaN, such as from n1
                                     // = 0, makes Convert.ToDecimal throw and the result stays

@@ -206,8 +206,6 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
 
         None = 21,
         Opaque = 22,
-        SIGNED = 23,
-        UNSIGNED = 24,
         Table = 25,
         Text = 26,
     }
