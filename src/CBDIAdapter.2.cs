@@ -327,7 +327,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                         }
                                         else
                                         {
-                                            subFrame.Data.FrameTriggeringType.SetValue(subFrameObject, EFrameTriggeringType.DynamicSefOnly);
+                                            subFrame.Data.FrameTriggeringType.SetValue(subFrameObject, EFrameTriggeringType.StaticRepOnlySingle);
                                         }
                                     }
 
