@@ -34,6 +34,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             subPDUs = new List<IObjectBase>();
 
             var muxIPDU = m_sourceDataModel.GetMultiplexedIPDU(PDUId);
+            string muxPDUId = PDUId;
             var scheduledFrames = GetFrames(sourceFrameTriggering);
             var muxSwitch = muxIPDU.MuxSwitch;
             // With no mux switch, nothing is built and an empty frame list is returned; subPDUs is
@@ -53,14 +54,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         throw new InvalidDataException();
                     }
                     var ipduInstances = sourceFrameTriggering.Frame.IPDUInstances;
-                    string frameId = ElementFrameIdBuilder(PDUId, slot, baseCycle, cycleReps);
+                    string frameId = ElementFrameIdBuilder(muxPDUId, slot, baseCycle, cycleReps);
                     IObjectBase sourceFrame;
                     // Frame IDs combine PDU, slot, base cycle and repetition, so one frame entity
                     // exists per scheduling of this PDU and is reused if already generated.
                     if (!FrameAccessor.ContainsEntity(frameId))
                     {
                         sourceFrame = FrameAccessor.Generate(frameId);
-                        FrameAccessor.Data.FibexId.SetValue(sourceFrame, PDUId);
+                        FrameAccessor.Data.FibexId.SetValue(sourceFrame, muxPDUId);
                         FrameAccessor.Data.SlotId.SetValue(sourceFrame, slot);
                         FrameAccessor.Data.BaseCycle.SetValue(sourceFrame, baseCycle);
                         FrameAccessor.Data.CycleRepetition.SetValue(sourceFrame, cycleReps);
@@ -342,7 +343,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     foreach (ISwitchedIPDUInstance switchedIPDUInstance in switchedIPDUInstances)
                     {
                         // The PDUId parameter is reused as a loop variable; later frames of the
-                        // outer loop still work because the mux IPDU was already resolved.
+                        // outer loop still work because the mux IPDU and its id were kept before.
                         PDUId = switchedIPDUInstance.IPDU.ID;
                         // A null subPDUId collects every switched sub-PDU; otherwise only the
                         // matching one is collected.
