@@ -102,6 +102,7 @@ internal partial class CBDIAdapter : ECUNetworkFileReaderWorker
     {
         // Clears text gathered by a previous call, since the same adapter can read several files.
         m_StringBld.Clear();
+        m_CBDIImportFailed = false;
 
         base.ReadECUNetwork(inputFileName, acceptPDUFormatsOnly, kMatrixData);
 
