@@ -67,7 +67,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         {
                             case "SHORT-NAME":
                                 {
-                                        ExploreXmlCommonElementDetails(ECUNetworkNode.FirstChild, currentECUCommunicationControllerEntity);
+                                        ExploreXmlCommonElementDetails(ECUNetworkNode, currentECUCommunicationControllerEntity);
                                 }
                                 break;
                             case "KEY-SLOT-USAGE":
