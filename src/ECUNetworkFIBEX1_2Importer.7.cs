@@ -200,20 +200,20 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                     if (noerror) returnValue = byteValue;
                     break;
-                // A_INT64 is parsed as unsigned, so a negative text fails TryParse here.
+                // A_INT64 is parsed as signed, the same way as sint64.
                 case EDataTypes.A_INT64:
-                    noerror = UInt64.TryParse(value, System.Globalization.NumberStyles.Float, formatProvider, out ulongValue);
-                    if (codedBitLength > 64 || codedBitLength < 1) noerror = false; //If the codedBitLength is larger than 64 bits or its smaller than one bit, the value cannot represented by uint64.
+                    noerror = Int64.TryParse(value, System.Globalization.NumberStyles.Float, formatProvider, out longValue);
+                    if (codedBitLength > 64 || codedBitLength < 1) noerror = false; //If the codedBitLength is larger than 64 bits or its smaller than one bit, the value cannot represented by sint64.
                     if (noerror)
                     {
                         bitMaskforUlong = 0;
-                        for (h = 0; h < (int)codedBitLength; h++)
+                        for (h = 0; h < (int)codedBitLength - 1; h++)
                         {
                             bitMaskforUlong |= (UInt64)Math.Pow(2, h);
                         }
-                        if (ulongValue != Convert.ToDecimal(ulongValue & bitMaskforUlong, formatProvider)) noerror = false;
+                        if (longValue != Convert.ToDecimal(longValue < 0 ? longValue & (long)bitMaskforUlong | ~(long)bitMaskforUlong : longValue & (long)bitMaskforUlong, formatProvider)) noerror = false;
                     }
-                    if (noerror) returnValue = ulongValue;
+                    if (noerror) returnValue = longValue;
                     break;
                 case EDataTypes.A_UINT64:
                     noerror = UInt64.TryParse(value, System.Globalization.NumberStyles.Float, formatProvider, out ulongValue);
