@@ -204,10 +204,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                     //iterate over all subframes
                     var children = FrameMultiplexer.Relations.IsParentOfKMatrixSubFrame.Children(frameMultiplexerChildren.First()).ToList();
-                    // The loop stops one short of the end, so the last sub-frame in the list is
-                    // not checked for bounds, switch code or signal placement; it is only compared
-                    // against as the later partner in the switch code search.
-                    for (int iIter = 0; (iIter < children.Count - 1); ++iIter)
+                    // Every sub-frame in the list is checked for bounds, switch code and signal
+                    // placement; switch codes are compared only against later sub-frames.
+                    for (int iIter = 0; (iIter < children.Count); ++iIter)
                     {
                         var ft = children[iIter];
                         uint subframePayloadLength1 = Convert.ToUInt32(SubFrame.Data.Length.GetValue(ft), this.formatProvider);
@@ -295,10 +294,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     for (int signalIter2 = signalIter1 + 1; signalIter2 < signalInstancesInFrame.Count; signalIter2++)
                     {
                         var coudingChildren = signalInstancesInFrame[signalIter2];
-                        // Only partners without a sub-frame are compared, so multiplexed signals
-                        // are tested against static ones but never against each other here; those
-                        // pairs are handled per sub-frame above.
-                        if (SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(coudingChildren).Count() == 0 && CompareSignalsOverlaping(coudingChildren, signalInstance1))
+                        // Only pairs where at least one signal has no sub-frame are compared, so
+                        // multiplexed signals are tested against static ones but never against each
+                        // other here; those pairs are handled per sub-frame above.
+                        if ((SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(coudingChildren).Count() == 0 || SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(signalInstance1).Count() == 0) && CompareSignalsOverlaping(coudingChildren, signalInstance1))
                         {
                             m_SendMessage(MessageIDList.PR_SignalsOverlapping, MessagePriority.Error, this, new object[] { IdAcc.GetValue(frame1) });
                             throw new InvalidDataException();
