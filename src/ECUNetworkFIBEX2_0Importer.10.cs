@@ -278,10 +278,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                     List<IObjectBase> subFrames = frameMultiplexer.Relations.IsParentOfKMatrixSubFrame.Children(frameMultiplexerType).ToList();
 
-                    // The last subframe is never the outer element of this loop. That means its
-                    // trigger type, position and signals are not checked here, although it still
-                    // takes part in the switch code comparisons as the second element.
-                    for (int numberOfSubFrame = 0; numberOfSubFrame < (subFrames.Count - 1); numberOfSubFrame++)
+                    // Every subframe is the outer element of this loop once, so its trigger type,
+                    // position and signals are checked here, and it also takes part in the switch
+                    // code comparisons.
+                    for (int numberOfSubFrame = 0; numberOfSubFrame < subFrames.Count; numberOfSubFrame++)
                     {
                         bool differentiate = false;
                         // In a two-channel system a frame triggered as FLEXRAY_TDMAEVENT_BOTH may
@@ -308,7 +308,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             var frameTypeDataGet = subFrame.Data.FrameTriggeringTypeCh2.GetValue(subFrames[numberOfSubFrame]);
                             if (frameTypeDataGet.HasValue && (triggeringTypeChannel2 != EFrameTriggeringType.FLEXRAY_TDMAEVENT_BOTH) && (triggeringTypeChannel2 != EFrameTriggeringType.FLEXRAY_HIGH_PRIORITY_EVENT) && (triggeringTypeChannel2 != EFrameTriggeringType.FLEXRAY_DOWNLOAD_ONLY)
                                 && (triggeringTypeChannel2 != EFrameTriggeringType.FLEXRAY_LOW_PRIORITY_EVENT)
-                                && triggeringType != EFrameTriggeringType.FLEXRAY_TDMAEVENT_NODE_MODIFIED)
+                                && triggeringTypeChannel2 != EFrameTriggeringType.FLEXRAY_TDMAEVENT_NODE_MODIFIED)
                             {
                                 this.m_SendMessage(MessageIDList.FRAMEWITHTRIGGERTYPEINTENDEDFORSUBFRAMES, MessagePriority.Error, this, this.FibexIdAcc.GetValue(frameType));
                                 throw new InvalidDataException();
