@@ -239,18 +239,26 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     break;
 
                 case EDataTypes.IntA:
-                    UInt64 tempVal;
-                    correct = UInt64.TryParse(value, NumberStyles.Float, formatProvider, out tempVal);
+                    Int64 tempVal;
+                    correct = Int64.TryParse(value, NumberStyles.Float, formatProvider, out tempVal);
 
                     if ((codedBitLength > 64) || (codedBitLength < 1)) correct = false;
 
                     if (correct)
                     {
                         UInt64 maxNumber = 0;
-                        for (int i = 0; i < codedBitLength; i++) maxNumber |= 1ul << i;
-                        if ((decimal)tempVal != Convert.ToDecimal(tempVal & maxNumber, formatProvider))
+                        for (int i = 0; i < (codedBitLength - 1); i++) maxNumber |= 1ul << i;
+                        if (tempVal < 0)
                         {
-                            correct = false;
+                            if ((decimal)tempVal != Convert.ToDecimal(tempVal & (Int64)maxNumber | ~(Int64)maxNumber, formatProvider))
+                                correct = false;
+                        }
+                        else
+                        {
+                            if ((decimal)tempVal != Convert.ToDecimal(tempVal & (Int64)maxNumber, formatProvider))
+                            {
+                                correct = false;
+                            }
                         }
                     }
 
