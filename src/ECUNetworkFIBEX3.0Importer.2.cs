@@ -517,8 +517,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 // retrieve all PDUs (not just one) to check for MUX elements;
                 // for each PDU that we find, search for signals
                 // create subPDU as well, if necessary
-                IElement linEnabledController = m_ECUNetworkData.GetElement(portId).
-                     GetParents(EElementType.ConnectionPoint)[0].GetParents(EElementType.LinEnabledController)[0];
+                IElement linEnabledController = portId != null
+                    ? m_ECUNetworkData.GetElement(portId).
+                     GetParents(EElementType.ConnectionPoint)[0].GetParents(EElementType.LinEnabledController)[0]
+                    : (IElement)m_ECUNetworkData.GetElements(EElementType.LinEnabledController)[0];
 
                 IList<IElementSuperUser> subPDUs;
 
