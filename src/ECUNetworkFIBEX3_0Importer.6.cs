@@ -189,6 +189,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             //iterate the multiplexers to get their SubPDUs
             foreach (IElement Multiplexer in SourcePDU.GetChildren(EElementType.MULTIPLEXER))
             {
+                SubPDUIds.Clear();
                 foreach (IElement SubPDU in Multiplexer.GetChildren(EElementType.SUB_PDU))
                 {
                     SubPDUIds.Add(SubPDU.Id);
@@ -279,7 +280,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             }
             else if (signal1.Type == EElementType.MULTIPLEXER)
             {
-                Signal1Length = Convert.ToUInt32(signal1.GetParameter("CodedBitLength").Value, m_formatProvider);
+                Signal1Length = Convert.ToUInt32(signal1.GetParameter("Length").Value, m_formatProvider);
             }
 
             Signal2SbpBitPos = Convert.ToUInt32(signal2.GetParameter("BitPosition").Value, m_formatProvider);
