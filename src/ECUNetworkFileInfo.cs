@@ -62,6 +62,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         string fileName02 = Path.GetFileName(this.FileName);
                         if (fileName01.CompareTo(fileName02) != 0)
                         {
+                            result = 1;
+                        }
+                        else
+                        {
                             result = 2;
                         }
                     }
