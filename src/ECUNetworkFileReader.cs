@@ -113,8 +113,13 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 this.CompareFibex(out ECUNetworkFileReaderWorkerCreator, this.m_ProjectECUNetworkFileInfo.FileName);
 
                 // The worker is built against the stored project info, not against freshly
-                // collected info. It is used without a null check.
+                // collected info. A format without a worker is reported as not supported.
                 var worker = ECUNetworkFileReaderWorkerCreator.CreateECUNetworkFileReader(this.m_ProjectECUNetworkFileInfo.FileName, EReadOperationType.Import, this.m_ProjectECUNetworkFileInfo);
+                if (worker == null)
+                {
+                    this.m_SendMessage(MessageIDList.Msg_868_IeoImportNotSupportedFormat, MessagePriority.Error, this, null);
+                    throw new ArgumentException("Fibex load failed".ToString(System.Globalization.CultureInfo.GetCultureInfo("en-US")));
+                }
                 worker.KMatrixFileValidationEnable = this.KMatrixFileValidationEnable;
 
                 this.m_SendMessage(MessageIDList.Msg_866_IeoImportFileSetStart, MessagePriority.Info, this, new object[] { this.m_ProjectECUNetworkFileInfo.FileName });
