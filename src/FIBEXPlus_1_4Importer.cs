@@ -621,7 +621,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             , this.formatProvider);
 
                         // required for check below
-                        this.CorrectStartBitPosition(ref updateBitPosition1, 1, endianessType1);
+                        if (updateBitPosition1 != -1)
+                        {
+                            this.CorrectStartBitPosition(ref updateBitPosition1, 1, endianessType1);
+                        }
                     }
 
                     // The signal start is corrected with the coded length, so [bitPosition1,
@@ -682,7 +685,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                     , this.formatProvider);
 
                                 // required for check below
-                                this.CorrectStartBitPosition(ref updateBitPosition2, 1, endianessType2);
+                                if (updateBitPosition2 != -1)
+                                {
+                                    this.CorrectStartBitPosition(ref updateBitPosition2, 1, endianessType2);
+                                }
                             }
 
                             // endianessType1 equals endianessType2 at this point, because of the
