@@ -152,8 +152,12 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new object[] { "255", true, "255", "300", false, null },
                 new object[] { k.PhysInvalidValue.GetValue(ok), k.InvalidValueCorrectness.GetValue(ok), k.CalculatedCodedInvalidValue.GetValue(ok),
                     k.PhysInvalidValue.GetValue(bad), k.InvalidValueCorrectness.GetValue(bad), k.CalculatedCodedInvalidValue.GetValue(bad) });
-            // Both signals stay in the model.
-            Assert.Equal(new[] { "SI_ERR_5_0_1", "SI_TEMP_5_0_1" }, Ids(E.SignalInstance.TopNodes));
+            // Linear codings: the float coding keeps the unrounded 2.5, the integer one rounds it to 2.
+            IObjectBase real = E.Coding.GetEntity("COD_FLOAT"), whole = E.Coding.GetEntity("COD_INT");
+            Assert.Equal(new object[] { true, 2.5, true, 2m }, new object[] { k.InvalidValueCorrectness.GetValue(real), k.CalculatedCodedInvalidValue.GetValue(real),
+                k.InvalidValueCorrectness.GetValue(whole), k.CalculatedCodedInvalidValue.GetValue(whole) });
+            // All signals stay in the model.
+            Assert.Equal(new[] { "SI_ERR_5_0_1", "SI_FLOAT_5_0_1", "SI_INT_5_0_1", "SI_TEMP_5_0_1" }, Ids(E.SignalInstance.TopNodes));
         }
 
         private object[] Lpdu(string id)
