@@ -68,6 +68,12 @@ namespace KMatrixImporter.Tests
             recorder.Messages.Clear();
             Assert.Throws<ArgumentException>(() => projectReader.DataObject = info);
             Assert.Equal(new[] { MessageIDList.Msg_408_IeoImportFileNotFound }, recorder.Ids);
+
+            // Stored info of a FIBEX version no worker reads is refused as not supported.
+            IECUNetworkFileInfo unsupported = reader.GetFileInfo(Write("v210.xml", "<fx:FIBEX xmlns:fx=\"http://www.asam.net/xml/fbx\" VERSION=\"2.1.0\"/>"));
+            recorder.Messages.Clear();
+            Assert.Throws<ArgumentException>(() => projectReader.DataObject = unsupported);
+            Assert.Equal(new[] { MessageIDList.Msg_868_IeoImportNotSupportedFormat }, recorder.Ids);
         }
 
         [Fact]

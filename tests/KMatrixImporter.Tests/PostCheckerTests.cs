@@ -143,6 +143,19 @@ namespace KMatrixImporter.Tests
             Expect(refusal);
         }
 
+        /// <summary>F's PDU timing (cycles 1/2) is not F's frame timing (0/1), so a later F in cycles 1/2 is no duplicate.</summary>
+        [Fact]
+        public void FramesAreComparedByTheirOwnCyclesNotBySharedSlotPduTimings()
+        {
+            IObjectBase port = SingleChannel(), f = Frame(port, "F", 1, 1), g = Frame(port, "G", 1, 1), later = Frame(port, "F", 1, 1);
+            E.Frame.Data.BaseCycle.SetValue(later, 1);
+            E.Frame.Data.CycleRepetition.SetValue(later, 2);
+            Timing(f, 0, -1, Big, 1, 2);
+            Timing(g, 1, -1);
+            Timing(later, 2, -1, Big, 1, 2);
+            Expect(null);
+        }
+
         [Theory]
         [InlineData("A", false, "NotUniqueFrameDefinitionForPDU A.ft")]
         [InlineData("A", true, "NotUniqueFrameDefinitionForPDU A.ft")]
@@ -292,6 +305,16 @@ namespace KMatrixImporter.Tests
             IObjectBase s2 = Signal(Frame(port, "B", partnerSlot, 4, partnerFibexId, partnerContent), "S2", 0, 8, Big);
             PostChecker.ConfigureInCycleRepeatedSignals(E);
             Assert.Equal(new bool?[] { repeated, repeated }, new[] { s1, s2 }.Select(E.SignalInstance.Data.InCycleRepeated.GetValue));
+        }
+
+        [Fact]
+        public void AnotherFramesDynamicPartnerLeavesARepeatedFrameRepeated()
+        {
+            IObjectBase port = SingleChannel();
+            IObjectBase s1 = Signal(Frame(port, "A", 9, 4, "F"), "S1", 0, 8, Big), s2 = Signal(Frame(port, "B", 10, 4, "F"), "S2", 0, 8, Big);
+            IObjectBase s3 = Signal(Frame(port, "C", 8, 4, "G"), "S3", 0, 8, Big), s4 = Signal(Frame(port, "D", 11, 4, "G"), "S4", 0, 8, Big);
+            PostChecker.ConfigureInCycleRepeatedSignals(E);
+            Assert.Equal(new bool?[] { true, true, false, false }, new[] { s1, s2, s3, s4 }.Select(E.SignalInstance.Data.InCycleRepeated.GetValue));
         }
     }
 }
