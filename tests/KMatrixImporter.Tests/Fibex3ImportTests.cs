@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
@@ -119,6 +120,28 @@ namespace KMatrixImporter.Tests
                 Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.OutPort.GetEntity("OP_BR_MUX"))));
             Assert.Equal(new[] { "SI_DIAG_100_0_2", "SI_PRESS_10_1_4", "SI_STATUS_10_1_4", "SI_TEMP_10_1_4" },
                 Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.InPort.GetEntity("IP_GW_MUX"))));
+        }
+
+        /// <summary>The multiplexed PDU scheduled in cycles 1/4 and 3/4: both schedules are frames of that PDU, joined into one frame for cycles 1/2.</summary>
+        [Fact]
+        public void ImportECUNetwork_MultiplexedPduInTwoSchedules_IsOneFrameOfThatPdu()
+        {
+            const string timing = "<fx:SLOT-ID>10</fx:SLOT-ID><fx:BASE-CYCLE>1</fx:BASE-CYCLE><fx:CYCLE-REPETITION>4</fx:CYCLE-REPETITION></fx:ABSOLUTELY-SCHEDULED-TIMING>";
+            string file = Path.Combine(Path.GetTempPath(), "fibex31_" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, File.ReadAllText(TestData.File("fibex31_network.xml"))
+                .Replace(timing, timing + "<fx:ABSOLUTELY-SCHEDULED-TIMING>" + timing.Replace(">1<", ">3<")));
+            try
+            {
+                Reader().ImportECUNetwork(file, false);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+
+            IObjectBase frame = E.Frame.GetEntity("PDU_MUX_10_1_2");
+            Assert.Equal("PDU_MUX", E.Frame.Data.FibexId.GetValue(frame));
+            Assert.Equal(new[] { "FR_MUX_10_1_4", "FR_MUX_10_3_4" }, Ids(E.Frame.Relations.IsChildOfKMatrixLPDU.Children(frame)));
         }
 
         [Fact]
