@@ -51,8 +51,9 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new[] { "CC_GW" }, Ids(e, e.ECU.Relations.IsParentOfKMatrixCommunicationController.Children(gateway)));
             Assert.Equal(new[] { "CC_EM", "CC_GW" }, Ids(e, e.Channel.Relations.IsParentOfKMatrixCommunicationController.Children(channel)));
             IObjectBase gatewayCC = e.CommunicationController.GetEntity("CC_GW");
-            Assert.Equal((3u, true, "A"), (e.CommunicationController.Data.PKeySlotId.GetValue(gatewayCC).Value,
-                e.CommunicationController.Data.PKeySlotUsedForStartup.GetValue(gatewayCC).Value, e.CommunicationController.Data.PWakeupChannel.GetValue(gatewayCC)));
+            Assert.Equal((3u, true, "A", "GatewayCC", "Gateway controller"), (e.CommunicationController.Data.PKeySlotId.GetValue(gatewayCC).Value,
+                e.CommunicationController.Data.PKeySlotUsedForStartup.GetValue(gatewayCC).Value, e.CommunicationController.Data.PWakeupChannel.GetValue(gatewayCC),
+                e.CommunicationController.Data.ShortName.GetValue(gatewayCC), e.CommunicationController.Data.LongNameEn.GetValue(gatewayCC)));
 
             // Frames with slot, cycles and length; the gateway sends the static frame, the engine the dynamic one.
             IKMatrixFrameData f = e.Frame.Data;
