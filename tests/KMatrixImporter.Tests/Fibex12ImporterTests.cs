@@ -77,7 +77,9 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new object[] { 15, 0, 1, 8u, true, "FR_DYN" }, LPDU(e, "LPDU_15_0_1"));
 
             // Signal instances with bit position and byte order, each tied to its signal and the receiving in-port.
-            Assert.Equal(new[] { "SI_SPEED", "SI_TEMP" }, Ids(e, e.Frame.Relations.IsParentOfKMatrixSignalInstance.Children(stat)));
+            Assert.Equal(new[] { "SI_MODE_A", "SI_MODE_B", "SI_SPEED", "SI_TEMP" }, Ids(e, e.Frame.Relations.IsParentOfKMatrixSignalInstance.Children(stat)));
+            Assert.Equal(new[] { "SF_A", "SF_B" }, Ids(e, e.FrameMultiplexer.Relations.IsParentOfKMatrixSubFrame.Children(
+                e.Frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(stat).Single())));
             Assert.Equal(new[] { "SI_TORQUE" }, Ids(e, e.Frame.Relations.IsParentOfKMatrixSignalInstance.Children(dyn)));
             Assert.Equal(new object[] { 0u, "VehicleSpeed", 16u, "IN_EM_1" }, SignalInstance(e, "SI_SPEED"));
             Assert.Equal(new object[] { 24u, "OilTemperature", 8u, "IN_EM_1" }, SignalInstance(e, "SI_TEMP"));
@@ -129,6 +131,15 @@ namespace KMatrixImporter.Tests
         // The dynamic frame moved into slot 3, where it meets the static frame in every odd cycle.
         [InlineData("<fx:SLOT-ID>15</fx:SLOT-ID>", "<fx:SLOT-ID>3</fx:SLOT-ID>",
             MessageIDList.BD_SlotIDsInCollision, "FR_DYN")]
+        // The signal of the last sub-frame moved to bits 56-71, past the sub-frame's end at bit 63.
+        [InlineData("<fx:BIT-POSITION>48</fx:BIT-POSITION>", "<fx:BIT-POSITION>56</fx:BIT-POSITION>",
+            MessageIDList.PR_Signal_In_Mux_Start_Overlap, "FR_STAT")]
+        // Both multiplexed signals in sub-frame SF_B, the only and so the last one, where they overlap.
+        [InlineData("<fx:SUB-FRAME-REF ID-REF=\"SF_A\"/>", "<fx:SUB-FRAME-REF ID-REF=\"SF_B\"/>",
+            MessageIDList.PR_SignalsOverlapping, "FR_STAT")]
+        // A static signal listed before a multiplexed one moved onto it (bits 40-47).
+        [InlineData("<fx:BIT-POSITION>24</fx:BIT-POSITION>", "<fx:BIT-POSITION>40</fx:BIT-POSITION>",
+            MessageIDList.PR_SignalsOverlapping, "FR_STAT")]
         public void ReadECUNetwork_RefusesAFileThatFailsACheck(string find, string replace, MessageIDList expected, string subject)
         {
             string text = File.ReadAllText(TestData.File(Sample));
