@@ -155,10 +155,27 @@ namespace KMatrixImporter.Tests
             Assert.Equal("E2 CH_A CC2 | PDU1_3_0_2,PDU1_3_1_4 | SI_A_3_S_A_0_2,SI_A_3_S_A_1_4", Port("IP1"));
         }
 
+        /// <summary>
+        /// A signal instance whose extension has no UPDATE-BIT-POSITION is imported without an update bit (-1) and a
+        /// low-priority message. Under MONOTONE with Intel signals the checks mirror SI_A's update bit 15 to 8; the
+        /// -1 must stay -1 rather than become bit 8 too, which would be refused as an update-bit overlap.
+        /// </summary>
+        [Fact]
+        public void FibexPlus14_InstanceWithoutUpdateBitIsImportedWithNoneNextToAMirroredUpdateBit()
+        {
+            Import("fibex20_plus14_no_update_bit.xml", true);
+
+            Assert.Equal(new[] { MessageIDList.Msg_866_IeoImportFileSetStart, MessageIDList.MA_CU_MK_UPDATE_ATTRIBUTE_BEYOND_PDU_ERROR, MessageIDList.Msg_867_IeoImportFileSetFinished }, recorder.Ids);
+            Assert.Equal(new object[] { MessagePriority.Low, "SI_C", "PDU1" }, new[] { (object)recorder.Messages[1].Priority }.Concat(recorder.Messages[1].Parameters));
+            Assert.Equal("0 " + EEndianessType.INTEL + " S_A in PDU1_3_0_1 update 15", SignalInstance("SI_A_3_S_A_0_1"));
+            Assert.Equal("8 " + EEndianessType.INTEL + " S_C in PDU1_3_0_1 update -1", SignalInstance("SI_C_3_S_C_0_1"));
+        }
+
         /// <summary>A refused file sends its one message, then the reader's cancel message, and leaves the model empty.</summary>
         [Theory]
         [InlineData("fibex20_network.xml", true, MessageIDList.FIBEX2_0_INTERNALFORMATTYPEISNOTPDUBASEDIN_ERROR, null)]
         [InlineData("fibex20_nested_mux.xml", false, MessageIDList.FIBEX2_0_NESTEDMULTIPLEXERISNOTSUPORTED, "FR_MUX")]
+        [InlineData("fibex20_mux_last_subframe.xml", false, MessageIDList.SIGNALINSTANCEOUTSIDEMULTIPLEXER, "FR_MUX")]
         public void Refused_WithItsMessage(string file, bool acceptPDUFormatsOnly, MessageIDList message, string parameter)
         {
             Assert.Throws<System.ApplicationException>(() => Import(file, acceptPDUFormatsOnly));
