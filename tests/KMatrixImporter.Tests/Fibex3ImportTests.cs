@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using torneTec.Bus.Common.BusDataAccessSupporter.Interfaces.FlexRayDataModel;
 using torneTec.FlexRayMM.FlexRayDataModel.Interfaces;
@@ -121,6 +122,28 @@ namespace KMatrixImporter.Tests
                 Ids(E.AbstractPort.Relations.IsParentOfKMatrixSignalInstance.Children(E.InPort.GetEntity("IP_GW_MUX"))));
         }
 
+        /// <summary>The multiplexed PDU scheduled in cycles 1/4 and 3/4: both schedules are frames of that PDU, joined into one frame for cycles 1/2.</summary>
+        [Fact]
+        public void ImportECUNetwork_MultiplexedPduInTwoSchedules_IsOneFrameOfThatPdu()
+        {
+            const string timing = "<fx:SLOT-ID>10</fx:SLOT-ID><fx:BASE-CYCLE>1</fx:BASE-CYCLE><fx:CYCLE-REPETITION>4</fx:CYCLE-REPETITION></fx:ABSOLUTELY-SCHEDULED-TIMING>";
+            string file = Path.Combine(Path.GetTempPath(), "fibex31_" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, File.ReadAllText(TestData.File("fibex31_network.xml"))
+                .Replace(timing, timing + "<fx:ABSOLUTELY-SCHEDULED-TIMING>" + timing.Replace(">1<", ">3<")));
+            try
+            {
+                Reader().ImportECUNetwork(file, false);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+
+            IObjectBase frame = E.Frame.GetEntity("PDU_MUX_10_1_2");
+            Assert.Equal("PDU_MUX", E.Frame.Data.FibexId.GetValue(frame));
+            Assert.Equal(new[] { "FR_MUX_10_1_4", "FR_MUX_10_3_4" }, Ids(E.Frame.Relations.IsChildOfKMatrixLPDU.Children(frame)));
+        }
+
         [Fact]
         public void ImportECUNetwork_FrameReferenceToNowhere_IsReportedAndRefused()
         {
@@ -152,8 +175,12 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new object[] { "255", true, "255", "300", false, null },
                 new object[] { k.PhysInvalidValue.GetValue(ok), k.InvalidValueCorrectness.GetValue(ok), k.CalculatedCodedInvalidValue.GetValue(ok),
                     k.PhysInvalidValue.GetValue(bad), k.InvalidValueCorrectness.GetValue(bad), k.CalculatedCodedInvalidValue.GetValue(bad) });
-            // Both signals stay in the model.
-            Assert.Equal(new[] { "SI_ERR_5_0_1", "SI_TEMP_5_0_1" }, Ids(E.SignalInstance.TopNodes));
+            // Linear codings: the float coding keeps the unrounded 2.5, the integer one rounds it to 2.
+            IObjectBase real = E.Coding.GetEntity("COD_FLOAT"), whole = E.Coding.GetEntity("COD_INT");
+            Assert.Equal(new object[] { true, 2.5, true, 2m }, new object[] { k.InvalidValueCorrectness.GetValue(real), k.CalculatedCodedInvalidValue.GetValue(real),
+                k.InvalidValueCorrectness.GetValue(whole), k.CalculatedCodedInvalidValue.GetValue(whole) });
+            // All signals stay in the model.
+            Assert.Equal(new[] { "SI_ERR_5_0_1", "SI_FLOAT_5_0_1", "SI_INT_5_0_1", "SI_TEMP_5_0_1" }, Ids(E.SignalInstance.TopNodes));
         }
 
         private object[] Lpdu(string id)
