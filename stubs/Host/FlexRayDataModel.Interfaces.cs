@@ -22,7 +22,7 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
         Multiplex = 5,
         MultiplexerContainer = 6,
 
-        // Network management. Written as NM/Nm (CBDIAdapter.14/.13, FIBEX 2.0 "NM" frame type);
+        // Network management. Written as NM/Nm (CBDIAdapter.Helpers/.ElementProperties, FIBEX 2.0 "NM" frame type);
         // NM_Frame is the frame type the FIBEX 2.0 post check drops together with UDS frames
         // ("both UDS diagnostic and NM frames"), NetworkManagement is the type exempt from the
         // several-senders warning ("network management frames").
@@ -38,7 +38,7 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
         NmPlusData = 12,
         None = 13,
 
-        // Null frame: written as Null (CBDIAdapter.14, EPDUType.Null), removed as NULLFrame
+        // Null frame: written as Null (CBDIAdapter.Helpers, EPDUType.Null), removed as NULLFrame
         // (FIBEX 1.2 post check, PR_NULL_FRAME).
         Null = 14,
         NULLFrame = Null,
@@ -96,7 +96,7 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
         A_INT32 = Int32,
 
         // Signed 64 bit. sint64 and A_INT64 are separate case labels of one switch
-        // (ECUNetworkFIBEX1_2Importer.7.cs CheckValueCorrectness), so signed 64 bit needs two
+        // (ECUNetworkFIBEX1_2Importer.ValueCorrectness.cs CheckValueCorrectness), so signed 64 bit needs two
         // values: sint64 keeps its own value together with DT_S_INT64, which is what the
         // FIBEX 1.2 importer writes and then checks as sint64.
         Int64 = 3,
@@ -355,13 +355,13 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
 
     /// <summary>
     /// Kind of a sub-frame. The name is part of generated sub-frame ids
-    /// (CBDIAdapter.8 ElementSubFrameIdBuilder, ASTOptimizer), so the canonical member of each
+    /// (CBDIAdapter.SubPDUsAndLayout ElementSubFrameIdBuilder, ASTOptimizer), so the canonical member of each
     /// value is declared first.
     /// </summary>
     public enum ESubPDUType
     {
         // Value 0 is printed for a sub-frame without a type (ASTOptimizer). Every sub-frame that
-        // is not STATIC is handled as a switched (dynamic) sub-PDU (CBDIAdapter.2).
+        // is not STATIC is handled as a switched (dynamic) sub-PDU (CBDIAdapter.MissingParameters).
         SubPDU = 0,
 
         // The PDU of the static segment of a multiplexer: CBDI writes PDUOfFrame for it and
@@ -376,7 +376,7 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
     /// <summary>Interval type of a limit.</summary>
     public enum EIntervalType
     {
-        // Closed must be 0: ECUNetworkFIBEX1_2Importer.2.cs compares the interval type with 0
+        // Closed must be 0: ECUNetworkFIBEX1_2Importer.CodingsAndCompuMethods.cs compares the interval type with 0
         // ("both limits must be closed, which means interval type 0").
         Closed = 0,
         CLOSED = Closed,

@@ -34,7 +34,7 @@ namespace torneTec.FlexRayMM.MessageManager.Interfaces
         Medium = 4,
 
         // 5 is the priority of messages after which the import goes on ((MessagePriority)5 in
-        // ECUNetworkFIBEX1_2Importer.2.cs); Warning is never followed by a throw.
+        // ECUNetworkFIBEX1_2Importer.CodingsAndCompuMethods.cs); Warning is never followed by a throw.
         Warning = 5,
 
         Low = 6,
