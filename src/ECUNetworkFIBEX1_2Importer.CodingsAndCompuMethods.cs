@@ -37,7 +37,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         // value for this block's domain is cleared and marked incorrect.
                         if (invalidFound)
                         {
-                            m_SendMessage((MessageIDList)821, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                            m_SendMessage((MessageIDList)821, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                             codingData.InvalidValueCorrectness.SetValue(coding, false);
                             if (constrs.LocalName == "PHYS-CONSTRS")
                             {
@@ -56,11 +56,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             // constraints are read.
                             if (!constr.HasChildNodes)
                             {
-                                m_SendMessage((MessageIDList)808, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                                m_SendMessage(MessageIDList.KMI_FLX_ERR808, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                             }
                             else if (constr.FirstChild.LocalName == constr.LastChild.LocalName)
                             {
-                                m_SendMessage((MessageIDList)808, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                                m_SendMessage(MessageIDList.KMI_FLX_ERR808, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                                 codingData.InvalidValueCorrectness.SetValue(coding, false);
                                 if (constrs.LocalName == "PHYS-CONSTRS")
                                 {
@@ -73,7 +73,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             }
                             else if (constr.FirstChild.InnerText.Trim() != constr.LastChild.InnerText.Trim())
                             {
-                                m_SendMessage((MessageIDList)837, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                                m_SendMessage((MessageIDList)837, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                                 codingData.InvalidValueCorrectness.SetValue(coding, false);
                                 if (constrs.LocalName == "PHYS-CONSTRS")
                                 {
@@ -101,7 +101,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 if (ConvertXmlLimitIntervalType(constr.FirstChild) != 0 ||
                                     ConvertXmlLimitIntervalType(constr.LastChild) != 0)
                                 {
-                                    m_SendMessage((MessageIDList)848, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                                    m_SendMessage((MessageIDList)848, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                                     codingData.InvalidValueCorrectness.SetValue(coding, false);
                                     // Both the physical and the coded invalid value are cleared
                                     // here, whichever block is being read. An invalid value
@@ -139,7 +139,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             IKMatrixCodingData codingData = kMatrixEntities.Coding.Data;
             if (ValidAlreadyFound)
             {
-                m_SendMessage((MessageIDList)841, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                m_SendMessage((MessageIDList)841, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                 if (constrs.LocalName == "PHYS-CONSTRS")
                 {
                     codingData.PhysicalMaxValue.SetValue(coding, null);
@@ -202,7 +202,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 XmlNodeList numerators = CompuScales.SelectNodes(@"./ho:COMPU-SCALE/ho:COMPU-RATIONAL-COEFFS/ho:COMPU-NUMERATOR/ho:V", m_XmlNamespaceManager);
                 if (numerators.Count != 2)
                 {
-                    m_SendMessage((MessageIDList)842, (MessagePriority)5, this, IdAcc.GetValue(coding));
+                    m_SendMessage((MessageIDList)842, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                     // A coefficient error marks the invalid value as incorrect and leaves N0 and
                     // N1 unset.
                     codingData.InvalidValueCorrectness.SetValue(coding, false);
@@ -232,7 +232,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         // warning.
                         if (!UnitDictionary.TryGetValue(child.Attributes["ID-REF"].Value.Trim(), out unit))
                         {
-                            m_SendMessage((MessageIDList)824, (MessagePriority)0, this, null);
+                            m_SendMessage((MessageIDList)824, MessagePriority.Default, this, null);
                             throw new InvalidDataException();
                         }
                         // Throws if the referenced unit has no DISPLAY-NAME.
@@ -275,14 +275,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         // attribute of the same name is not found.
                         if (child.Attributes.GetNamedItem("BASE-DATA-TYPE", "http://www.asam.net/xml") == null)
                         {
-                            m_SendMessage((MessageIDList)820, (MessagePriority)0, this, IdAcc.GetValue(coding));
+                            m_SendMessage((MessageIDList)820, MessagePriority.Default, this, IdAcc.GetValue(coding));
                             throw new InvalidDataException();
                         }
                         codingData.CodedDataType.SetValue(coding, ConvertASAMtodSPACEDataType(child.Attributes.GetNamedItem("BASE-DATA-TYPE", "http://www.asam.net/xml").Value));
                         // BIT-LENGTH must be the first child of CODED-TYPE.
                         if (child.FirstChild.LocalName != "BIT-LENGTH")
                         {
-                            m_SendMessage((MessageIDList)838, (MessagePriority)0, this, IdAcc.GetValue(coding));
+                            m_SendMessage((MessageIDList)838, MessagePriority.Default, this, IdAcc.GetValue(coding));
                             throw new InvalidDataException();
                         }
                         // The length is parsed twice: unsigned for storage and signed for the
@@ -326,7 +326,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             // accepted.
             if (!codedTypeFound)
             {
-                m_SendMessage((MessageIDList)819, (MessagePriority)0, this, IdAcc.GetValue(coding));
+                m_SendMessage((MessageIDList)819, MessagePriority.Default, this, IdAcc.GetValue(coding));
                 throw new InvalidDataException();
             }
         }
@@ -420,7 +420,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             }
             else
             {
-                m_SendMessage((MessageIDList)830, (MessagePriority)0, this, IdAcc.GetValue(frame));
+                m_SendMessage((MessageIDList)830, MessagePriority.Default, this, IdAcc.GetValue(frame));
                 throw new InvalidDataException();
             }
         }

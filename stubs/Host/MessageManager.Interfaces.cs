@@ -24,8 +24,8 @@ namespace torneTec.FlexRayMM.MessageManager.Interfaces
     /// </summary>
     public enum MessagePriority
     {
-        // 0 is the priority of messages after which the import is aborted: (MessagePriority)0 and
-        // default(MessagePriority) are always followed by a throw, as is every use of Default.
+        // 0 is the priority of messages after which the import is aborted: default(MessagePriority)
+        // is always followed by a throw, as is every use of Default.
         Default = 0,
         Critical = 1,
 
@@ -33,7 +33,7 @@ namespace torneTec.FlexRayMM.MessageManager.Interfaces
         High = 3,
         Medium = 4,
 
-        // 5 is the priority of messages after which the import goes on ((MessagePriority)5 in
+        // 5 is the priority of messages after which the import goes on (MessagePriority.Warning in
         // ECUNetworkFIBEX1_2Importer.CodingsAndCompuMethods.cs); Warning is never followed by a throw.
         Warning = 5,
 
@@ -73,9 +73,9 @@ namespace torneTec.FlexRayMM.MessageManager.Interfaces
     /// Message ids. Names that carry a message number (Msg_NNN_..., KMI_FLX_ERRNNN, BD_NNN_...,
     /// MessageID_NNNN) have that number as value; all other members have distinct values from
     /// 2000 upward. Every member has its own value, because messages are de-duplicated by
-    /// messageId.ToString(). The importer also casts the numbers 808, 819, 820, 821, 824, 830,
-    /// 837, 838, 841, 842 and 848 to MessageIDList; of these only 808 is a declared member
-    /// (KMI_FLX_ERR808), the others print as their number.
+    /// messageId.ToString(). The importer also casts the numbers 819, 820, 821, 824, 830,
+    /// 837, 838, 841, 842 and 848 to MessageIDList; none of these is a declared member, so
+    /// they print as their number (808 is used by its name, KMI_FLX_ERR808).
     /// </summary>
     public enum MessageIDList
     {
