@@ -116,20 +116,17 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             {
 				var frame1 = frames[iFrame1Iter];
                 var fts1 = kMatrixEntities.Frame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame1).First();
-                // The accessors are crossed: baseCycle1 reads CycleRepetition and cycleRepetition1
-                // reads BaseCycle, so below "baseCycle1" is the repetition (a power of two up to
-                // 64) and "cycleRepetition1" is the offset, which must be smaller than it.
-                int baseCycle1 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(fts1), this.formatProvider);
-                int cycleRepetition1 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.BaseCycle.GetValue(fts1), this.formatProvider);
+                int cycleRepetition1 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(fts1), this.formatProvider);
+                int baseCycle1 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.BaseCycle.GetValue(fts1), this.formatProvider);
                 int slotId1 = Convert.ToInt32(Frame.Data.SlotId.GetValue(frame1), this.formatProvider);
                 uint payloadLength1 = Convert.ToUInt32(Frame.Data.PayloadLength.GetValue(frame1), this.formatProvider);
                 EFrameTriggeringType frameTriggeringType = Frame.Data.FrameTriggeringType.GetValue(frame1).Value;
-                if (baseCycle1 != 1 && baseCycle1 != 2 && baseCycle1 != 4 && baseCycle1 != 8 && baseCycle1 != 16 && baseCycle1 != 32 && baseCycle1 != 64)
+                if (cycleRepetition1 != 1 && cycleRepetition1 != 2 && cycleRepetition1 != 4 && cycleRepetition1 != 8 && cycleRepetition1 != 16 && cycleRepetition1 != 32 && cycleRepetition1 != 64)
                 {
                     m_SendMessage(MessageIDList.PR_WrongCycleRepetition, MessagePriority.Error, this, new object[] { IdAcc.GetValue(frame1) });
                     throw new InvalidDataException();
                 }
-                if (cycleRepetition1 >= baseCycle1)
+                if (baseCycle1 >= cycleRepetition1)
                 {
                     m_SendMessage(MessageIDList.PR_WrongCycleRepetition, MessagePriority.Error, this, new object[] { IdAcc.GetValue(frame1) });
                     throw new InvalidDataException();
@@ -139,25 +136,21 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     var frame2 = frames[iFrame2Iter];
                     if (slotId1 == Frame.Data.SlotId.GetValue(frame2).Value)
                     {
-                        int b1 = baseCycle1;
-                        int c1 = cycleRepetition1;
-                        var tmp2 = Frame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame2).First();
-                        // Same crossed reading as for frame1: b2 is the repetition and c2 the
-                        // offset of frame2.
-                        int b2 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(tmp2), this.formatProvider);
-                        int c2 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.BaseCycle.GetValue(tmp2), this.formatProvider);
+                        var fts2 = Frame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame2).First();
+                        int cycleRepetition2 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(fts2), this.formatProvider);
+                        int baseCycle2 = Convert.ToInt32(AbsolutelyScheduledTiming.Data.BaseCycle.GetValue(fts2), this.formatProvider);
                         // Two frames on one slot meet when their offsets agree modulo the smaller
-                        // repetition; with powers of two that is the gcd. Example: b1 = 4, c1 = 1
-                        // and b2 = 8, c2 = 5 give |1 - 5| % 4 = 0, a collision in cycle 5; c2 = 6
-                        // gives 1, no collision.
+                        // repetition; with powers of two that is the gcd. Example: cycleRepetition1 = 4,
+                        // baseCycle1 = 1 and cycleRepetition2 = 8, baseCycle2 = 5 give |1 - 5| % 4 = 0,
+                        // a collision in cycle 5; baseCycle2 = 6 gives 1, no collision.
                         int result;
-                        if (b1 > b2)
+                        if (cycleRepetition1 > cycleRepetition2)
                         {
-                            result = Math.Abs(c1 - c2) % b2;
+                            result = Math.Abs(baseCycle1 - baseCycle2) % cycleRepetition2;
                         }
                         else
                         {
-                            result = Math.Abs(c1 - c2) % b1;
+                            result = Math.Abs(baseCycle1 - baseCycle2) % cycleRepetition1;
                         }
                         if (result == 0)
                         {
@@ -293,11 +286,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     //This avoids that not-multiplexed and multiplexed signals overlap
                     for (int signalIter2 = signalIter1 + 1; signalIter2 < signalInstancesInFrame.Count; signalIter2++)
                     {
-                        var coudingChildren = signalInstancesInFrame[signalIter2];
+                        var signalInstance2 = signalInstancesInFrame[signalIter2];
                         // Only pairs where at least one signal has no sub-frame are compared, so
                         // multiplexed signals are tested against static ones but never against each
                         // other here; those pairs are handled per sub-frame above.
-                        if ((SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(coudingChildren).Count() == 0 || SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(signalInstance1).Count() == 0) && CompareSignalsOverlaping(coudingChildren, signalInstance1))
+                        if ((SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(signalInstance2).Count() == 0 || SignalInstance.Relations.IsChildOfKMatrixSubFrame.Children(signalInstance1).Count() == 0) && CompareSignalsOverlaping(signalInstance2, signalInstance1))
                         {
                             m_SendMessage(MessageIDList.PR_SignalsOverlapping, MessagePriority.Error, this, new object[] { IdAcc.GetValue(frame1) });
                             throw new InvalidDataException();
