@@ -58,8 +58,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                     // Linear coding: phys = n0 + n1 * coded, so coded = (phys -
                                     // n0) / n1; e.g. phys 255, n0 -40, n1 0.5 gives 590. Float
                                     // types keep the unrounded double here.
-                                    double codedInvalidValue = (physInvalidValue - n0) / n1;
-                                    result = codedInvalidValue;
+                                    result = (physInvalidValue - n0) / n1;
                                 }
                                 catch
                                 {

@@ -277,8 +277,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         {
                             // Double division does not throw. n1 = 0 gives Infinity or NaN instead
                             // of null. Example: n0 = 10, n1 = 0.5, physical 60 gives 100.
-                            double invalidValueAsDouble = (invalidValue - n0) / n1;
-                            codedInvalidValue = invalidValueAsDouble;
+                            codedInvalidValue = (invalidValue - n0) / n1;
                         }
                         catch
                         {
@@ -294,8 +293,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             // 166.67 becomes 167. The result is boxed as decimal, not as the coded
                             // integer type. Convert.ToDecimal throws for Infinity, NaN or values
                             // outside the decimal range, and the catch then gives null.
-                            decimal invalidValueAsInteger = Convert.ToDecimal(Math.Round((invalidValue - n0) / n1), formatProvider);
-                            codedInvalidValue = invalidValueAsInteger;
+                            codedInvalidValue = Convert.ToDecimal(Math.Round((invalidValue - n0) / n1), formatProvider);
                         }
                         catch
                         {

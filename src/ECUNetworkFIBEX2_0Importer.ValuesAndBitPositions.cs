@@ -283,8 +283,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         private object CalculateCodedInvalidValueFromPhysicalInvalidValue(TorneTec.Hbc.Data.IObjectBase coding)
         {
             uint codeBitLength;
-            double minimum, maximum, invalidValue;
-            object physicalInvalidValue = null;
+            double n0, n1, invalidValue;
+            object codedInvalidValue = null;
             IKMatrixCodingData codingData = kMatrixEntities.Coding.Data;
             // These lookups take .Value directly, so each coding must carry a data type, a
             // conversion type and a bit length.
@@ -296,11 +296,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
             if (codedToPhysConvType == ECodedToPhysConversionType.LinearResolution)
             {
-                correct = double.TryParse(codingData.N0.GetValue(coding), NumberStyles.Float, formatProvider, out minimum);
+                correct = double.TryParse(codingData.N0.GetValue(coding), NumberStyles.Float, formatProvider, out n0);
 
                 if (correct)
                 {
-                    correct = double.TryParse(codingData.N1.GetValue(coding), NumberStyles.Float, formatProvider, out maximum);
+                    correct = double.TryParse(codingData.N1.GetValue(coding), NumberStyles.Float, formatProvider, out n1);
 
                     if (correct)
                     {
@@ -314,12 +314,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 {
                                     // Double division never throws. A zero N1 gives infinity or
                                     // NaN here instead of null.
-                                    double tempResult = (invalidValue - minimum) / maximum;
-                                    physicalInvalidValue = tempResult;
+                                    codedInvalidValue = (invalidValue - n0) / n1;
                                 }
                                 catch
                                 {
-                                    physicalInvalidValue = null;
+                                    codedInvalidValue = null;
                                 }
                             }
                             else
@@ -329,12 +328,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                     // Math.Round rounds halves to even, so 2.5 becomes 2.
                                     // Converting infinity or NaN to decimal throws, and the catch
                                     // then yields null.
-                                    decimal tempResult = Convert.ToDecimal(Math.Round((invalidValue - minimum) / maximum), formatProvider);
-                                    physicalInvalidValue = tempResult;
+                                    codedInvalidValue = Convert.ToDecimal(Math.Round((invalidValue - n0) / n1), formatProvider);
                                 }
                                 catch
                                 {
-                                    physicalInvalidValue = null;
+                                    codedInvalidValue = null;
                                 }
                             }
                         }
@@ -344,10 +342,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             else
             {
                 // Other conversion types keep the physical invalid value unscaled, as a string.
-                physicalInvalidValue = Convert.ToString(codingData.PhysInvalidValue.GetValue(coding), formatProvider);
+                codedInvalidValue = Convert.ToString(codingData.PhysInvalidValue.GetValue(coding), formatProvider);
             }
 
-            return physicalInvalidValue;
+            return codedInvalidValue;
         }
 
         private uint ConvertSawtoothVSMonotone(uint positionToBeConverted)

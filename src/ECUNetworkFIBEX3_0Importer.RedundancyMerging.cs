@@ -727,7 +727,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// </summary>
         object CalculateCodedInvalidValueFromPhysicalInvalidValue(IElement coding)
         {
-            object invalidValue = null; 
+            object codedInvalidValue = null; 
             EDataTypes codedValueDataType = (EDataTypes)coding.GetParameter("CodedDataType").Value;
             ECodedToPhysConversionType codedToPhysConversionType = (ECodedToPhysConversionType)coding.GetParameter("CodedToPhysConversionType").Value;
 
@@ -757,12 +757,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 {
                                     // Double division does not throw: N1 = 0 yields infinity or
                                     // NaN, and that is stored as the result.
-                                    double invalidValueAsDouble = (physInvalidValue - coefficientZero) / coefficientOne;
-                                    invalidValue = invalidValueAsDouble;
+                                    codedInvalidValue = (physInvalidValue - coefficientZero) / coefficientOne;
                                 }
                                 catch
                                 {
-                                    invalidValue = null;
+                                    codedInvalidValue = null;
                                 }
                             }
                             else
@@ -775,12 +774,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                     // conversion throws and the result falls back to null. Integer
                                     // codings get their value as a decimal, not as the coded data
                                     // type.
-                                    decimal invalidValueAsDecimal = Convert.ToDecimal(Math.Round((physInvalidValue - coefficientZero) / coefficientOne), m_formatProvider);
-                                    invalidValue = invalidValueAsDecimal;
+                                    codedInvalidValue = Convert.ToDecimal(Math.Round((physInvalidValue - coefficientZero) / coefficientOne), m_formatProvider);
                                 }
                                 catch
                                 {
-                                    invalidValue = null;
+                                    codedInvalidValue = null;
                                 }
                             }
                         }
@@ -790,10 +788,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             else
             {
                 // coding is a saw tooth function (or has no coding at all)
-                invalidValue = coding.GetParameter("PhysInvalidValue").Value.ToString();
+                codedInvalidValue = coding.GetParameter("PhysInvalidValue").Value.ToString();
             }
 
-            return invalidValue;
+            return codedInvalidValue;
         }
 
         // converts a bit position between sawtooth and monotone bit counting
