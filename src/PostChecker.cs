@@ -569,7 +569,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             uint numberOfStaticSlot = kMatrixEntitiesIfc.Cluster.Data.GNumberOfStaticSlots.GetValue(cluster).Value;
 
             IList<IObjectBase> ecus = new List<IObjectBase>();
-            IList<IObjectBase> outPorts = new List<IObjectBase>();
+            IList<IObjectBase> portFrameTriggerings = new List<IObjectBase>();
             IList<IObjectBase> frameTriggerings = new List<IObjectBase>();
             IList<IObjectBase> repeatedFrameTriggerings = new List<IObjectBase>();
 
@@ -592,16 +592,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 //find out ports to which frames are connected
                 foreach (IObjectBase ecu in ecus)
                 {
-                    outPorts.Clear();
+                    portFrameTriggerings.Clear();
                     foreach (IObjectBase outPort in kMatrixECUIfc.Relations.IsParentOfKMatrixOutPort.Children(ecu))
                     {
                         foreach (IObjectBase frameTriggering in kMatrixAbstractPortIfc.Relations.IsParentOfKMatrixFrame.Children(outPort))
                         {
-                            // Despite its name, outPorts collects distinct frame triggerings, not
-                            // ports.
-                            if (!outPorts.Contains(frameTriggering))
+                            if (!portFrameTriggerings.Contains(frameTriggering))
                             {
-                                outPorts.Add(frameTriggering);
+                                portFrameTriggerings.Add(frameTriggering);
                             }
                         }
                     }
@@ -609,7 +607,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     //find out frame Triggerings to analyze
                     frameTriggerings.Clear();
                     repeatedFrameTriggerings.Clear();
-                    foreach (IObjectBase frameTriggering1 in outPorts)
+                    foreach (IObjectBase frameTriggering1 in portFrameTriggerings)
                     {
                         if (!frameTriggerings.Contains(frameTriggering1))
                         {
@@ -618,7 +616,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 slotId = Convert.ToInt32(kMatrixFrameIfc.Data.SlotId.GetValue(frameTriggering1), formatProvider);
                                 if (slotId <= numberOfStaticSlot)
                                 {
-                                    foreach (IObjectBase frameTriggering2 in outPorts)
+                                    foreach (IObjectBase frameTriggering2 in portFrameTriggerings)
                                     {
                                         slotId = Convert.ToInt32(kMatrixFrameIfc.Data.SlotId.GetValue(frameTriggering2), formatProvider);
                                         // Triggerings match on their FibexId; different objects
