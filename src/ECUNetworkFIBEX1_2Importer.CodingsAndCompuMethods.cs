@@ -298,8 +298,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         }
                         EDataTypes codedDataType = codingData.CodedDataType.GetValue(coding).Value;
                         // Byte fields, byte arrays and UNKNOWN skip the probe. For other types,
-                        // the value "0" is checked against the type and bit length. A non-null
-                        // result is taken as an error, and the type is downgraded to UNKNOWN.
+                        // the value "0" is checked against the type and bit length. A null result
+                        // (the value does not fit) makes the type downgrade to UNKNOWN.
                         if (!(codedDataType == EDataTypes.TYPE_BYTEFIELD || codedDataType == EDataTypes.TYPE_BYTEARRAY || codedDataType == EDataTypes.UNKNOWN ||
                             CheckValueCorrectness("0", codedDataType, Convert.ToUInt32(codingData.CodedBitLength.GetValue(coding), formatProvider)) != null))
                         {
