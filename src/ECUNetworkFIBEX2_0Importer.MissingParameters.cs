@@ -16,9 +16,6 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// <summary>
         /// Calculates the FlexRay parameters which are not or not accurately defined in the imported FIBEX description
         /// </summary>
-        /// <remarks>
-        /// Issue 16 
-        /// </remarks>
         protected override void CalculateMissingParameter()
         {
             IKMatrixCluster kMatrixCluster = kMatrixEntities.Cluster;
@@ -433,7 +430,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 }
             }
             {
-                // Fill missing data concerning wakeup (issue 30)
+                // Fill missing data concerning wakeup
                 StringBuilder sbConcatenateChannel = new StringBuilder();
                 // Cluster-level GMacroInitialOffset, when present, overwrites both per-channel
                 // controller values, even ones that were imported.

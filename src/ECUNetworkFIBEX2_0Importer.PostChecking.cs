@@ -45,7 +45,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             IKMatrixCodingData codingData = coding.Data;
             IKMatrixAbstractPort inPort = this.kMatrixEntities.AbstractPort;
             IKMatrixCommunicationController communicationController = this.kMatrixEntities.CommunicationController;
-            #region BS-20974
+            #region Check that a communication controller exists
             // If there is no CommunicationController, the importer should stop its work and create the error message.
             bool isNoCommunicationControllerFound = true;
             // A single channel that parents a communication controller is enough; with no channels
@@ -71,7 +71,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             // cluster.
             IObjectBase clusterType = this.kMatrixEntities.Cluster.TopNodes.First();
 
-            #region BS-11267
+            #region Check the cycle length against the segment lengths
             double gdMacrotick = Convert.ToDouble(clusterData.GdMacrotick.GetValue(clusterType).Value, this.formatProvider);
             uint gdStaticSlot = clusterData.GdStaticSlot.GetValue(clusterType).Value;
             uint numberOfStaticSlots = clusterData.GNumberOfStaticSlots.GetValue(clusterType).Value;
@@ -396,7 +396,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         throw new InvalidDataException();
                     }
 
-                    #region BS-16560
+                    #region Check that signals outside subframes do not overlap
                     // A later signal that belongs to a subframe is skipped here, since subframe
                     // signals are allowed to overlap with others.
                     for (int numberOfSignalInstance2 = (numberOfSignalInstance + 1); numberOfSignalInstance2 < signals.Count; numberOfSignalInstance2++)
@@ -428,7 +428,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 }
             }
 
-            #region BS-17947
+            #region Check that signal short names are unique
             // Short names must be unique among all signals; the pairwise scan is quadratic in the
             // number of signals.
             var signalsType = this.kMatrixEntities.Signal.TopNodes.ToList();
@@ -513,7 +513,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                 }
             }
-            #region BS-17691
+            #region Check the invalid value of each coding
 
             foreach (IObjectBase code in this.kMatrixEntities.Coding.TopNodes)
             {
@@ -666,7 +666,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                 }
 
-                #region BS-22253
+                #region Decide whether the physical data type is usable
                 // Reset for every coding first, so usability is only true when one of the rules
                 // below grants it.
                 coding.Data.IsPhysicalDataTypeUsable.SetValue(code, false);
