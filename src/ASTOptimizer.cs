@@ -30,9 +30,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// </summary>
         public static void OptimizePDUASTs(IObjectBase PDU, out IList<int> BC, out IList<int> CR, IDictionary<IList<IObjectBase>, IObjectBase> LPDUList, IKMatrixEntities kMatrixEntities)
         {
-            IKMatrixLPDU lpduIFC = (IKMatrixLPDU)kMatrixEntities.LPDU;
-            IKMatrixFrame frameIFC = (IKMatrixFrame)kMatrixEntities.Frame;
-            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = (IKMatrixAbsolutelyScheduledTiming)kMatrixEntities.AbsolutelyScheduledTiming;
+            IKMatrixLPDU lpduIFC = kMatrixEntities.LPDU;
+            IKMatrixFrame frameIFC = kMatrixEntities.Frame;
+            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = kMatrixEntities.AbsolutelyScheduledTiming;
 
             IList<bool> result;
             result = new List<bool>(64);
@@ -143,9 +143,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// </summary>
         public static void OptimizeBusDataImporterASTs(SendMessage sendMessage, IKMatrixEntities kMatrixEntities)
         {
-            IKMatrixFrame frameIFC = (IKMatrixFrame)kMatrixEntities.Frame;
-            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = (IKMatrixAbsolutelyScheduledTiming)kMatrixEntities.AbsolutelyScheduledTiming;
-            IKMatrixAbstractPort abstractPortIFC = (IKMatrixAbstractPort)kMatrixEntities.AbstractPort;
+            IKMatrixFrame frameIFC = kMatrixEntities.Frame;
+            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = kMatrixEntities.AbsolutelyScheduledTiming;
+            IKMatrixAbstractPort abstractPortIFC = kMatrixEntities.AbstractPort;
             int[] CycleRepetitions = { 1, 2, 4, 8, 16, 32, 64 };
             IPduInstancesPerFibexId ipdus = new IPduInstancesPerFibexId();
 
@@ -376,11 +376,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             {
                 return;
             }
-            IKMatrixFrame frameIFC = (IKMatrixFrame)kMatrixEntities.Frame;
-            IKMatrixFrameMultiplexer frameMultiplexerIFC = (IKMatrixFrameMultiplexer)kMatrixEntities.FrameMultiplexer;
-            IKMatrixSubFrame subFrameIFC = (IKMatrixSubFrame)kMatrixEntities.SubFrame;
-            IDataAccessor<string> kMatrixElementId = (IDataAccessor<string>)kMatrixEntities.Element.Data.FibexId;
-            IKMatrixTransmissionModeDeclaration transmissionModeDeclarationIFC = (IKMatrixTransmissionModeDeclaration)kMatrixEntities.TransmissionModeDeclaration;
+            IKMatrixFrame frameIFC = kMatrixEntities.Frame;
+            IKMatrixFrameMultiplexer frameMultiplexerIFC = kMatrixEntities.FrameMultiplexer;
+            IKMatrixSubFrame subFrameIFC = kMatrixEntities.SubFrame;
+            IDataAccessor<string> kMatrixElementId = kMatrixEntities.Element.Data.FibexId;
+            IKMatrixTransmissionModeDeclaration transmissionModeDeclarationIFC = kMatrixEntities.TransmissionModeDeclaration;
             IObjectBase firstIpduInstanceOfFibexIdPerEcu = ipduInstancesOfFibexIdPerEcu[0];
             Int32 frameSlotPos = Convert.ToInt32(frameIFC.Data.SlotId.GetValue(firstIpduInstanceOfFibexIdPerEcu));
             // The id is built as "<fibexId>_<slot>_<BC>_<CR>". For example, fibexId "P1" in slot 5
@@ -540,8 +540,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         {
             IList<IObjectBase> result = new List<IObjectBase>();
 
-            IKMatrixSignalInstance signalInstanceIFC = (IKMatrixSignalInstance)kmatrixEntities.SignalInstance;
-            IDataAccessor<string> kMatrixElementId = (IDataAccessor<string>)kmatrixEntities.Element.Data.FibexId;
+            IKMatrixSignalInstance signalInstanceIFC = kmatrixEntities.SignalInstance;
+            IDataAccessor<string> kMatrixElementId = kmatrixEntities.Element.Data.FibexId;
 
             foreach (IObjectBase oldSignalInstance in abstractFrameRelationAccessor.IsParentOfKMatrixSignalInstance.Children(oldParentObject))
             {
@@ -585,8 +585,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             IObjectBase oldParentObject, IObjectBase newParentObject, string newIpduId, 
             IKMatrixAbstractFrameRelations abstractFrameRelationAccessor, IList<Tuple<IObjectBase, string>> entitiesToBeRenamed)
         {
-            IKMatrixTransmissionModeDeclaration transmissionModeDeclarationIFC = (IKMatrixTransmissionModeDeclaration)kmatrixEntities.TransmissionModeDeclaration;
-            IKMatrixTransmissionModeTiming transmissionModeTimingIFC = (IKMatrixTransmissionModeTiming)kmatrixEntities.TransmissionModeTiming;
+            IKMatrixTransmissionModeDeclaration transmissionModeDeclarationIFC = kmatrixEntities.TransmissionModeDeclaration;
+            IKMatrixTransmissionModeTiming transmissionModeTimingIFC = kmatrixEntities.TransmissionModeTiming;
 
             IObjectBase transmissionModeDeclarationOld = abstractFrameRelationAccessor.IsParentOfKMatrixTransmissionModeDeclaration.Children(oldParentObject).FirstOrDefault();
 
@@ -645,7 +645,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         /// </summary>
         public static void OptimizeASTs(SendMessage sendMessage, bool fibexPlus, IKMatrixEntities kMatrixEntities)
         {
-            IKMatrixFrame frameIFC = (IKMatrixFrame)kMatrixEntities.Frame;
+            IKMatrixFrame frameIFC = kMatrixEntities.Frame;
 
             // The list is copied first because frames are deleted inside the loop, and the live
             // TopNodes sequence would change while it is being enumerated.
@@ -831,11 +831,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         private static void CreateInstanceOfIPDU(IObjectBase oldIPDU, int BC, int CR,
             IKMatrixEntities kMatrixEntities)
         {
-            IKMatrixFrame frameIFC = (IKMatrixFrame)kMatrixEntities.Frame;
-            IKMatrixFrameMultiplexer frameMultiplexerIFC = (IKMatrixFrameMultiplexer)kMatrixEntities.FrameMultiplexer;
-            IKMatrixSubFrame subFrameIFC = (IKMatrixSubFrame)kMatrixEntities.SubFrame;
-            IKMatrixSignalInstance signalInstanceIFC = (IKMatrixSignalInstance)kMatrixEntities.SignalInstance;
-            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = (IKMatrixAbsolutelyScheduledTiming)kMatrixEntities.AbsolutelyScheduledTiming;
+            IKMatrixFrame frameIFC = kMatrixEntities.Frame;
+            IKMatrixFrameMultiplexer frameMultiplexerIFC = kMatrixEntities.FrameMultiplexer;
+            IKMatrixSubFrame subFrameIFC = kMatrixEntities.SubFrame;
+            IKMatrixSignalInstance signalInstanceIFC = kMatrixEntities.SignalInstance;
+            IKMatrixAbsolutelyScheduledTiming absolutelyScheduledTimingIFC = kMatrixEntities.AbsolutelyScheduledTiming;
             IDataAccessor<string> kMatrixElementId = kMatrixEntities.Element.Data.Id;
             // The clone id is "<frame id>_<BC>_<CR>". For example, frame "F" with BC 1 and CR 4
             // gives "F_1_4". The multiplexers, subframes and signal instances below get the same

@@ -244,7 +244,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     {
                         // First() throws InvalidOperationException when a frame has no parent
                         // LPDU, so every frame is expected to have one.
-                        IObjectBase pPCFrame_Transmi = (IObjectBase)frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
+                        IObjectBase pPCFrame_Transmi = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
                         bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(pPCFrame_Transmi), formatProvider);
 
                         if (frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(i).Count() == 0)
@@ -425,7 +425,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                     if (connectedWithChannel)
                     {
-                        IObjectBase pPCFrame_Transmi = (IObjectBase)frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
+                        IObjectBase pPCFrame_Transmi = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
                         bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(pPCFrame_Transmi), formatProvider);
 
                         if (frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(i).Count() == 0)

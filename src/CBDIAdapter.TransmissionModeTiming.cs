@@ -45,7 +45,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 IEventControlledTiming controlledTiming = sourceTransmissionModeTiming.EventControlledTiming;
                 if (cyclicTiming != null)
                 {
-                    IObjectBase targetObject2 = (IObjectBase)null;
+                    IObjectBase targetObject2 = null;
                     // Cyclic timings are keyed by the source ID and shared between modes. The
                     // range values are written only when the entity is first generated, so a later
                     // mode with the same ID keeps the first values and only gains a parent
@@ -71,7 +71,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 }
                 if (controlledTiming != null)
                 {
-                    IObjectBase targetObject2 = (IObjectBase)null;
+                    IObjectBase targetObject2 = null;
                     // Event timings are shared in the same way as cyclic ones. Debounce values
                     // come from whichever mode first creates the entity.
                     if (kMatrixEventControlledTiming.ContainsEntity(controlledTiming.ID))

@@ -289,7 +289,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         Signal = this.kMatrixEntities.SignalInstance.Relations.IsChildOfKMatrixSignal.Children(signal1).First();
         SignalCoding = this.kMatrixEntities.Signal.Relations.IsParentOfKMatrixCoding.Children(Signal).First();
 
-        codedBitLength1 = Convert.ToUInt32(((IKMatrixCodingData)kMatrixEntities.Coding.Data).CodedBitLength.GetValue(SignalCoding).Value, this.formatProvider);
+        codedBitLength1 = Convert.ToUInt32(kMatrixEntities.Coding.Data.CodedBitLength.GetValue(SignalCoding).Value, this.formatProvider);
       }
       else if (FrameMultiplexerAcc.CanHandleEntity(signal1))
       {
@@ -302,7 +302,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
       {
         SignalTable = this.kMatrixEntities.SignalInstance.Relations.IsChildOfKMatrixSignal.Children(signal2).First();
         SignalCoding2 = this.kMatrixEntities.Signal.Relations.IsParentOfKMatrixCoding.Children(SignalTable).First();
-        codedBitLength2 = Convert.ToUInt32(((IKMatrixCodingData)kMatrixEntities.Coding.Data).CodedBitLength.GetValue(SignalCoding2).Value, this.formatProvider);
+        codedBitLength2 = Convert.ToUInt32(kMatrixEntities.Coding.Data.CodedBitLength.GetValue(SignalCoding2).Value, this.formatProvider);
 
       }
       else if (FrameMultiplexerAcc.CanHandleEntity(signal2))

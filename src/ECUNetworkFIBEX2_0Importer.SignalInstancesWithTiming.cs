@@ -59,15 +59,15 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
             // The frame must already have a slot ID and at least one absolutely scheduled timing
             // child; otherwise .Value or First() throws.
-            var mSlotID1 = ((IDataMapper<IObjectBase, int?>)kMatrixFrame.Data.SlotId).GetValue(frame);
+            var mSlotID1 = kMatrixFrame.Data.SlotId.GetValue(frame);
 
             frameSlotID = mSlotID1.Value;
 
             IObjectBase obj1 = kMatrixFrame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame).First();
-            var baseCycle1 = ((IDataMapper<IObjectBase, int?>)kMatrixAbsolutelyScheduledTiming.Data.BaseCycle).GetValue(obj1);
+            var baseCycle1 = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1);
             frameBaseCycle = baseCycle1.Value;
 
-            frameCycleRepetition = ((IDataMapper<IObjectBase, int?>)kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition).GetValue(obj1).Value;
+            frameCycleRepetition = kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(obj1).Value;
 
             // The ID depends on slot, base cycle and repetition, so one FIBEX signal instance
             // placed in frames with different timing gives separate objects.
@@ -145,21 +145,21 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             IObjectBase siSignalInstance;
             IObjectBase obj1;
 
-            var mSlotID1 = ((IDataMapper<IObjectBase, int?>)kMatrixFrame.Data.SlotId).GetValue(frame);
+            var mSlotID1 = kMatrixFrame.Data.SlotId.GetValue(frame);
 
             frameSlotID = mSlotID1.Value;
 
             obj1 = kMatrixFrame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame).First();
-            var baseCycle1 = ((IDataMapper<IObjectBase, int?>)kMatrixAbsolutelyScheduledTiming.Data.BaseCycle).GetValue(obj1);
+            var baseCycle1 = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1);
             frameBaseCycle = baseCycle1.Value;
 
-            frameCycleRepetition = ((IDataMapper<IObjectBase, int?>)kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition).GetValue(obj1).Value;
+            frameCycleRepetition = kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(obj1).Value;
 
             // FIBEX+ specific part
             if (m_FIBEXPlusImporter != null)
             {
-                hSignalInstsanceTotalBitCount1 = Convert.ToInt16(((IDataMapper<IObjectBase, short?>)kMatrixAbsolutelyScheduledTiming.Data.PDUUpdateBitPosition).GetValue(obj1), formatProvider);
-                siSignalInstancePDULength1 = Convert.ToUInt16(((IDataMapper<IObjectBase, ushort?>)kMatrixAbsolutelyScheduledTiming.Data.PDUPosition).GetValue(obj1), formatProvider);
+                hSignalInstsanceTotalBitCount1 = Convert.ToInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUUpdateBitPosition.GetValue(obj1), formatProvider);
+                siSignalInstancePDULength1 = Convert.ToUInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUPosition.GetValue(obj1), formatProvider);
                 PDUUpdateBitPosition1 = hSignalInstsanceTotalBitCount1;
                 PDUPosition1 = siSignalInstancePDULength1;
             }
@@ -176,7 +176,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             siSignalInstance = kMatrixSignalInstance.Generate(lstrSigInst);
 
             // set the fibex ID
-            ((IDataMapper<IObjectBase, string>)kMatrixSignalInstance.Data.FibexId).SetValue(siSignalInstance, XmlSignalInstanceId);
+            kMatrixSignalInstance.Data.FibexId.SetValue(siSignalInstance, XmlSignalInstanceId);
 
             // set the parent frame
             kMatrixFrame.Relations.IsParentOfKMatrixSignalInstance.Add(siSignalInstance, frame);
@@ -274,14 +274,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     XmlNode xmlFTParent = XmlFrameTriggering.ParentNode.ParentNode;
                     if (XmlFrameTriggering.SelectSingleNode("./fx:FRAME-REF", m_XmlNamespaceManager) != null)
                     {
-                        int slotFrame = Convert.ToInt32(((IDataMapper<IObjectBase, int?>)kMatrixFrame.Data.SlotId).GetValue(myFrame));
+                        int slotFrame = Convert.ToInt32(kMatrixFrame.Data.SlotId.GetValue(myFrame));
 
                         // On a two-channel system a triggering whose parent's last child reads "B"
                         // is checked against the channel 2 triggering fields; every other case
                         // uses the channel 1 fields.
                         if (isTwoChannelSystem && Convert.ToChar(xmlFTParent.LastChild.InnerText.Trim(), formatProvider) == 'B')
                         {
-                            EFrameTriggeringType? myFrTrigType = ((IDataMapper<IObjectBase, EFrameTriggeringType?>)kMatrixFrame.Data.FrameTriggeringTypeCh2).GetValue(myFrame);
+                            EFrameTriggeringType? myFrTrigType = kMatrixFrame.Data.FrameTriggeringTypeCh2.GetValue(myFrame);
                             // No triggering type on channel 2 yet means this frame has no timing
                             // there, so the timing is read from this triggering and the remaining
                             // checks are skipped.
@@ -293,19 +293,19 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             // The same triggering ID seen again is not a conflict; only a
                             // different triggering on a frame that already has a timing gives the
                             // redundant timing warning.
-                            if (lstrCompleteFrTrgID.Equals(((IDataMapper<IObjectBase, string>)kMatrixFrame.Data.FrameTriggeringIdCh2).GetValue(myFrame)))
+                            if (lstrCompleteFrTrgID.Equals(kMatrixFrame.Data.FrameTriggeringIdCh2.GetValue(myFrame)))
                             {
                                 continue;
                             }
                             base.m_SendMessage(MessageIDList.IMP_REDUNDATN_VALUES, MessagePriority.Warning, this, new object[]
 			{
 			"Timings",
-			((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(myFrame)
+			this.FibexIdAcc.GetValue(myFrame)
 			});
                         }
                         else
                         {
-                            EFrameTriggeringType? myFrTrigType = ((IDataMapper<IObjectBase, EFrameTriggeringType?>)kMatrixFrame.Data.FrameTriggeringType).GetValue(myFrame);
+                            EFrameTriggeringType? myFrTrigType = kMatrixFrame.Data.FrameTriggeringType.GetValue(myFrame);
                             // Same rule as for channel B: the first triggering sets the timing,
                             // the same ID is ignored, and a different ID only warns without
                             // overwriting.
@@ -314,14 +314,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 ExploreTriggeringTiming(XmlFrameTriggering, myFrame, slotFrame);
                                 continue;
                             }
-                            if (lstrCompleteFrTrgID.Equals(((IDataMapper<IObjectBase, string>)kMatrixFrame.Data.FrameTriggeringId).GetValue(myFrame)))
+                            if (lstrCompleteFrTrgID.Equals(kMatrixFrame.Data.FrameTriggeringId.GetValue(myFrame)))
                             {
                                 continue;
                             }
                             base.m_SendMessage(MessageIDList.IMP_REDUNDATN_VALUES, MessagePriority.Warning, this, new object[]
 			{
 			"Timings",
-			((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(myFrame)
+			this.FibexIdAcc.GetValue(myFrame)
 			});
                         }
                     }
@@ -335,7 +335,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             throw new InvalidDataException();
                         }
 
-                        int slotFrame = Convert.ToInt32(((IDataMapper<IObjectBase, int?>)kMatrixFrame.Data.SlotId).GetValue(myFrame));
+                        int slotFrame = Convert.ToInt32(kMatrixFrame.Data.SlotId.GetValue(myFrame));
 
                         // Only the sub-frame whose FIBEX ID matches the SUB-FRAME-REF gets its
                         // timing checked or set; the frame's other sub-frames are left as they
@@ -344,42 +344,42 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         {
                             foreach (IObjectBase obj in kMatrixFrameMultiplexer.Relations.IsParentOfKMatrixSubFrame.Children(multiplexer))
                             {
-                                if (((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(obj).Equals(lstrSubFrameRef))
+                                if (this.FibexIdAcc.GetValue(obj).Equals(lstrSubFrameRef))
                                 {
                                     if (isTwoChannelSystem && Convert.ToChar(xmlFTParent.LastChild.InnerText.Trim(), formatProvider) == 'B')
                                     {
-                                        EFrameTriggeringType? myFrTrigType = ((IDataMapper<IObjectBase, EFrameTriggeringType?>)kMatrixSubFrame.Data.FrameTriggeringTypeCh2).GetValue(obj);
+                                        EFrameTriggeringType? myFrTrigType = kMatrixSubFrame.Data.FrameTriggeringTypeCh2.GetValue(obj);
                                         if (!myFrTrigType.HasValue)
                                         {
                                             ExploreTriggeringTiming(XmlFrameTriggering, obj, slotFrame);
                                             continue;
                                         }
-                                        if (lstrCompleteFrTrgID.Equals(((IDataMapper<IObjectBase, string>)kMatrixSubFrame.Data.FrameTriggeringIdCh2).GetValue(obj)))
+                                        if (lstrCompleteFrTrgID.Equals(kMatrixSubFrame.Data.FrameTriggeringIdCh2.GetValue(obj)))
                                         {
                                             continue;
                                         }
                                         base.m_SendMessage(MessageIDList.IMP_REDUNDATN_VALUES_SUBFRAME, MessagePriority.Warning, this, new object[]
 					{
 					"Timings",
-					((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(obj)
+					this.FibexIdAcc.GetValue(obj)
 					});
                                     }
                                     else
                                     {
-                                        EFrameTriggeringType? myFrTrigType = ((IDataMapper<IObjectBase, EFrameTriggeringType?>)kMatrixSubFrame.Data.FrameTriggeringType).GetValue(obj);
+                                        EFrameTriggeringType? myFrTrigType = kMatrixSubFrame.Data.FrameTriggeringType.GetValue(obj);
                                         if (!myFrTrigType.HasValue)
                                         {
                                             ExploreTriggeringTiming(XmlFrameTriggering, obj, slotFrame);
                                             continue;
                                         }
-                                        if (lstrCompleteFrTrgID.Equals(((IDataMapper<IObjectBase, string>)kMatrixSubFrame.Data.FrameTriggeringId).GetValue(obj)))
+                                        if (lstrCompleteFrTrgID.Equals(kMatrixSubFrame.Data.FrameTriggeringId.GetValue(obj)))
                                         {
                                             continue;
                                         }
                                         base.m_SendMessage(MessageIDList.IMP_REDUNDATN_VALUES_SUBFRAME, MessagePriority.Warning, this, new object[]
 					{
 					"Timings",
-					((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(obj)
+					this.FibexIdAcc.GetValue(obj)
 					});
                                     }
                                 }
@@ -406,7 +406,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                     if (mOutPortCounter == 2)
                     {
-                        if (((IDataMapper<IObjectBase, string>)IdAcc).GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[0]).First()).Equals(((IDataMapper<IObjectBase, string>)IdAcc).GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[1]).First())))
+                        if (IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[0]).First()).Equals(IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[1]).First())))
 			{
 			bTooMuchFrames = true;
 			}
@@ -420,14 +420,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                 }
                 // Every frame has to carry a content type; a missing one throws.
-                EFrameContentType mContentType = ((IDataMapper<IObjectBase, EFrameContentType?>)kMatrixFrame.Data.FrameContentType).GetValue(frame).Value;
+                EFrameContentType mContentType = kMatrixFrame.Data.FrameContentType.GetValue(frame).Value;
                 // Network management frames are sent by several nodes on purpose, so they never
                 // raise the several-senders warning.
                 if (bTooMuchFrames && mContentType != EFrameContentType.NetworkManagement && mContentType != EFrameContentType.NetworkManagement_Compatibility)
                 {
                     base.m_SendMessage(MessageIDList.IMP_FRAME_SENT_BY_SEVERAL_PORTS, MessagePriority.Warning, this, new object[]
 			     {
-			    ((IDataMapper<IObjectBase, string>)this.FibexIdAcc).GetValue(frame)
+			    this.FibexIdAcc.GetValue(frame)
 			     });
                 }
             }
