@@ -176,16 +176,16 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                     foreach (IObjectBase ispduInPort in ispduInPorts)
                     {
-                        IObjectBase absPort = kMatrixEntities.AbstractPort.Relations.IsChildOfKMatrixChannel.Children(ispduInPort).FirstOrDefault();
-                        if (absPort != null)
+                        IObjectBase channel = kMatrixEntities.AbstractPort.Relations.IsChildOfKMatrixChannel.Children(ispduInPort).FirstOrDefault();
+                        if (channel != null)
                         {
                             // When the channel has no FlexRay channel name, the frame is grouped
                             // under channel 'A'.
                             char flexRayChannelName = 'A';
-                            char? s = kMatrixEntities.Channel.Data.FlexRayChannelName.GetValue(absPort);
-                            if (s != null)
+                            char? channelNameValue = kMatrixEntities.Channel.Data.FlexRayChannelName.GetValue(channel);
+                            if (channelNameValue != null)
                             {
-                                flexRayChannelName = (char)s;
+                                flexRayChannelName = (char)channelNameValue;
                             }
 
                             IEnumerable<IObjectBase> communicationController = abstractPortIFC.Relations.IsChildOfKMatrixCommunicationController.Children(ispduInPort);

@@ -339,10 +339,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     // Enumerable.First throws if the port has no controller.
                     if (querryResult.Count() > 0)
                     {
-                        IObjectBase kMatrixOutPortObj = kMatrixEntities.OutPort.Relations.IsChildOfKMatrixCommunicationController.Children(querryResult.First()).First();
-                        if (kMatrixCommunicationControllerData.PKeySlotId.GetValue(kMatrixOutPortObj) != null)
+                        IObjectBase outPortController = kMatrixEntities.OutPort.Relations.IsChildOfKMatrixCommunicationController.Children(querryResult.First()).First();
+                        if (kMatrixCommunicationControllerData.PKeySlotId.GetValue(outPortController) != null)
                         {
-                            int iPKeySlotId = Convert.ToInt32(kMatrixCommunicationControllerData.PKeySlotId.GetValue(kMatrixOutPortObj), this.formatProvider);
+                            int iPKeySlotId = Convert.ToInt32(kMatrixCommunicationControllerData.PKeySlotId.GetValue(outPortController), this.formatProvider);
 
                             // A frame is a sync or startup frame only when it sits in its
                             // controller's key slot. The key slot must also lie inside the static
@@ -351,12 +351,12 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             {
                                 if (iPKeySlotId <= gNumberOfStaticSlotsClusterData)
                                                         {
-                                    if (Convert.ToBoolean(kMatrixCommunicationControllerData.PKeySlotUsedForSync.GetValue(kMatrixOutPortObj), this.formatProvider))
+                                    if (Convert.ToBoolean(kMatrixCommunicationControllerData.PKeySlotUsedForSync.GetValue(outPortController), this.formatProvider))
                                                             {
                                         kMatrixFrameData.IsSyncFrame.SetValue(kMatrixFrameobj, true);
                                     }
 
-                                    if (Convert.ToBoolean(kMatrixCommunicationControllerData.PKeySlotUsedForStartup.GetValue(kMatrixOutPortObj), this.formatProvider))
+                                    if (Convert.ToBoolean(kMatrixCommunicationControllerData.PKeySlotUsedForStartup.GetValue(outPortController), this.formatProvider))
                                                         {
                                         kMatrixFrameData.IsStartUpFrame.SetValue(kMatrixFrameobj, true);
                                     }
@@ -364,7 +364,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                                     }
                                 else
                                 {
-                                    m_SendMessage(MessageIDList.KeyslotOutsideStaticPart, MessagePriority.Warning, this, IdAcc.GetValue(kMatrixOutPortObj));
+                                    m_SendMessage(MessageIDList.KeyslotOutsideStaticPart, MessagePriority.Warning, this, IdAcc.GetValue(outPortController));
                                                         }
                                                         }
                         }

@@ -770,13 +770,13 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     // A controller with a key slot should send a frame in that slot through one of
                     // its out-ports; if none is found, a Warning is sent but the import goes on.
                     bool existFrameContainingOutPort = false;
-                    foreach (var outPorts in communicationController.Relations.IsParentOfKMatrixOutPort.Children(communicationControllers[ecuIndex]))
+                    foreach (var outPort in communicationController.Relations.IsParentOfKMatrixOutPort.Children(communicationControllers[ecuIndex]))
                     {
-                        foreach (var frameType in inPort.Relations.IsParentOfKMatrixFrame.Children(outPorts))
+                        foreach (var frameType in inPort.Relations.IsParentOfKMatrixFrame.Children(outPort))
                         {
-                            var frameValue = frame.Data.SlotId.GetValue(frameType).Value;
-                            var ecuTypeValue = communicationController.Data.PKeySlotId.GetValue(communicationControllers[ecuIndex]).Value;
-                            if (!(Convert.ToInt32(frameValue, this.formatProvider) != Convert.ToInt32(ecuTypeValue, this.formatProvider)))
+                            var frameSlotId = frame.Data.SlotId.GetValue(frameType).Value;
+                            var keySlotId = communicationController.Data.PKeySlotId.GetValue(communicationControllers[ecuIndex]).Value;
+                            if (!(Convert.ToInt32(frameSlotId, this.formatProvider) != Convert.ToInt32(keySlotId, this.formatProvider)))
                             {
                                 existFrameContainingOutPort = true;
                             }

@@ -392,9 +392,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             foreach (IObjectBase frame in lFrames)
             {
                 bool bTooMuchFrames = false;
-                var frameList = kMatrixFrame.Relations.IsChildOfKMatrixOutPort.Children(frame).ToList();
+                var outPortsOfFrame = kMatrixFrame.Relations.IsChildOfKMatrixOutPort.Children(frame).ToList();
 
-                int mOutPortCounter = frameList.Count;
+                int mOutPortCounter = outPortsOfFrame.Count;
                 // With two channels a frame may have one out-port on each channel, so two ports
                 // are allowed only when their channels differ; three or more, or two on the same
                 // channel, count as too many senders.
@@ -406,7 +406,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     }
                     if (mOutPortCounter == 2)
                     {
-                        if (IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[0]).First()).Equals(IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(frameList[1]).First())))
+                        if (IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(outPortsOfFrame[0]).First()).Equals(IdAcc.GetValue(kMatrixAbstractPort.Relations.IsChildOfKMatrixChannel.Children(outPortsOfFrame[1]).First())))
 			{
 			bTooMuchFrames = true;
 			}

@@ -204,15 +204,15 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             {
                foreach (IObjectBase AST in KMatrixFrame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame))
                {
-                  int tmpBaseCylcle = Convert.ToInt32(KMatrixAS.Data.BaseCycle.GetValue(AST), formatProvider);
-                  int tmpCycleRepetition = Convert.ToInt32(KMatrixAS.Data.CycleRepetition.GetValue(AST), formatProvider);
+                  int baseCycle = Convert.ToInt32(KMatrixAS.Data.BaseCycle.GetValue(AST), formatProvider);
+                  int cycleRepetition = Convert.ToInt32(KMatrixAS.Data.CycleRepetition.GetValue(AST), formatProvider);
                   for (int i = 0; i < 64; i++)
                   {
                      // Cycle i uses this timing when i is congruent to the base cycle modulo the
                      // repetition. C# % keeps the sign of the dividend, so with base 4 and
                      // repetition 8, i = 0 gives -4 % 8 = -4 and is skipped, while i = 4, 12, 20
                      // ... 60 are hit. A repetition of zero throws DivideByZeroException.
-                     if ((i - tmpBaseCylcle) % tmpCycleRepetition == 0)
+                     if ((i - baseCycle) % cycleRepetition == 0)
                      {
                         if (ASsByCycle[i] == null)
                         {
