@@ -239,10 +239,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
             foreach (XmlNode Frame in XmlFrames)
             {
-                // Despite the name, this is the ID of the enclosing CHANNEL, two levels above the
-                // frame triggering. It is used below to look up PDU triggerings on that same
-                // channel.
-                String XmlClusterId = XmlFrameTriggering.ParentNode.ParentNode.Attributes["ID"].Value.Trim();
+                // The ID of the enclosing CHANNEL, two levels above the frame triggering. It is
+                // used below to look up PDU triggerings on that same channel.
+                String XmlChannelId = XmlFrameTriggering.ParentNode.ParentNode.Attributes["ID"].Value.Trim();
                 String XmlPDURef = Frame.Attributes["ID-REF"].Value.Trim();
 
                 if (false == ExploreCompleteXmlPDUTriggering(XmlFrameTriggering, null, XmlPDURef, portId))
@@ -256,7 +255,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 // normalize-space mirrors the Trim applied to the ids, so ids with surrounding
                 // whitespace in the file still match.
                 m_StringBld.Append("/fx:FIBEX/fx:ELEMENTS/fx:CHANNELS/fx:CHANNEL[normalize-space(@ID) = '");
-                m_StringBld.Append(XmlClusterId);
+                m_StringBld.Append(XmlChannelId);
                 m_StringBld.Append("']");
                 m_StringBld.Append("/fx:PDU-TRIGGERINGS/fx:PDU-TRIGGERING/fx:PDU-REF[normalize-space(@ID-REF) = '");
                 m_StringBld.Append(XmlPDURef);
@@ -264,7 +263,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 XmlNodeList XmlpduTriggerings = m_XmlRoot.SelectNodes(m_StringBld.ToString(), m_XmlNamespaceManager);
                 // The network element is reached from the port through its first Connector parent.
                 // The port must therefore already hang under a connector and a network.
-                IElement port = m_ECUNetworkData.GetElement(portId).GetParents(EElementType.Connector)[0].GetParents(EElementType.ECUNetwork)[0];
+                IElement ecuNetwork = m_ECUNetworkData.GetElement(portId).GetParents(EElementType.Connector)[0].GetParents(EElementType.ECUNetwork)[0];
                 // END {check if all Signal-Instances are transmitted by the channel represented by portId}
 
                 IList<IElementSuperUser> PDUs = GetPDUs(XmlFrameTriggering, XmlPDURef, out IList<IElementSuperUser> FrameCouplingPDUs, true);
@@ -294,14 +293,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         {
                             foreach (IElementSuperUser pdu in FrameCouplingPDUs)
                             {
-                                ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, port);
+                                ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, ecuNetwork);
                             }
                             continue;
                         }
 
                         foreach (IElementSuperUser pdu in PDUs)
                         {
-                            ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, port);
+                            ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, ecuNetwork);
                         }
                     }
                 }
@@ -314,7 +313,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     {
                         m_StringBld.Length = 0;
                         m_StringBld.Append("/fx:FIBEX/fx:ELEMENTS/fx:CHANNELS/fx:CHANNEL[normalize-space(@ID) = '");
-                        m_StringBld.Append(XmlClusterId);
+                        m_StringBld.Append(XmlChannelId);
                         m_StringBld.Append("']");
                         m_StringBld.Append("/fx:PDU-TRIGGERINGS/fx:PDU-TRIGGERING/fx:PDU-REF[normalize-space(@ID-REF) = '");
                         m_StringBld.Append(pdu.GetParameter("FibexId").Value.ToString());
@@ -324,7 +323,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         {
                             foreach (XmlNode XmlpduTriggering in XmlpduTriggerings)
                             {
-                                ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, port);
+                                ExploreXmlPDUTriggering(XmlpduTriggering.ParentNode, pdu, ecuNetwork);
                             }
                         }
                     }
@@ -496,7 +495,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
         {
             // Same lookup as in ExploreCompleteXmlFrameTriggering. The port must already have a
             // Connector parent with an ECU network parent.
-            IElement port = m_ECUNetworkData.GetElement(portId).GetParents(EElementType.Connector)[0].GetParents(EElementType.ECUNetwork)[0];
+            IElement ecuNetwork = m_ECUNetworkData.GetElement(portId).GetParents(EElementType.Connector)[0].GetParents(EElementType.ECUNetwork)[0];
 
             if (null != XmlPDUTriggering)
             {
@@ -528,14 +527,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 {
                     foreach (IElementSuperUser pdu in FrameCouplingPDUs)
                     {
-                        ExploreXmlPDUTriggering(XmlPDUTriggering, pdu, port);
+                        ExploreXmlPDUTriggering(XmlPDUTriggering, pdu, ecuNetwork);
                     }
                 }
                 else
                 {
                     foreach (IElementSuperUser pdu in logicalPDUs)
                     {
-                        ExploreXmlPDUTriggering(XmlPDUTriggering, pdu, port);
+                        ExploreXmlPDUTriggering(XmlPDUTriggering, pdu, ecuNetwork);
                     }
                 }
             }
