@@ -59,13 +59,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
             // The frame must already have a slot ID and at least one absolutely scheduled timing
             // child; otherwise .Value or First() throws.
-            var mSlotID1 = kMatrixFrame.Data.SlotId.GetValue(frame);
-
-            frameSlotID = mSlotID1.Value;
+            frameSlotID = kMatrixFrame.Data.SlotId.GetValue(frame).Value;
 
             IObjectBase obj1 = kMatrixFrame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame).First();
-            var baseCycle1 = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1);
-            frameBaseCycle = baseCycle1.Value;
+            frameBaseCycle = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1).Value;
 
             frameCycleRepetition = kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(obj1).Value;
 
@@ -112,8 +109,6 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
             XmlNode signalInstanceElem;
 
-            short hSignalInstsanceTotalBitCount1;
-            ushort siSignalInstancePDULength1;
             short PDUUpdateBitPosition1;
             ushort PDUPosition1;
 
@@ -145,23 +140,18 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             IObjectBase siSignalInstance;
             IObjectBase obj1;
 
-            var mSlotID1 = kMatrixFrame.Data.SlotId.GetValue(frame);
-
-            frameSlotID = mSlotID1.Value;
+            frameSlotID = kMatrixFrame.Data.SlotId.GetValue(frame).Value;
 
             obj1 = kMatrixFrame.Relations.IsParentOfKMatrixAbsolutelyScheduledTiming.Children(frame).First();
-            var baseCycle1 = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1);
-            frameBaseCycle = baseCycle1.Value;
+            frameBaseCycle = kMatrixAbsolutelyScheduledTiming.Data.BaseCycle.GetValue(obj1).Value;
 
             frameCycleRepetition = kMatrixAbsolutelyScheduledTiming.Data.CycleRepetition.GetValue(obj1).Value;
 
             // FIBEX+ specific part
             if (m_FIBEXPlusImporter != null)
             {
-                hSignalInstsanceTotalBitCount1 = Convert.ToInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUUpdateBitPosition.GetValue(obj1), formatProvider);
-                siSignalInstancePDULength1 = Convert.ToUInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUPosition.GetValue(obj1), formatProvider);
-                PDUUpdateBitPosition1 = hSignalInstsanceTotalBitCount1;
-                PDUPosition1 = siSignalInstancePDULength1;
+                PDUUpdateBitPosition1 = Convert.ToInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUUpdateBitPosition.GetValue(obj1), formatProvider);
+                PDUPosition1 = Convert.ToUInt16(kMatrixAbsolutelyScheduledTiming.Data.PDUPosition.GetValue(obj1), formatProvider);
             }
 
             // generate it's ID
