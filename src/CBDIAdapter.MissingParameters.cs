@@ -244,8 +244,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     {
                         // First() throws InvalidOperationException when a frame has no parent
                         // LPDU, so every frame is expected to have one.
-                        IObjectBase pPCFrame_Transmi = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
-                        bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(pPCFrame_Transmi), formatProvider);
+                        IObjectBase parentLPDU = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
+                        bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(parentLPDU), formatProvider);
 
                         if (frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(i).Count() == 0)
                         {
@@ -425,8 +425,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                     if (connectedWithChannel)
                     {
-                        IObjectBase pPCFrame_Transmi = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
-                        bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(pPCFrame_Transmi), formatProvider);
+                        IObjectBase parentLPDU = frame.Relations.IsChildOfKMatrixLPDU.Children(i).First();
+                        bool pIsDynamicFlexRayFrame = Convert.ToBoolean(lpdu.Data.IsDynamicFlexRayFrame.GetValue(parentLPDU), formatProvider);
 
                         if (frame.Relations.IsParentOfKMatrixFrameMultiplexer.Children(i).Count() == 0)
                         {
