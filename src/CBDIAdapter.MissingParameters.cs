@@ -393,7 +393,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             }
                         }
 
-                        // Unknown is still written to the frame at line 348. This means the frame
+                        // Unknown is still written to the frame below. This means the frame
                         // type is never left empty after the loop.
                         if (pFCMC_Transmis == EFrameTriggeringType.Unknown)
                         {
@@ -725,8 +725,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     double dMicrotickToSample = Convert.ToDouble(dBit / adPropagationDelay, m_formatProvider);
                     double dMicrotick = Convert.ToDouble(commControlData.PdMicrotick.GetValue(l), formatProvider);
                     // This divides a microtick by an eighth of a bit, giving microticks per
-                    // sample. PdMicrotick must already be known, so the derivation at line 591 has
-                    // to run first.
+                    // sample. PdMicrotick must already be known, so its derivation from
+                    // PMicroPerMacroNom above has to run first.
                     double pDecodingCorrection = Convert.ToDouble(dMicrotick / dMicrotickToSample, m_formatProvider);
                     // The total delay in samples is divided by samples per microtick and rounded.
                     // Math.Round uses round-half-to-even. A zero microtick makes the divisor zero
