@@ -122,8 +122,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             #endregion
 
             #region remove frames with uncompatible FrameContentType
-            var frame2Remove1 = this.kMatrixEntities.Frame.TopNodes.ToList();
-            foreach (IObjectBase frameType in frame2Remove1)
+            var allFrames = this.kMatrixEntities.Frame.TopNodes.ToList();
+            foreach (IObjectBase frameType in allFrames)
             {
                 var contenttype = frame.Data.FrameContentType.GetValue(frameType);
                 var eFrameContentType = contenttype.Value;

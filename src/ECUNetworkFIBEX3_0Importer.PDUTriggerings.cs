@@ -348,10 +348,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                         // The new layout copies the cycle settings of the first existing layout
                         // and takes the same id prefix. For example, "X_0003" as the highest id
                         // gives the new id "X_0004".
-                        IElement ExistingExistingExistingExistingLayout = F.GetChildren(EElementType.Layout)[0];
-                        Object FrameBaseCycleLayout = ExistingExistingExistingExistingLayout.GetParameter("BaseCycle").Value;
-                        Object FrameCycleRepetitionLayout = ExistingExistingExistingExistingLayout.GetParameter("CycleRepetition").Value;
-                        string LayoutID = ExistingExistingExistingExistingLayout.Id;
+                        IElement existingLayout = F.GetChildren(EElementType.Layout)[0];
+                        Object FrameBaseCycleLayout = existingLayout.GetParameter("BaseCycle").Value;
+                        Object FrameCycleRepetitionLayout = existingLayout.GetParameter("CycleRepetition").Value;
+                        string LayoutID = existingLayout.Id;
                         LayoutID = LayoutID.Substring(0, LayoutID.Length - 4);
                         MaxLayoutCount++;
                         LayoutID = LayoutID + MaxLayoutCount.ToString().PadLeft(4, '0');

@@ -295,14 +295,14 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                }
                // Converts bits to whole bytes by rounding up, so 51 bits gives 7 bytes.
                KMatrixLPDU.Data.PayloadLength.SetValue(optLPDU, Convert.ToUInt32(Math.Ceiling(payLoad/8d)));
-               IList<int> BCments;
-               IList<int> CRments;
+               IList<int> baseCycles;
+               IList<int> cycleRepetitions;
                // Each base cycle and repetition pair returned becomes its own cloned LPDU
                // instance. The optimised LPDU is only a template and is deleted below.
-               ASTOptimizer.OptimizePDUASTs(optLPDU, out BCments, out CRments, optList, kMatrixEntities);
-               for (int i = 0; i < BCments.Count; i++)
+               ASTOptimizer.OptimizePDUASTs(optLPDU, out baseCycles, out cycleRepetitions, optList, kMatrixEntities);
+               for (int i = 0; i < baseCycles.Count; i++)
                {
-                  CreateInstanceOfLPDU(optLPDU, BCments[i], CRments[i], kMatrixEntities);
+                  CreateInstanceOfLPDU(optLPDU, baseCycles[i], cycleRepetitions[i], kMatrixEntities);
                }
             }
             // The templates are deleted only after every instance has been cloned, because
