@@ -96,10 +96,10 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                 {
                                     codingData.CodedInvalidValue.SetValue(coding, constr.FirstChild.InnerText.Trim());
                                 }
-                                // Both limits must be closed, which means interval type 0. An open
+                                // Both limits must be closed. An open
                                 // bound would exclude the very point that marks the invalid value.
-                                if (ConvertXmlLimitIntervalType(constr.FirstChild) != 0 ||
-                                    ConvertXmlLimitIntervalType(constr.LastChild) != 0)
+                                if (ConvertXmlLimitIntervalType(constr.FirstChild) != torneTec.FlexRayMM.FlexRayDataModel.Interfaces.EIntervalType.CLOSED ||
+                                    ConvertXmlLimitIntervalType(constr.LastChild) != torneTec.FlexRayMM.FlexRayDataModel.Interfaces.EIntervalType.CLOSED)
                                 {
                                     m_SendMessage((MessageIDList)848, MessagePriority.Warning, this, IdAcc.GetValue(coding));
                                     codingData.InvalidValueCorrectness.SetValue(coding, false);

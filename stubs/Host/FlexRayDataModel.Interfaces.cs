@@ -376,8 +376,8 @@ namespace torneTec.FlexRayMM.FlexRayDataModel.Interfaces
     /// <summary>Interval type of a limit.</summary>
     public enum EIntervalType
     {
-        // Closed must be 0: ECUNetworkFIBEX1_2Importer.CodingsAndCompuMethods.cs compares the interval type with 0
-        // ("both limits must be closed, which means interval type 0").
+        // ECUNetworkFIBEX1_2Importer.CodingsAndCompuMethods.cs checks that both limits of an invalid value
+        // are closed (CLOSED).
         Closed = 0,
         CLOSED = Closed,
 
