@@ -236,10 +236,10 @@ internal partial class CBDIAdapter : ECUNetworkFileReaderWorker
 
                 if (apKM.Relations.IsChildOfKMatrixChannel.Children(otPortList[1]).Count() > 0)
                 {
-                    var am = apKM.Relations.IsChildOfKMatrixChannel.Children(otPortList[1]).First();
+                    var secondChannel = apKM.Relations.IsChildOfKMatrixChannel.Children(otPortList[1]).First();
                     if (refchannel != null)
                     {
-                        result = refchannel.Equals(am);
+                        result = refchannel.Equals(secondChannel);
                     }
                 }
 

@@ -461,9 +461,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                     if (codedDatatype == EDataTypes.Opaque)
                     {
                         Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                        foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                        foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                         {
-                            m_SendMessage(MessageIDList.PR_Coding_InvalidValue_Version_Incorrect, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                            m_SendMessage(MessageIDList.PR_Coding_InvalidValue_Version_Incorrect, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                         }
                     }
                     else
@@ -479,9 +479,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             if (this.CheckValueCorrectness(codedInvalidValue.ToString(), codedDatatype, bitLength) == null)
                             {
                                 Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                                foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                 {
-                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                 }
                             }
                             else
@@ -507,9 +507,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                             if (this.CheckValueCorrectness(physInvalidValue.ToString(), codedDatatype, bitLength) == null)
                                             {
                                                 Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                                                foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                                foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                                 {
-                                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                                 }
                                             }
                                             else
@@ -546,17 +546,17 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                                         if (ratError)
                                         {
                                             Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                                            foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                            foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                             {
-                                                m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                                m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                             }
                                         }
                                         break;
                                     default:
                                         Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                                        foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                        foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                         {
-                                            m_SendMessage(MessageIDList.PR_Coding_InvalidValue_Version_Incorrect, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                            m_SendMessage(MessageIDList.PR_Coding_InvalidValue_Version_Incorrect, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                         }
                                         break;
                                 }
@@ -564,9 +564,9 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             else
                             {
                                 Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
-                                foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                 {
-                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                 }
                             }
                         }
@@ -577,24 +577,24 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                             Coding.Data.PhysInvalidValue.GetValue(coding) != null && 
                             Coding.Data.CodedInvalidValue.GetValue(coding) != null)
                         {
-                            object tmpCodedInvalidValue = this.CalculateCodedInvalidValueFromPhysicalInvalidValue(coding);
-                            object codedValueFromCodedInvalidValue = this.CheckValueCorrectness(Coding.Data.CodedInvalidValue.GetValue(coding).ToString(), codedDatatype, bitLength);
-                            if(tmpCodedInvalidValue == null)
+                            object calculatedCodedInvalidValue = this.CalculateCodedInvalidValueFromPhysicalInvalidValue(coding);
+                            object checkedCodedInvalidValue = this.CheckValueCorrectness(Coding.Data.CodedInvalidValue.GetValue(coding).ToString(), codedDatatype, bitLength);
+                            if(calculatedCodedInvalidValue == null)
                             {
                                 Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
                                 Coding.Data.CalculatedCodedInvalidValue.SetValue(coding, null);
-                                foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                 {
-                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                 }
                             }
-                            else if (tmpCodedInvalidValue.ToString() != codedValueFromCodedInvalidValue.ToString())
+                            else if (calculatedCodedInvalidValue.ToString() != checkedCodedInvalidValue.ToString())
                             {
                                 Coding.Data.InvalidValueCorrectness.SetValue(coding, false);
                                 Coding.Data.CalculatedCodedInvalidValue.SetValue(coding, null);
-                                foreach (var tmpCoded in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
+                                foreach (var codedSignal in Coding.Relations.IsChildOfKMatrixSignal.Children(coding))
                                 {
-                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(tmpCoded) });
+                                    m_SendMessage(MessageIDList.PR_invalidValueError, MessagePriority.Warning, this, new object[] { IdAcc.GetValue(coding), ShortNameAcc.GetValue(codedSignal) });
                                 }
                             }
                         }

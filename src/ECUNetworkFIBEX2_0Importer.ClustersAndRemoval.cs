@@ -293,8 +293,8 @@ namespace torneTec.FlexRayMM.KMatrixImporter
       }
       else if (FrameMultiplexerAcc.CanHandleEntity(signal1))
       {
-        var f = FrameMultiplexerAcc.Data.Length.GetValue(signal1);
-        codedBitLength1 = Convert.ToUInt32(f.Value, this.formatProvider);
+        var multiplexerLength = FrameMultiplexerAcc.Data.Length.GetValue(signal1);
+        codedBitLength1 = Convert.ToUInt32(multiplexerLength.Value, this.formatProvider);
       }
 
       bitPosition2 = Convert.ToUInt32(SignalInstanceAcc.Data.BitPosition.GetValue(signal2).Value, this.formatProvider);

@@ -715,12 +715,12 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                                 if (value0 != null && value1 != null)
                                 {
-                                    double temp0;
-                                    double temp1;
+                                    double n0;
+                                    double n1;
 
                                     // A LINEAR conversion is only usable when both coefficients
                                     // parse as numbers and N1 is not zero.
-                                    if (double.TryParse(value0, NumberStyles.Float, this.formatProvider, out temp0) && double.TryParse(value1, NumberStyles.Float, this.formatProvider, out temp1) && !temp1.Equals(0))
+                                    if (double.TryParse(value0, NumberStyles.Float, this.formatProvider, out n0) && double.TryParse(value1, NumberStyles.Float, this.formatProvider, out n1) && !n1.Equals(0))
                                     {
                                         coding.Data.IsPhysicalDataTypeUsable.SetValue(code, true);
                                     }
