@@ -18,15 +18,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
     #region CBDI_Access
 
     /// <summary>
-    /// Maps a signal-less standard PDU onto the port as complete K-Matrix frames and LPDUs.
+    /// Maps a signal-less standard PDU (with includeSignalPDU, any standard PDU) onto the port as
+    /// complete K-Matrix frames and LPDUs.
     /// Aggregated PDUs from GetPDUs take precedence over the plain PDU list when any exist.
     /// </summary>
-    private void ExploreCompletePDUTriggering(IFlexRayFrameTriggering sourceFrameTriggering, IIPDUTriggering sourcePDUTriggering, IObjectBase port)
-    {
-      this.ExploreCompletePDUTriggering(sourceFrameTriggering, sourcePDUTriggering, port, false);
-    }
-
-    private void ExploreCompletePDUTriggering(IFlexRayFrameTriggering sourceFrameTriggering, IIPDUTriggering sourcePDUTriggering, IObjectBase port, bool includeSignalPDU)
+    private void ExploreCompletePDUTriggering(IFlexRayFrameTriggering sourceFrameTriggering, IIPDUTriggering sourcePDUTriggering, IObjectBase port, bool includeSignalPDU = false)
     {
       IKMatrixAbstractPort _MAbstractPort = this.kMatrixEntities.AbstractPort;
 
