@@ -302,9 +302,12 @@ namespace torneTec.FlexRayMM.KMatrixImporter
 
                                                 // Renaming runs after deletion, so the target ids
                                                 // that the old instances held are free again by now.
+                                                // An id still held by what another group merged
+                                                // (the other channel or sender) stays with the GUID.
                                                 foreach (Tuple<IObjectBase, string> renamedObject in entitiesToBeRenamed)
                                                 {
-                                                    kMatrixEntities.Element.UpdateId(renamedObject.Item1, renamedObject.Item2);
+                                                    if (!kMatrixEntities.Element.ContainsEntity(renamedObject.Item2))
+                                                        kMatrixEntities.Element.UpdateId(renamedObject.Item1, renamedObject.Item2);
                                                 }
                                             }
                                         }        
@@ -393,7 +396,7 @@ namespace torneTec.FlexRayMM.KMatrixImporter
             {
                 // The merged id is still in use by an existing entity, so the clone gets a
                 // temporary GUID id. It receives mergedPduId later, when the caller applies
-                // entitiesToBeRenamed after the deletes.
+                // entitiesToBeRenamed after the deletes, if the deletes freed that id.
                 newIPdu = frameIFC.CloneEntity(firstIpduInstanceOfFibexIdPerEcu, Guid.NewGuid().ToString());
 
                 entitiesToBeRenamed.Add(new Tuple<IObjectBase, string>(newIPdu, mergedPduId));

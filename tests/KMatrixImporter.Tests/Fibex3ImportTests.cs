@@ -144,6 +144,32 @@ namespace KMatrixImporter.Tests
             Assert.Equal(new[] { "FR_MUX_10_1_4", "FR_MUX_10_3_4" }, Ids(E.Frame.Relations.IsChildOfKMatrixLPDU.Children(frame)));
         }
 
+        /// <summary>The engine PDU in cycles 0/2 and 1/2 on channel A and in the four cycles of repetition 4 on B: each channel merges to 0/1, into a frame with an id of its own.</summary>
+        [Fact]
+        public void ImportECUNetwork_PduMergedToTheSameCyclesOnBothChannels_KeepsEveryIdUnique()
+        {
+            string Timing(int baseCycle, int repetition) => "<fx:ABSOLUTELY-SCHEDULED-TIMING><fx:SLOT-ID>5</fx:SLOT-ID><fx:BASE-CYCLE>" + baseCycle
+                + "</fx:BASE-CYCLE><fx:CYCLE-REPETITION>" + repetition + "</fx:CYCLE-REPETITION></fx:ABSOLUTELY-SCHEDULED-TIMING>";
+            string text = File.ReadAllText(TestData.File("fibex31_network.xml"));
+            int channelB = text.LastIndexOf(Timing(0, 1));
+            text = text.Substring(0, channelB) + Timing(0, 4) + Timing(1, 4) + Timing(2, 4) + Timing(3, 4) + text.Substring(channelB + Timing(0, 1).Length);
+            string file = Path.Combine(Path.GetTempPath(), "fibex31_" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, text.Replace(Timing(0, 1), Timing(0, 2) + Timing(1, 2)));
+            try
+            {
+                Reader().ImportECUNetwork(file, false);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+
+            Assert.True(E.Frame.ContainsEntity("PDU_ENGINE_5_0_1"));
+            Assert.Equal(2, E.Frame.TopNodes.Count(f => E.Frame.Data.FibexId.GetValue(f) == "PDU_ENGINE"));
+            Assert.Equal(Ids(E.Frame.TopNodes).Distinct(), Ids(E.Frame.TopNodes));
+            Assert.Equal(Ids(E.SignalInstance.TopNodes).Distinct(), Ids(E.SignalInstance.TopNodes));
+        }
+
         [Fact]
         public void ImportECUNetwork_FrameReferenceToNowhere_IsReportedAndRefused()
         {
