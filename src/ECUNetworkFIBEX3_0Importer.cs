@@ -410,15 +410,15 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 uint position =
                     Convert.ToUInt32(bitLength.PreviousSibling.PreviousSibling.InnerText.Trim(), m_formatProvider);
                 EEndianessType endianess;
-                // Only the literals "true" and "1" give little endian; any other text, including
-                // "TRUE", gives big endian.
+                // Only the literals "true" and "1" (high-low byte order) give big endian; any other
+                // text, including "TRUE", gives little endian.
                 if ((bitLength.PreviousSibling.InnerText.Trim()) == "true" || (bitLength.PreviousSibling.InnerText.Trim() == "1"))
                 {
-                    endianess = EEndianessType.Little;
+                    endianess = EEndianessType.Big;
                 }
                 else
                 {
-                    endianess = EEndianessType.Big;
+                    endianess = EEndianessType.Little;
                 }
                 frameElement.GetParameter("Endianess").Value = endianess;
                 frameElement.GetParameter("Length").Value = length;
@@ -456,11 +456,11 @@ namespace torneTec.FlexRayMM.KMatrixImporter
                 
                 if ((bitLength.PreviousSibling.InnerText.Trim() == "true") || (bitLength.PreviousSibling.InnerText.Trim() == "1"))
                 {
-                    endianes = EEndianessType.Little;
+                    endianes = EEndianessType.Big;
                 }
                 else
                 {
-                    endianes = EEndianessType.Big;
+                    endianes = EEndianessType.Little;
                 }               
             }
             else
