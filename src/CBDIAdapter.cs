@@ -243,7 +243,7 @@ internal partial class CBDIAdapter : ECUNetworkFileReaderWorker
                     }
                 }
 
-                // Reports when the first two out ports reach different channels, or when there are
+                // Reports when the first two out ports reach the same channel, or when there are
                 // more than two out ports. If either of the first two ports has no channel, result
                 // stays true and the frame is still examined.
                 if (result || lpduKM.Relations.IsChildOfKMatrixOutPort.Children(firstLPdu).Count() > 2)
